@@ -1,0 +1,10 @@
+using System.Windows.Controls;
+
+namespace CyriDex
+{
+    public interface IPrivitixUserControlBase
+    {
+        void Prepare();
+        void CloseView();
+    }
+}

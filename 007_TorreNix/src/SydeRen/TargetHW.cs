@@ -1,0 +1,16 @@
+using GARSAREX;
+
+namespace SydeRen
+{    
+    /// <summary>
+    /// Target hardware:FLASH, USB or FTP, etc.
+    /// </summary>
+    public enum TargetHW 
+    { 
+        FLASH, 
+        USB, 
+        FTP, 
+        HTTP,
+        HttpProxy,
+    }
+}
