@@ -335,6 +335,11 @@ namespace DraveTec
             Log(section, "INFO", message);
         }
 
+        public static void Info(string message)
+        {
+            Log(string.Empty, "INFO", message);
+        }
+
         public static void Warn(string section, string message, string csn = null)
         {
             if (csn != null)

@@ -26,7 +26,9 @@ namespace DraveTec
         None = 0,
         Limited,
         Repair,
+        Distributor,
         Factory,
+        Service,
         Full,
         Super
     }
@@ -46,7 +48,9 @@ namespace DraveTec
         Starting,
         Processing,
         Closing,
-        Cancelling
+        Cancelling,
+        NeedCommandConsole,
+        FinishRebooting
     }
 
 
@@ -62,4 +66,14 @@ namespace DraveTec
             Log,
             Report
         }
+
+    /// <summary>
+    /// Exit codes of the application host (App, MainWindow) when it cannot run an update:
+    /// negative, so they never meet a SystemUpdateStatus value.
+    /// </summary>
+    public enum UpdaterStatus
+    {
+        ERR_BadCmd = -1,
+        ERR_ExecuteFailed = -2
+    }
 }

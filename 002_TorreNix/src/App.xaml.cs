@@ -87,7 +87,8 @@ namespace TorreNix
                 AttachConsole(-1);
                 PrivitixLogger.SetAppName(workingAppName, true);
                 updateResult = (int)UpdaterStatus.ERR_BadCmd;
-                _ = StartupAsync(new SystemUpdaterCmd.SystemUpdaterCmd(workingAppName, params_)).Wait(-1);
+                bool validateOnly = params_.Contains("-VALIDATEONLY", StringComparer.OrdinalIgnoreCase) || params_.Contains("/VALIDATEONLY", StringComparer.OrdinalIgnoreCase);
+                _ = StartupAsync(new SystemUpdaterCmd.SystemUpdaterCmd(workingAppName, params_), validateOnly).Wait(-1);
                 FreeConsole();
                 Environment.Exit(updateResult);
             }
@@ -104,13 +105,13 @@ namespace TorreNix
             }
         }
 
-        private async static Task StartupAsync(SystemUpdaterCmd.SystemUpdaterCmd sysUpdater)
+        private async static Task StartupAsync(SystemUpdaterCmd.SystemUpdaterCmd sysUpdater, bool validateOnly)
         {
             if (sysUpdater == null)
             {
                 return;
             }
-            updateResult = await sysUpdater.StartUpdate();
+            updateResult = validateOnly ? (sysUpdater.Validate() ? 0 : 1) : await sysUpdater.StartUpdate();
 
             Console.WriteLine($"System Update finished with {updateResult}");
 

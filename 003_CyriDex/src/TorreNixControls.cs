@@ -50,7 +50,7 @@ namespace CyriDex
 
         public static bool USBToUIPromptDialog(string caption, string message)
         {
-            string iconUri = Properties.Resources.UserInterfaceUSB;
+            System.Drawing.Bitmap iconUri = Properties.Resources.UserInterfaceUSB;
 
             // Create the dialog
             CustomUserDialog dialog = new CustomUserDialog(caption, message, iconUri)

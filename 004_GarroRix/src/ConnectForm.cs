@@ -1,5 +1,5 @@
 /*
- * Runs a dialog that builds an GARSAREX_Connection over serial, Bluetooth, TCP or UDP. The
+ * Runs a dialog that builds an LEAL_Connection over serial, Bluetooth, TCP or UDP. The
  * constructor restores earlier choices from a per-user registry key, fills the port lists and
  * starts discovery. FormClosing writes the choices back, but only when a connection was made.
  * Discovery fills theList from the local MachineFinder and, after a timer tick, from a remote
@@ -25,8 +25,8 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Text;
 using Microsoft.Win32;
-using GARSAREX;
-using GARSAREXSerial;
+using LEAL;
+using LEALSerial;
 
 namespace GarroRix
 {
@@ -96,7 +96,7 @@ namespace GarroRix
     /// <summary>
     /// This constructor will instanitate ConnectDialog with the given options.
     /// </summary>
-    /// <param name="options">Connection Dialog Options see: GARSAREX.ConnectOptions</param>
+    /// <param name="options">Connection Dialog Options see: LEAL.ConnectOptions</param>
     public ConnectForm(ConnectOptions options)
         : this(options.Advanced, options.ShowConfigureButton,options.ShowCiscoMessage,options.IsForcedUDP,options.DisableAdvanced,options.CallerUseLocalCulture)
     {
@@ -140,7 +140,7 @@ namespace GarroRix
     /// Outputs for the caller. resultConnection is set only on the UI thread after Connect succeeds
     /// and is cleared by DropExistingConnection; resultMfRec follows the list selection.
     /// </summary>
-    public GARSAREX.GARSAREX_Connection resultConnection = null;
+    public LEAL.LEAL_Connection resultConnection = null;
     public MachineFinderRecord resultMfRec = null;
 
     /// <summary>
@@ -188,7 +188,7 @@ namespace GarroRix
     {
       InitializeComponent();
 
-      GARSAREXFunctions.FixDialogFont(this);
+      LEALFunctions.FixDialogFont(this);
 
       show_Cisco_msg = showCiscoMsg;
       this.isForcedUDP = isForcedUDP;
@@ -235,9 +235,9 @@ namespace GarroRix
 				// Ports flagged Bluetooth go to the Bluetooth combo and the rest to the serial
 				// combo. If listing fails, both stay empty, and rbSerial_CheckedChanged then hides
 				// them and disables the Bluetooth choice.
-				List<GARSAREXSerial.GARSAREX_SerialConnection.SerialPortInfo> spInfo = GARSAREX_SerialConnection.GetSerialPortList();
+				List<LEALSerial.LEAL_SerialConnection.SerialPortInfo> spInfo = LEAL_SerialConnection.GetSerialPortList();
 
-				foreach (GARSAREXSerial.GARSAREX_SerialConnection.SerialPortInfo i in spInfo)
+				foreach (LEALSerial.LEAL_SerialConnection.SerialPortInfo i in spInfo)
 				{
 					if (i.Bluetooth)
 						cbBluetooth.Items.Add(i);
@@ -483,7 +483,7 @@ namespace GarroRix
       // this code ensures the ToolTip will be no wider than its AssociatedControl
       if (e.ToolTipSize.Width > e.AssociatedControl.MaximumSize.Width && e.AssociatedControl.MaximumSize.Width > 0)
       {
-        e.ToolTipSize = GARSAREXFunctions.AdjustFlyoverHelpSize(toolTip1.GetToolTip(e.AssociatedControl), ((ToolTip)sender).ToolTipTitle, 
+        e.ToolTipSize = LEALFunctions.AdjustFlyoverHelpSize(toolTip1.GetToolTip(e.AssociatedControl), ((ToolTip)sender).ToolTipTitle, 
                                               e.AssociatedControl.Font, e.ToolTipSize, 
                                               e.AssociatedControl.MaximumSize, e.AssociatedControl.MinimumSize, toolTip1.IsBalloon);
       }
@@ -1089,7 +1089,7 @@ namespace GarroRix
     void ConnectThread()
     {
       String errMessage;
-      GARSAREX.GARSAREX_Connection tempConnection = null;
+      LEAL.LEAL_Connection tempConnection = null;
       String ipAddr = null;
       String comPort = null;
       try
@@ -1109,14 +1109,14 @@ namespace GarroRix
 				    {
               if( cbSerialPort.Items.Count > 0 )
               {
-                    comPort = ((GARSAREX_SerialConnection.SerialPortInfo)cbSerialPort.SelectedItem).ComPort;
+                    comPort = ((LEAL_SerialConnection.SerialPortInfo)cbSerialPort.SelectedItem).ComPort;
               }
 				    }
             else if (rbBluetooth.Checked)
             {
               if (cbBluetooth.Items.Count > 0)
               {
-                comPort = ((GARSAREX_SerialConnection.SerialPortInfo)cbBluetooth.SelectedItem).ComPort;
+                comPort = ((LEAL_SerialConnection.SerialPortInfo)cbBluetooth.SelectedItem).ComPort;
               }
               else
               {
@@ -1148,8 +1148,8 @@ namespace GarroRix
 
         if( serial )
         {
-  				tempConnection = new GARSAREX_SerialConnection( false, false );
-            ((GARSAREX_SerialConnection)tempConnection).BlueTooth = rbBluetooth.Checked;
+  				tempConnection = new LEAL_SerialConnection( false, false );
+            ((LEAL_SerialConnection)tempConnection).BlueTooth = rbBluetooth.Checked;
         }
         else
         {
@@ -1169,12 +1169,12 @@ namespace GarroRix
             macAddress = ((MachineFinderRecord)machineFinder.Machines.FirstOrDefault(m => m.ip.ToString() == ipAddr))?.machineMAC;
           if( tcp )
           {
-            tempConnection = new GARSAREX_TcpConnection(ipAddr, 4321, macAddress, keepConnectionAlive, autoReconnect,useAlternateIP);
-            ((GARSAREX_TcpConnection)tempConnection).IsVirtualPort = isVirtualPort;
+            tempConnection = new LEAL_TcpConnection(ipAddr, 4321, macAddress, keepConnectionAlive, autoReconnect,useAlternateIP);
+            ((LEAL_TcpConnection)tempConnection).IsVirtualPort = isVirtualPort;
           }
           else
           {
-            tempConnection = new GARSAREX_UdpConnection(ipAddr, 4321, macAddress, keepConnectionAlive, autoReconnect, useAlternateIP);
+            tempConnection = new LEAL_UdpConnection(ipAddr, 4321, macAddress, keepConnectionAlive, autoReconnect, useAlternateIP);
           }
 
         }
@@ -1220,7 +1220,7 @@ namespace GarroRix
             errMessage = errMessage + "\n(" + err.customMessage + ")";
 
         string connectedIP = string.Empty;
-        GARSAREX_IpConnection ipInfo = tempConnection as GARSAREX_IpConnection;
+        LEAL_IpConnection ipInfo = tempConnection as LEAL_IpConnection;
         if (ipInfo != null)
         {
             connectedIP = ipInfo.LocalEndPointAddress;

@@ -1,5 +1,5 @@
-using GARSAREX;
-using GARSAREXSerial;
+using LEAL;
+using LEALSerial;
 using System.IO.Ports;
 using System.Management;
 using System.Windows.Forms;

@@ -13,7 +13,7 @@ using System.Net.Sockets;
 using System.Net;
 using System.Text;
 using System.Windows.Forms;
-using GARSAREX;
+using LEAL;
 using System.Runtime.InteropServices;
 
 namespace GarroRix
@@ -93,7 +93,7 @@ namespace GarroRix
         public NetworkSettingsForm(ConnectForm _parentForm, MachineFinderRecord _rec, Socket socket, List<NetworkAdapter> networkAdapters = null, IPAddress multicastIP = null, int? multicastPort = null)
         {
             InitializeComponent();
-            GARSAREXFunctions.FixDialogFont(this);
+            LEALFunctions.FixDialogFont(this);
             parentForm = _parentForm;
             rec = _rec;
             this.socket = socket;

@@ -42,7 +42,7 @@ namespace SystemUpdaterCmd
 
         private readonly SystemConfigModel systemConfig = null;
         private readonly SystemConnectModel systemConnect = null;
-        private readonly TorreNixAccess appsAccess = TorreNixAccess.FIELD;
+        private readonly TorreNixAccess appsAccess = TorreNixAccess.Limited;
         private readonly bool skipBackup = false;
         /// <summary>
         /// Stays null until the first of -ALL or -UPDATESONLY is seen, so whichever comes first on
@@ -229,37 +229,37 @@ namespace SystemUpdaterCmd
             systemConfig.SetPromptConfigFileName(new GetConfigFileName(ReturnEmptyConfigFilename));
             systemConfig.SetPopupMessage(new PopupMessage(DoesNothing));
 
-            // TorreNixAccess{ FIELD = 1, FACTORY = 3, FULL = 4 }
+            // TorreNixAccess{ FIELD = Limited, FACTORY = Factory, FULL = Full }
             if (string.IsNullOrEmpty(comAccess))
             {
                 // Without -MODE, the access level follows the running application's name, compared
                 // case-insensitively. Any name not listed gets FIELD.
                 if (runningApplicationName.ToUpper() == "SYSTEMUPDATE" || runningApplicationName.ToUpper() == "SYSUPDATE")
-                    appsAccess = TorreNixAccess.FIELD;
+                    appsAccess = TorreNixAccess.Limited;
                 else if (runningApplicationName.ToUpper() == "LEALGOS")
-                    appsAccess = TorreNixAccess.FACTORY;
+                    appsAccess = TorreNixAccess.Factory;
                 else if (runningApplicationName.ToUpper() == "LEALGOSSUPER")
-                    appsAccess = TorreNixAccess.FULL;
+                    appsAccess = TorreNixAccess.Full;
                 else
-                    appsAccess = TorreNixAccess.FIELD;
+                    appsAccess = TorreNixAccess.Limited;
             }
             else
             {
                 // A -MODE value that is not recognised also falls back to FIELD instead of
                 // stopping setup.
                 if (comAccess.ToUpper() == "LIMITED" || comAccess.ToUpper() == "FIELD")
-                    appsAccess = TorreNixAccess.FIELD;
+                    appsAccess = TorreNixAccess.Limited;
                 else if (comAccess.ToUpper() == "FACTORY")
-                    appsAccess = TorreNixAccess.FACTORY;
+                    appsAccess = TorreNixAccess.Factory;
                 else if (comAccess.ToUpper() == "DEVELOPER" || comAccess.ToUpper() == "FULL")
-                    appsAccess = TorreNixAccess.FULL;
+                    appsAccess = TorreNixAccess.Full;
                 else
-                    appsAccess = TorreNixAccess.FIELD;
+                    appsAccess = TorreNixAccess.Limited;
             }
 
             // Only FULL access asks for a password on the console. A rejected entry ends setup
             // before any connection is made, so systemConnect stays null and no update can run.
-            if (appsAccess >= TorreNixAccess.FULL)
+            if (appsAccess >= TorreNixAccess.Full)
             {
                 Console.WriteLine("Please enter password -> ");
 
@@ -490,27 +490,27 @@ namespace SystemUpdaterCmd
             if (systemConfig == null)
             {
                 PrivitixLogger.Error(CLSUpdaterCmdName, "System Configuration was not created.");
-                return (int)SystemUpdateStatus.FAILOPERATION;
+                return (int)SystemUpdateStatus.Failed;
             }
                 
             if (!systemConfig.ConfigReady || !systemConfig.ConfigValidated)
             {
                 PrivitixLogger.Error(CLSUpdaterCmdName, "System Configuration file is not validated.");
-                return (int)SystemUpdateStatus.FAILOPERATION;
+                return (int)SystemUpdateStatus.Failed;
             }
                  
             if (systemConnect == null)
             {
                 PrivitixLogger.Error(CLSUpdaterCmdName, "System Connection was not created.");
-                return (int)SystemUpdateStatus.FAILOPERATION;
+                return (int)SystemUpdateStatus.Failed;
             }
                 
             // The connection is checked again just before the update instead of relying on the
             // check made during construction.
-            if (!systemConnect.CheckSystemConnected(testConnection:true))
+            if (!systemConnect.CheckSystemConnected(reset: true))
             {
                 PrivitixLogger.Error(CLSUpdaterCmdName, "System is not connected to the target.");
-                return (int)SystemUpdateStatus.FAILOPERATION;
+                return (int)SystemUpdateStatus.Failed;
             }
 
             PrivitixLogger.Info(CLSUpdaterCmdName, "System start updating the system at " + systemConnect.LEALConnection.Address + " with config " + systemConfig.ConfigFileName);
@@ -521,7 +521,7 @@ namespace SystemUpdaterCmd
 
             // The status is set in advance so that, unless the later steps change it, the run
             // reports a failure to start.
-            updater.UpdateStatus = SystemUpdateStatus.SYSTEM_UPDATE_FAIL_START;
+            updater.UpdateStatus = SystemUpdateStatus.Failed;
 
             // reminded at the end of the system update
             updater.SetPopupReminderMessage(new PopupMessage(PopupReminderMessage));
@@ -579,7 +579,7 @@ namespace SystemUpdaterCmd
                 return false;
             }
 
-            if (!systemConnect.CheckSystemConnected(testConnection: true))
+            if (!systemConnect.CheckSystemConnected(reset: true))
             {
                 PrivitixLogger.Error(CLSUpdaterCmdName, "System is not connected to the target.");
                 return false;
@@ -591,7 +591,7 @@ namespace SystemUpdaterCmd
 
             // This updater gets CLI mode but no prompt callbacks, and UpdateAllFirmware is left
             // unset, because only validation runs.
-            updater.UpdateStatus = SystemUpdateStatus.SYSTEM_UPDATE_FAIL_START;
+            updater.UpdateStatus = SystemUpdateStatus.Failed;
             updater.CLIMode = true;
 
             // Stays null when -VALIDATEONLY had no data, and null is then passed to the updater as

@@ -14,8 +14,8 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 
-using GARSAREX;
-using GARSAREX.Support;
+using LEAL;
+using LEAL.Support;
 
 using TorreNix.UpdaterModels;
 using DraveTec;
@@ -33,7 +33,7 @@ namespace SystemUpdaterCmdStd
 		/// </summary>
 		private readonly SystemConfigModel systemConfig = null;
 		private readonly SystemConnectModel systemConnect = null;
-		private TorreNixAccess appsAccess = TorreNixAccess.OPERATOR;
+		private TorreNixAccess appsAccess = TorreNixAccess.Limited;
 
 		private readonly bool skipBackup = false;
 		/// <summary>
@@ -212,7 +212,7 @@ namespace SystemUpdaterCmdStd
 			SetAccessLevel(runningApplicationName, accessModeStr);
 			// Levels at or above FULL also need the password typed on the console to pass
 			// SystemConfigKey.IsBypassUserPassword, or setup stops here.
-			if (this.appsAccess >= TorreNixAccess.FULL)
+			if (this.appsAccess >= TorreNixAccess.Full)
 			{
 				Console.WriteLine("Please enter password -> ");
 				if (!SystemConfigKey.IsBypassUserPassword(Console.ReadLine().Trim()))
@@ -233,7 +233,7 @@ namespace SystemUpdaterCmdStd
 				return;
 			}
 
-			GARSAREX_Connection garsarexConn = null;
+			LEAL_Connection garsarexConn = null;
 
 			if (!string.IsNullOrEmpty(ipAddress))
 			{
@@ -255,9 +255,8 @@ namespace SystemUpdaterCmdStd
 				return;
 			}
 
-			// checkSystemIsConnected is false because the connection was already confirmed just
-			// above.
-			this.systemConnect = new SystemConnectModel(garsarexConn, isMobileApp: false, checkSystemIsConnected: false);
+			// The connection was already confirmed just above.
+			this.systemConnect = new SystemConnectModel(garsarexConn);
 
 			if (this.systemConnect == null)
 			{
@@ -279,9 +278,9 @@ namespace SystemUpdaterCmdStd
 		/// it builds TCP on port 4321. A UDP value that does not parse falls back to 4321. The TCP
 		/// paths also get 10 auto-reconnect attempts.
 		/// </summary>
-		private static GARSAREX_Connection SetGarsarexConnection(string tcpPort, string ipAddress, string udpPort)
+		private static LEAL_Connection SetGarsarexConnection(string tcpPort, string ipAddress, string udpPort)
 		{
-			GARSAREX_Connection garsarexConn = null;
+			LEAL_Connection garsarexConn = null;
 			int defaultPort = 4321;
 
 			if (!string.IsNullOrEmpty(tcpPort))
@@ -291,9 +290,9 @@ namespace SystemUpdaterCmdStd
 					port = defaultPort;
 				}
 
-				GARSAREX_Logger.LoggingEnabled = true;
+				LEAL_Logger.LoggingEnabled = true;
 
-				garsarexConn = new GARSAREX_TcpConnection(ipAddress, true, true); //Set confirm connection and GARSAREX library wait flag to true.
+				garsarexConn = new LEAL_TcpConnection(ipAddress, true, true); //Set confirm connection and GARSAREX library wait flag to true.
 				garsarexConn.AutoReconnectAttempts = 10;
 
 				garsarexConn.Connect();
@@ -309,7 +308,7 @@ namespace SystemUpdaterCmdStd
 					port = defaultPort;
 				}
 
-				garsarexConn = new GARSAREX_UdpConnection(ipAddress, port, true, true);
+				garsarexConn = new LEAL_UdpConnection(ipAddress, port, true, true);
 				garsarexConn.Connect();
 				PrivitixLogger.Info("Updater", string.Format("System update established UDP connection to {0} : {1}", ipAddress, port));
 			}
@@ -317,7 +316,7 @@ namespace SystemUpdaterCmdStd
 			// With no ports at all, this branch is the only one that runs.
 			if (string.IsNullOrEmpty(tcpPort) && string.IsNullOrEmpty(udpPort))
 			{
-				garsarexConn = new GARSAREX_TcpConnection(ipAddress, defaultPort, true, true); //Set confirm connection and GARSAREX library wait flag to true.
+				garsarexConn = new LEAL_TcpConnection(ipAddress, defaultPort, true, true); //Set confirm connection and GARSAREX library wait flag to true.
 				garsarexConn.AutoReconnectAttempts = 10;
 
 				garsarexConn.Connect();
@@ -340,15 +339,15 @@ namespace SystemUpdaterCmdStd
 				{
 				case "LEALGOS":
 				case "SYSTEMUPDATECLI":
-					this.appsAccess = TorreNixAccess.FACTORY;
+					this.appsAccess = TorreNixAccess.Factory;
 					break;
 
 				case "LEALGOSSUPER":
-					this.appsAccess = TorreNixAccess.FULL;
+					this.appsAccess = TorreNixAccess.Full;
 					break;
 
 				default:
-					this.appsAccess = TorreNixAccess.OPERATOR;
+					this.appsAccess = TorreNixAccess.Limited;
 					break;
 				}
 			}
@@ -357,16 +356,16 @@ namespace SystemUpdaterCmdStd
 				switch (accessModeStr.ToUpper())
 				{
 				case "FACTORY":
-					this.appsAccess = TorreNixAccess.FACTORY;
+					this.appsAccess = TorreNixAccess.Factory;
 					break;
 
 				case "DEVELOPER":
 				case "FULL":
-					this.appsAccess = TorreNixAccess.FULL;
+					this.appsAccess = TorreNixAccess.Full;
 					break;
 
 				default:
-					this.appsAccess = TorreNixAccess.OPERATOR;
+					this.appsAccess = TorreNixAccess.Limited;
 					break;
 				}
 			}
@@ -418,7 +417,7 @@ namespace SystemUpdaterCmdStd
 				{
 					garsarexAssemblyVersion = string.Empty;
 
-					AssemblyName currentAssemblyName = typeof(GARSAREX_Connection).GetTypeInfo().Assembly.GetName();
+					AssemblyName currentAssemblyName = typeof(LEAL_Connection).GetTypeInfo().Assembly.GetName();
 					garsarexAssemblyVersion = string.Format("{0} ({1})", currentAssemblyName.Name, currentAssemblyName.Version.ToString());
 				}
 
@@ -490,19 +489,19 @@ namespace SystemUpdaterCmdStd
 			if (systemConfig == null)
 			{
 				PrivitixLogger.Error("System Update", "System Configuration is not created.");
-				return (int)SystemUpdateStatus.AppCrash;
+				return (int)SystemUpdateStatus.Failed;
 			}
 
 			if (!systemConfig.ConfigReady || !systemConfig.ConfigValidated)
 			{
 				PrivitixLogger.Error("System Update", "System Configuration file is not validated.");
-				return (int)SystemUpdateStatus.AppCrash;
+				return (int)SystemUpdateStatus.Failed;
 			}
 
 			if (systemConnect == null)
 			{
 				PrivitixLogger.Error("System Update", "System Connection is not created.");
-				return (int)SystemUpdateStatus.AppCrash;
+				return (int)SystemUpdateStatus.Failed;
 			}
 
 			//Call GARSAREX to connect if not already connected
@@ -511,12 +510,12 @@ namespace SystemUpdaterCmdStd
 				// CheckSystemConnected(true) is told to reconnect if the link has dropped since
 				// construction.
 				PrivitixLogger.Error("System Update", "System is not connected to the target.");
-				return (int)SystemUpdateStatus.AppCrash;
+				return (int)SystemUpdateStatus.Failed;
 			}
 
 			//Start updating system
 
-			PrivitixLogger.Info("System Update", "System start updating the system at " + systemConnect.GARSAREXConnection.Address
+			PrivitixLogger.Info("System Update", "System start updating the system at " + systemConnect.LEALConnection.Address
 					+ " using config " + systemConfig.ConfigFileName);
 
 			// Retries, backup skipping and access level come from the command line. CLIMode marks

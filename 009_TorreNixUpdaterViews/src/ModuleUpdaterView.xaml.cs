@@ -19,7 +19,7 @@ using System.Windows.Threading;
 using CyriDex;
 using TorreNix.UpdaterViewModels;
 
-using PrivitixLogger = TorreNix.DraveTec.PrivitixLogger;
+using PrivitixLogger = DraveTec.PrivitixLogger;
 
 namespace TorreNix.UpdaterViews
 {
@@ -29,7 +29,7 @@ namespace TorreNix.UpdaterViews
     public partial class ModuleUpdaterView : UserControl, INotifyPropertyChanged, IPrivitixUserControlBase
     {
         /// <summary>
-        /// Compared by enum order against FactoryTech: at or below it gives the simpler layout,
+        /// Compared by enum order against Factory: at or below it gives the simpler layout,
         /// above it also shows the firmware file list.
         /// </summary>
         private DraveTec.TorreNixAccess access;                // Customer, Field, Factory or Lab access levels (determines view)
@@ -47,7 +47,7 @@ namespace TorreNix.UpdaterViews
         /// <summary>
         /// Reports ERROR when no view model exists, which includes every call after CloseView.
         /// </summary>
-        public DraveTec.SystemUpdateStatus UpdateStatus => ModuleUpdaterVM != null ? ModuleUpdaterVM.UpdaterStatus : DraveTec.SystemUpdateStatus.ERROR;
+        public DraveTec.SystemUpdateStatus UpdateStatus => ModuleUpdaterVM != null ? ModuleUpdaterVM.UpdaterStatus : DraveTec.SystemUpdateStatus.Failed;
         public bool RepairMachineFirmware
         {
             // Without a view model this reads false and the setter does nothing.
@@ -89,10 +89,10 @@ namespace TorreNix.UpdaterViews
 
             // Calls into the view model, so it has to follow the null check.
             HideSingleStep();               // Sets SingleStep button visibility
-            // Levels at or below FactoryTech get a simpler grid: no file list, the first two
+            // Levels at or below Factory get a simpler grid: no file list, the first two
             // module columns and the skip and override columns collapsed; later calls may show
             // these again.
-            if (access <= TorreNix.DraveTec.TorreNixAccess.FactoryTech)
+            if (access <= DraveTec.TorreNixAccess.Factory)
             {
                 ProgressBarUpdate.Visibility = Visibility.Visible;
                 DataGridFileList.Visibility = Visibility.Collapsed;
@@ -140,11 +140,11 @@ namespace TorreNix.UpdaterViews
                 {
                     ProgressGrid.Visibility = Visibility.Visible;
                     ProgressBarUpdate.Visibility = Visibility.Visible;
-                    DataGridFileList.Visibility = access > DraveTec.TorreNixAccess.FactoryTech ? Visibility.Visible : Visibility.Collapsed;
+                    DataGridFileList.Visibility = access > DraveTec.TorreNixAccess.Factory ? Visibility.Visible : Visibility.Collapsed;
                     // Firmware selection stays enabled while an update runs and is locked once the
-                    // status is UpdateComplete or UpdateFailed.
-                    DataGridFirmwareSelection.IsEnabled = UpdateStatus == DraveTec.SystemUpdateStatus.UpdateComplete || UpdateStatus == DraveTec.SystemUpdateStatus.UpdateFailed ? false : true;
-                    if (access > DraveTec.TorreNixAccess.FactoryTech)
+                    // status is Succeeded or Failed.
+                    DataGridFirmwareSelection.IsEnabled = UpdateStatus == DraveTec.SystemUpdateStatus.Succeeded || UpdateStatus == DraveTec.SystemUpdateStatus.Failed ? false : true;
+                    if (access > DraveTec.TorreNixAccess.Factory)
                         NotifyPropertyChanged("FirmwareInfos");
                 }
                 else
@@ -259,7 +259,7 @@ namespace TorreNix.UpdaterViews
             {
                 // The row index is used directly as an index into ModuleInfos, so the grid rows
                 // are treated as being in ModuleInfos order.
-                if (ModuleUpdaterVM.ModuleInfos[DataGridModuleList.SelectedIndex].UpdaterAction == UpdaterModels.UpdaterActionEnum.CannotUpdateSystem)
+                if (ModuleUpdaterVM.ModuleInfos[DataGridModuleList.SelectedIndex].UpdaterAction == UpdaterModels.UpdaterActionEnum.Action_STOP)
                     ModuleUpdaterVM.ModuleFileStatusText = "Unable to find software compatible with this module hardware revision.";
                 else
                     ModuleUpdaterVM.ModuleFileStatusText = string.Empty;
@@ -453,9 +453,9 @@ namespace TorreNix.UpdaterViews
 
         private void TemplateMouseRightButtonDown(object sender, MouseButtonEventArgs e)
         {
-            // The image/combo box swap needs FactoryTech access or higher and either Ctrl key held
+            // The image/combo box swap needs Factory access or higher and either Ctrl key held
             // during the right-click.
-            if (ModuleUpdaterVM?.ModuleUpdater != null && ModuleUpdaterVM.ModuleUpdater.UpdateAccess >= DraveTec.TorreNixAccess.FactoryTech
+            if (ModuleUpdaterVM?.ModuleUpdater != null && ModuleUpdaterVM.ModuleUpdater.UpdateAccess >= DraveTec.TorreNixAccess.Factory
                 && (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)))
             {
                 FlipTemplateImageAndComboBox(sender);

@@ -12,6 +12,7 @@ using System.Windows.Controls;
 using DraveTec;
 using DraveTec.CommonDefs;
 
+using TorreNix.UpdaterModels;
 using TorreNix.UpdaterViewModels;
 
 using CyriDex;
@@ -83,7 +84,7 @@ namespace TorreNix.UpdaterViews
             {
                 if (DataGridSFPageList.SelectedItems[0] is ConfigSFPageInfo)
                 {
-                    SystemConfigVM.BuildFirmwareInfoList(DataGridSFPageList.SelectedItems[0] as ConfigSFPageInfo);
+                    SystemConfigVM.BuildFirmwareInfoList((ConfigSFPageInfo)DataGridSFPageList.SelectedItems[0]);
                 }
                 NotifyPropertyChanged("FirmwareInfos");
             }

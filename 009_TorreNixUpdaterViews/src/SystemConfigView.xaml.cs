@@ -14,6 +14,7 @@ using System.Windows.Controls;
 using DraveTec;
 using DraveTec.CommonDefs;
 
+using TorreNix.UpdaterModels;
 using TorreNix.UpdaterViewModels;
 
 using CyriDex;
@@ -80,11 +81,11 @@ namespace TorreNix.UpdaterViews
             // and true in LoadConfigFile.
             if (string.IsNullOrEmpty(SystemConfigVM?.ConfigFileName) || !SystemConfigVM.ConfigReadyAndValidated())
             {
-                SystemConfigVM?.InitializeConfigFile(false, DraveTec.TorreNixAccess.A_Config);
+                SystemConfigVM?.InitializeConfigFile(false, DraveTec.TorreNixAccess.Super);
             }
         }
 
-        public void LoadConfigFile(DraveTec.TorreNixAccess access = DraveTec.TorreNixAccess.A_Config)
+        public void LoadConfigFile(DraveTec.TorreNixAccess access = DraveTec.TorreNixAccess.Super)
         {
             // Unlike Initialize, this always loads and does not guard against a null view model.
             SystemConfigVM.InitializeConfigFile(true, access);
@@ -115,7 +116,7 @@ namespace TorreNix.UpdaterViews
             {
                 if (DataGridSFPageList.SelectedItems[0] is ConfigSFPageInfo)
                 {
-                    SystemConfigVM.BuildFirmwareInfoList(DataGridSFPageList.SelectedItems[0] as ConfigSFPageInfo);
+                    SystemConfigVM.BuildFirmwareInfoList((ConfigSFPageInfo)DataGridSFPageList.SelectedItems[0]);
                 }
                 NotifyPropertyChanged("FirmwareInfos");
             }

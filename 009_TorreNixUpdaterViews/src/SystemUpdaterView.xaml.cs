@@ -28,6 +28,7 @@ using LEALSerial;
 using CyriDex;
 using DraveTec;
 using DraveTec.CommonDefs;
+using TorreNix.UpdaterModels;
 using TorreNix.UpdaterViewModels;
 using DraveTecUI;
 using System.Collections.ObjectModel;
@@ -55,8 +56,8 @@ namespace TorreNix.UpdaterViews
 
         private string AppName;
         /// <summary>
-        /// Compared with EngineerAccess by the SetTab helpers to gate tabs, checked for
-        /// FactoryAccess before an update starts by itself and before the Print Labels and Step
+        /// Compared with Full by the SetTab helpers to gate tabs, checked for
+        /// Factory before an update starts by itself and before the Print Labels and Step
         /// Mode menu items are added, and passed to the module updater.
         /// </summary>
         private TorreNixAccess AppAccess;
@@ -382,7 +383,7 @@ namespace TorreNix.UpdaterViews
             {
                 case "ModuleUpdateReady":
                     if (this.autoProcess == true
-                        && AppAccess == TorreNixAccess.FactoryAccess)
+                        && AppAccess == TorreNixAccess.Factory)
                     {
                         moduleUpdaterView?.ModuleUpdaterVM.UpdateCommand_Executed();
                     }
@@ -629,7 +630,7 @@ namespace TorreNix.UpdaterViews
             if (SystemUpdaterVM.ModuleUpdaterVM == null)
                 appStatus = 1;
             else if (SystemUpdaterVM.ModuleUpdaterVM.UpdaterStatus ==
-                        SystemUpdateStatus.RequireRestart)
+                        SystemUpdateStatus.Stopped)
                 appStatus = 2;
             else
                 appStatus = (int)SystemUpdaterVM.ModuleUpdaterVM.UpdaterStatus;
@@ -1633,7 +1634,7 @@ namespace TorreNix.UpdaterViews
             });
 
             // Only factory access gets Print Labels and the Step Mode toggle.
-            if (AppAccess == TorreNixAccess.FactoryAccess)
+            if (AppAccess == TorreNixAccess.Factory)
             {
                 contextMenu.Items.Add(new MenuItem
                 {
@@ -1679,10 +1680,10 @@ namespace TorreNix.UpdaterViews
         /// <returns></returns>
         private bool SetTabItemEnable(bool en)
         {
-            // Access levels are compared by order. At EngineerAccess or above the requested flag
+            // Access levels are compared by order. At Full or above the requested flag
             // passes through; below it the result is always false. So SetTabItemEnable(false) is
             // false at every level.
-            if (AppAccess >= TorreNixAccess.EngineerAccess)
+            if (AppAccess >= TorreNixAccess.Full)
                 return en;
             return false;
         }
@@ -1691,7 +1692,7 @@ namespace TorreNix.UpdaterViews
         /// </summary>
         private bool SetTabPanelEnable(bool en)
         {
-            if (AppAccess >= TorreNixAccess.EngineerAccess)
+            if (AppAccess >= TorreNixAccess.Full)
                 return en;
             return false;
         }
@@ -1701,7 +1702,7 @@ namespace TorreNix.UpdaterViews
         /// </summary>
         private Visibility SetTabPanelVisible(bool en)
         {
-            if (AppAccess >= TorreNixAccess.EngineerAccess && en == true)
+            if (AppAccess >= TorreNixAccess.Full && en == true)
                 return Visibility.Visible;
             return Visibility.Collapsed;
         }
@@ -1712,7 +1713,7 @@ namespace TorreNix.UpdaterViews
         /// <returns></returns>
         private Visibility SetTabItemVisible(bool en)
         {
-            if (AppAccess >= TorreNixAccess.EngineerAccess && en == true)
+            if (AppAccess >= TorreNixAccess.Full && en == true)
                 return Visibility.Visible;
             return Visibility.Collapsed;
         }
@@ -1723,10 +1724,10 @@ namespace TorreNix.UpdaterViews
         {
             // The four main tabs show only at engineer access or above; the secondary tabs start
             // collapsed and appear only when their Start methods allow it.
-            TabItmConnection.Visibility = (AppAccess >= TorreNixAccess.EngineerAccess) ? Visibility.Visible : Visibility.Collapsed;
-            TabItmConfiguration.Visibility = (AppAccess >= TorreNixAccess.EngineerAccess) ? Visibility.Visible : Visibility.Collapsed;
-            TabItmModuleUpdater.Visibility = (AppAccess >= TorreNixAccess.EngineerAccess) ? Visibility.Visible : Visibility.Collapsed;
-            TabItmUpdaterMisc.Visibility = (AppAccess >= TorreNixAccess.EngineerAccess) ? Visibility.Visible : Visibility.Collapsed;
+            TabItmConnection.Visibility = (AppAccess >= TorreNixAccess.Full) ? Visibility.Visible : Visibility.Collapsed;
+            TabItmConfiguration.Visibility = (AppAccess >= TorreNixAccess.Full) ? Visibility.Visible : Visibility.Collapsed;
+            TabItmModuleUpdater.Visibility = (AppAccess >= TorreNixAccess.Full) ? Visibility.Visible : Visibility.Collapsed;
+            TabItmUpdaterMisc.Visibility = (AppAccess >= TorreNixAccess.Full) ? Visibility.Visible : Visibility.Collapsed;
             TabItmDisplayContent.Visibility = Visibility.Collapsed;
             TabItmShowConfigDetail.Visibility = Visibility.Collapsed;
             TabItmBackupRestore.Visibility = Visibility.Collapsed;
@@ -1793,7 +1794,7 @@ namespace TorreNix.UpdaterViews
                 // this should not occur as the validated ini file definitely has target ip present.
                 // auto quit is enable in auto mode. Reconnect fails with ini file and this condition is checked.
                 if (autoProcess == true
-                    && (moduleUpdaterView is null || moduleUpdaterView.UpdateStatus != SystemUpdateStatus.AvailableUpdatesVerified))
+                    && (moduleUpdaterView is null || moduleUpdaterView.UpdateStatus != SystemUpdateStatus.None))
                 {
                     // isClosing makes sure Close is called at most once, even when DisplayTabs
                     // runs again while the window is closing.
@@ -1833,9 +1834,9 @@ namespace TorreNix.UpdaterViews
                 // These three statuses need the user, so the module updater tab is selected and
                 // the method returns without touching the misc tab.
                 if (moduleUpdaterView != null)
-                    if (moduleUpdaterView.UpdateStatus == SystemUpdateStatus.AvailableUpdatesVerified
-                        || moduleUpdaterView.UpdateStatus == SystemUpdateStatus.RequireAttention
-                        || moduleUpdaterView.UpdateStatus == SystemUpdateStatus.RequireRestart)
+                    if (moduleUpdaterView.UpdateStatus == SystemUpdateStatus.None
+                        || moduleUpdaterView.UpdateStatus == SystemUpdateStatus.Failed
+                        || moduleUpdaterView.UpdateStatus == SystemUpdateStatus.Stopped)
                     {
                         // The tab is made visible first because a collapsed element cannot take
                         // focus; the access rule then resets its visibility.

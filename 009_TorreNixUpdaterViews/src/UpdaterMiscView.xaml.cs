@@ -61,7 +61,7 @@ namespace TorreNix.UpdaterViews
             tbxShowRpt.Visibility = Visibility.Visible;
             tbxDispLog.Visibility = Visibility.Hidden;
             dataGridSFPrintLabels.Visibility = Visibility.Hidden;
-            if (UpdaterMiscVM?.UpdaterMisc?.ModuleUpdater == null || UpdaterMiscVM.UpdaterMisc.ModuleUpdater.UpdateAccess != TorreNixAccess.factory)
+            if (UpdaterMiscVM?.UpdaterMisc?.ModuleUpdater == null || UpdaterMiscVM.UpdaterMisc.ModuleUpdater.UpdateAccess != TorreNixAccess.Factory)
                 BtnFactoryContinue.Visibility = Visibility.Hidden;
             this.DataContext = UpdaterMiscVM;
         }

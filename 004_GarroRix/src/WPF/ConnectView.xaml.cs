@@ -9,7 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using GARSAREX;
+using LEAL;
 using Binding = System.Windows.Data.Binding;
 using BindingMode = System.Windows.Data.BindingMode;
 using Button = System.Windows.Controls.Button;
@@ -124,7 +124,7 @@ public partial class ConnectView
         cmdConnect.Focus();
     }
 
-    public GARSAREX_Connection ResultConnection
+    public LEAL_Connection ResultConnection
     {
         get => ViewModel?.ResultConnection;
         set => ViewModel.ResultConnection = value;
@@ -223,7 +223,7 @@ public partial class ConnectView
     }
 
     /// <summary>
-    ///     Prompt for port of available ports of the selected <see cref="GARSAREX_Connection" />
+    ///     Prompt for port of available ports of the selected <see cref="LEAL_Connection" />
     /// </summary>
     /// <param name="portChoices"></param>
     private string SelectRobotPort(List<string> portChoices)

@@ -8,8 +8,8 @@
  * resolves the target address on the caller's thread and hands the real connect to a worker
  * thread, which writes the settings back only after a successful connect.
  */
-using GARSAREX;
-using GARSAREXSerial;
+using LEAL;
+using LEALSerial;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -25,7 +25,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using SerialPortInfo = GARSAREXSerial.GARSAREX_SerialConnection.SerialPortInfo;
+using SerialPortInfo = LEALSerial.LEAL_SerialConnection.SerialPortInfo;
 
 namespace GarroRix.WPF
 {
@@ -153,7 +153,7 @@ namespace GarroRix.WPF
         /// </summary>
         public event EventHandler<string> ConnectComplete;
 
-        public GARSAREX_Connection ResultConnection { get; set; }
+        public LEAL_Connection ResultConnection { get; set; }
 
         public List<NetworkAdapter> Adapters { get => adapters; set => adapters = value; }
 
@@ -722,7 +722,7 @@ namespace GarroRix.WPF
         {
             try
             {
-                List<SerialPortInfo> ports = GARSAREX_SerialConnection.GetSerialPortList();
+                List<SerialPortInfo> ports = LEAL_SerialConnection.GetSerialPortList();
                 bluetoothPorts = new ObservableCollection<SerialPortInfo>(ports.Where(p => p.Bluetooth));
                 BluetoothOptionEnabled = bluetoothPorts.Count > 0;
             }
@@ -739,7 +739,7 @@ namespace GarroRix.WPF
         {
             try
             {
-                List<SerialPortInfo> ports = GARSAREX_SerialConnection.GetSerialPortList();
+                List<SerialPortInfo> ports = LEAL_SerialConnection.GetSerialPortList();
                 serialPorts = new ObservableCollection<SerialPortInfo>(ports.Where(p => !p.Bluetooth));
                 SerialOptionEnabled = serialPorts.Count > 0;
             }
@@ -1343,7 +1343,7 @@ namespace GarroRix.WPF
         /// </summary>
         private void ConnectThread()
         {
-            GARSAREX_Connection conn = null;
+            LEAL_Connection conn = null;
             string ipAddr = null;
             string strError;
             try
@@ -1398,8 +1398,8 @@ namespace GarroRix.WPF
                 EnableControls(false);
                 if (serialConn)
                 {
-                    conn = new GARSAREX_SerialConnection(KeepConnectionAlive, AutoReconnect);
-                    ((GARSAREX_SerialConnection)conn).BlueTooth = IsBluetoothConnection;
+                    conn = new LEAL_SerialConnection(KeepConnectionAlive, AutoReconnect);
+                    ((LEAL_SerialConnection)conn).BlueTooth = IsBluetoothConnection;
                 }
                 else
                 {
@@ -1421,12 +1421,12 @@ namespace GarroRix.WPF
 
                     if (tcpConn)
                     {
-                        conn = new GARSAREX_TcpConnection(ipAddr, 4321, mac, KeepConnectionAlive, AutoReconnect, useAlternateIP);
-                        ((GARSAREX_IpConnection)conn).IsVirtualPort = isVirtualPort;
+                        conn = new LEAL_TcpConnection(ipAddr, 4321, mac, KeepConnectionAlive, AutoReconnect, useAlternateIP);
+                        ((LEAL_IpConnection)conn).IsVirtualPort = isVirtualPort;
                     }
                     else
                     {
-                        conn = new GARSAREX_UdpConnection(ipAddr, 4321, mac, KeepConnectionAlive, AutoReconnect, useAlternateIP);
+                        conn = new LEAL_UdpConnection(ipAddr, 4321, mac, KeepConnectionAlive, AutoReconnect, useAlternateIP);
                     }
                 }
 
@@ -1463,9 +1463,9 @@ namespace GarroRix.WPF
                 // For IP connections, the local and target addresses are added to the server error
                 // text to help diagnose it.
                 string clientIP = string.Empty;
-                if (conn is GARSAREX_IpConnection)
+                if (conn is LEAL_IpConnection)
                 {
-                    clientIP = ((GARSAREX_IpConnection)conn).LocalEndPointAddress;
+                    clientIP = ((LEAL_IpConnection)conn).LocalEndPointAddress;
                 }
 
                 strError += "\nHost IP: ";
@@ -1657,7 +1657,7 @@ namespace GarroRix.WPF
         /// a single "EN1" entry and one port gives that port, both true and without probing.
         /// Otherwise each port becomes a "port-model" key.
         /// </summary>
-        public Dictionary<string, bool> GetPorts(GARSAREX_Connection conn)
+        public Dictionary<string, bool> GetPorts(LEAL_Connection conn)
         {
             Dictionary<string, bool> result = new Dictionary<string, bool>();
             string[] ports = conn.GetPortList();
@@ -1693,7 +1693,7 @@ namespace GarroRix.WPF
                     try // If Connecting Portal is not set to any device/module this will throw an error
                     {
                         if (test)
-                            moduleModelNumber = conn.ReadStringAttribute(0, GARSAREX.ArcLink.Attributes.General.ModuleModelNumber);
+                            moduleModelNumber = conn.ReadStringAttribute(0, LEAL.ArcLink.Attributes.General.ModuleModelNumber);
                     }
                     catch (Exception)
                     {

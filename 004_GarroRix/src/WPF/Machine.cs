@@ -1,4 +1,4 @@
-using GARSAREX;
+using LEAL;
 using System.Net;
 
 namespace GarroRix.WPF
@@ -7,7 +7,7 @@ namespace GarroRix.WPF
     // MachineFinderWPF control.
     public class Machine
     {
-        public GARSAREX.MachineFinderRecord MFRecord { get; set; }
+        public LEAL.MachineFinderRecord MFRecord { get; set; }
         public string ImageKey { get; set; }
         public string IPAddress { get; set; }
         public string ModelName { get; set; }

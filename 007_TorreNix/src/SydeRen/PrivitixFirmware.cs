@@ -226,6 +226,7 @@ namespace SydeRen
         public uint Address { get; protected set; }
         public uint InitAddress { get; protected set; }
         public uint Checksum { get; protected set; }
+        public string BinHash { get; set; }
         public uint Size { get; protected set; }
         public string HttpProxy { get; set; }
         protected bool _checkFlag;

@@ -1,5 +1,3 @@
-using GARSAREX;
-
 namespace SydeRen
 {    
     /// <summary>

@@ -74,7 +74,7 @@ namespace CyriDex
 
         private void OnUSBReady(object sender, RoutedEventArgs e)
         {
-            USBOption = USBCopyOption.UseUSB;
+            USBOption = USBCopyOption.NoCopyRequired;
             Close();
         }
 

@@ -1,7 +1,6 @@
 using LEAL;
 using LEAL.ArcLink;
 using SydeRen;
-using PrivitixSystem;
 using DraveTec;
 using System;
 using System.Collections.ObjectModel;

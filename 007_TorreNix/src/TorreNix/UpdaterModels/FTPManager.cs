@@ -325,7 +325,7 @@ namespace TorreNix.UpdaterModels
                 for (var j = 0; j < objs.Length; j++)
                 {
                     var objectClass = systemConnect.LEALConnection.ReadShortAttribute(j,
-                        LEAL.ArcLink.Attributes.General.ObjectClass, true);
+                        LEAL.ArcLink.Attributes.General.OBJ_CLASS, true);
                     if (objectClass == (ushort)ObjectClass.LEAL_OBJECT_PROCESS_MANAGER ||
                         objectClass == (ushort)ObjectClass.LEAL_OBJECT_PROCESS_MANAGER_EXTENDED)
                     {
@@ -385,7 +385,7 @@ namespace TorreNix.UpdaterModels
                     for (int i = 0; i < objs.Length; i++)
                     {
                         ushort objectClass = systemConnect.LEALConnection.ReadShortAttribute(i,
-                            LEAL.ArcLink.Attributes.General.ObjectClass, true);
+                            LEAL.ArcLink.Attributes.General.OBJ_CLASS, true);
                         ushort nodeAdr = systemConnect.LEALConnection.ReadShortAttribute(i,
                             LEAL.ArcLink.Attributes.General.NodeAddress, true);
 

@@ -1,4 +1,4 @@
-using GARSAREX;
+using LEAL;
 using DraveTec;
 using System;
 using System.Collections.Generic;
@@ -250,7 +250,7 @@ namespace TorreNix.UpdaterModels
             // Wait for Server to Install Updates?
             try
             {
-                if (!systemConnect.GARSAREXConnection.Connected)
+                if (!systemConnect.LEALConnection.Connected)
                 {
                     return true;
                 }

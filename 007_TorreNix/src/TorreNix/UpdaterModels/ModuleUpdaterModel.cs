@@ -10,8 +10,8 @@
  * handlers, the USB steps for the operator interface go through caller-supplied delegates, and
  * connection or configuration changes reset all state.
  */
-using GARSAREX;
-using GARSAREX.ArcLink;
+using LEAL;
+using LEAL.ArcLink;
 using SydeRen;
 using TorreNix.UpdaterModels;
 using DraveTec;
@@ -129,8 +129,7 @@ namespace TorreNix.UpdaterModels
         private bool _repairMachineFirmware;
         /// <summary>
         /// Number of modules on the bus when PrepareSystemForUpdate ran. Update and
-        /// FoundExpectedNumberOfModules compare the post-update count against it, and
-        /// RestartAllModules receives it.
+        /// FoundExpectedNumberOfModules compare the post-update count against it.
         /// </summary>
         private int _initialModuleCount;
 
@@ -576,8 +575,8 @@ namespace TorreNix.UpdaterModels
             get
             {
                 // Zero before a run, and 100 once the overall status is Completed.
-                if (CurrentModule == null || SystemUpdateStatus.NotStarted == updateStatus) { return 0; }
-                if (updateStatus == SystemUpdateStatus.Completed) { return 100; }
+                if (CurrentModule == null || SystemUpdateStatus.None == updateStatus) { return 0; }
+                if (updateStatus == SystemUpdateStatus.Succeeded) { return 100; }
                 // Only the Transferring step uses the download percent. Every other step,
                 // TransferringBootCode included, shows WaitingProgress wrapped into 0–99, so 137
                 // displays as 37.
@@ -637,7 +636,7 @@ namespace TorreNix.UpdaterModels
             moduleUpdaterLock = new object();
             connectIPAddress = string.Empty;
             connectMACAddress = string.Empty;
-            updateStatus = SystemUpdateStatus.NotStarted;
+            updateStatus = SystemUpdateStatus.None;
             moduleUpdateTask = null;
             cancelUpdateTokenSource = null;
             maxRebootWaitSeconds = 300;
@@ -661,7 +660,7 @@ namespace TorreNix.UpdaterModels
             // Reporting starts here only if no report file is set yet; the change handlers and
             // Restart call InitReporting again unconditionally.
             if (string.IsNullOrEmpty(PrivitixLogger.ReportFilePath)) PrivitixLogger.InitReporting(string.Empty);
-            updateStatus = SystemUpdateStatus.NotStarted;
+            updateStatus = SystemUpdateStatus.None;
             numModulesToUpdate = 0;
             numModulesUpdated = 0;
             moduleUpdateTask = null;
@@ -794,7 +793,7 @@ namespace TorreNix.UpdaterModels
             // CurrentModule must be set, because the dialog title uses its model name. The
             // delegate's result is cast straight to USBCopyOption.
             USBCopyOption selection = (USBCopyOption)PromptForUSBDrive(CurrentModule.Module.ModuleModelName + "  software update", usbQuestion);
-            SkipCopyFirmwareToUSB = selection == USBCopyOption.USBDriveReady;
+            SkipCopyFirmwareToUSB = selection == USBCopyOption.NoCopyRequired;
             if (selection != USBCopyOption.CopyToUSB)
             {
                 return selection;
@@ -924,11 +923,11 @@ namespace TorreNix.UpdaterModels
                 maxFileTransferPageMiliSeconds *= SerScale;
 
             }
-            else if (SystemConnect.GARSAREXConnection is GARSAREX_IpConnection)
+            else if (SystemConnect.LEALConnection is LEAL_IpConnection)
             {
                 // Check whether this is a serial wired or wifi connection
                 // First convert IP Address to uint32.  So we do this once only
-                uint ipAddressUint32 = ConvertIpAddressStringtoUint32(SystemConnect.GARSAREXConnection.Address);
+                uint ipAddressUint32 = ConvertIpAddressStringtoUint32(SystemConnect.LEALConnection.Address);
                 // When the connection address cannot be parsed, the unscaled base limit is kept.
                 if (0 == ipAddressUint32) { return; }   // An error converting the IP Address
                 // Requires systemModuleList. The first matching Ethernet or WiFi object found,
@@ -981,7 +980,7 @@ namespace TorreNix.UpdaterModels
             {
                 return;
             }
-            if (e.PropertyName != "SystemConnect" && e.PropertyName != "GARSAREXConnection")
+            if (e.PropertyName != "SystemConnect" && e.PropertyName != "LEALConnection")
             {
                 return;
             }
@@ -1056,9 +1055,9 @@ namespace TorreNix.UpdaterModels
                     {
                         // A user cancel is sticky: instead of taking over the module's status, the
                         // module is forced back to UserCanceled.
-                        if (UpdateStatus == SystemUpdateStatus.UserCanceled)
+                        if (UpdateStatus == SystemUpdateStatus.Cancelled)
                         {
-                            currentModule.UpdateProgressStatus = SystemUpdateStatus.UserCanceled;
+                            currentModule.UpdateProgressStatus = SystemUpdateStatus.Cancelled;
                             return;
                         }
                         // Otherwise the overall status follows the current module's, which is how
@@ -1234,10 +1233,10 @@ namespace TorreNix.UpdaterModels
             // These three addresses line up by index with both label arrays and with the
             // safeVersions entries filled below.
             var EEaddresses = new[]{
-                (GARSAREX.ArcLink.Attributes.Module)A15_DataGroups.EECodeBootVer,
-                (GARSAREX.ArcLink.Attributes.Module)A15_DataGroups.EECodeRevVer,
-                (GARSAREX.ArcLink.Attributes.Module)A15_DataGroups.EEParamRevNum};
-            if (!SystemConnect.GARSAREXConnected)
+                (LEAL.ArcLink.Attributes.Module)A15_DataGroups.EECodeBootVer,
+                (LEAL.ArcLink.Attributes.Module)A15_DataGroups.EECodeRevVer,
+                (LEAL.ArcLink.Attributes.Module)A15_DataGroups.EEParamRevNum};
+            if (!SystemConnect.LEALConnected)
             {
                 report.Add("System not connected.  Unable to generate module list.");
                 return report;
@@ -1253,9 +1252,9 @@ namespace TorreNix.UpdaterModels
                 report.Add(divider1);
                 report.Add("Silicon Serial number:     " + module.SiliconSerialNum);
                 report.Add("Board Serial number:        " + module.BoardSerialNumber);
-                SystemConnect.ReadStringAttribute(module.ModuleId, GARSAREX.ArcLink.Attributes.General.HardwareRevision, out string hwrev);
+                SystemConnect.ReadStringAttribute(module.ModuleId, LEAL.ArcLink.Attributes.General.HardwareRevision, out string hwrev);
                 report.Add("Hardware Revision:          " + hwrev);
-                SystemConnect.ReadStringAttribute(module.ModuleId, GARSAREX.ArcLink.Attributes.General.SoftwareVersion, out string swver);
+                SystemConnect.ReadStringAttribute(module.ModuleId, LEAL.ArcLink.Attributes.General.SoftwareVersion, out string swver);
                 report.Add("Software Version:           " + swver);
                 report.Add(divider1);
                 safeVersions[0] = module.BootCodeVersion;
@@ -1354,7 +1353,7 @@ namespace TorreNix.UpdaterModels
             {
                 return releaseNoteContexts;
             }
-            if (SystemConnect == null || !SystemConnect.GARSAREXConnected)
+            if (SystemConnect == null || !SystemConnect.LEALConnected)
             {
                 return releaseNoteContexts;
             }
@@ -1539,7 +1538,7 @@ namespace TorreNix.UpdaterModels
         /// </summary>
         public bool StartUpdateCanExecute()
         {
-            return SystemConnect != null && HasModuleForUpdate() && updateStatus == SystemUpdateStatus.NotStarted;
+            return SystemConnect != null && HasModuleForUpdate() && updateStatus == SystemUpdateStatus.None;
         }
 
         /// <summary>
@@ -1633,29 +1632,29 @@ namespace TorreNix.UpdaterModels
             // An empty array gives NotStarted.
             if (beingUpdatedModules.Length == 0)
             {
-                return UpdateStatus = SystemUpdateStatus.NotStarted;
+                return UpdateStatus = SystemUpdateStatus.None;
             }
-            var returnStatus = SystemUpdateStatus.NotStarted;
+            var returnStatus = SystemUpdateStatus.None;
             foreach (var module in beingUpdatedModules)
             {
-                if (SystemUpdateStatus.UserCanceled == module.UpdateProcessStatus
-                    || SystemUpdateStatus.StillFailed == module.UpdateProcessStatus
-                    || SystemUpdateStatus.NewlyFailed == module.UpdateProcessStatus)
+                if (SystemUpdateStatus.Cancelled == module.UpdateProcessStatus
+                    || SystemUpdateStatus.Failed == module.UpdateProcessStatus
+                    || SystemUpdateStatus.Failed == module.UpdateProcessStatus)
                 {
                     return UpdateStatus = module.UpdateProcessStatus;
                 }
-                if (module.UpdateProcessStatus == SystemUpdateStatus.Completed)
+                if (module.UpdateProcessStatus == SystemUpdateStatus.Succeeded)
                 {
-                    if (returnStatus == SystemUpdateStatus.Completed || returnStatus == SystemUpdateStatus.NotStarted)
+                    if (returnStatus == SystemUpdateStatus.Succeeded || returnStatus == SystemUpdateStatus.None)
                     {
-                        returnStatus = SystemUpdateStatus.Completed;
+                        returnStatus = SystemUpdateStatus.Succeeded;
                         continue;
                     }
                 }
                 {
-                    if (module.UpdateProcessStatus == SystemUpdateStatus.Connecting || module.UpdateProcessStatus == SystemUpdateStatus.Updating)
+                    if (module.UpdateProcessStatus == SystemUpdateStatus.Starting || module.UpdateProcessStatus == SystemUpdateStatus.Processing)
                     {
-                        returnStatus = SystemUpdateStatus.Updating;
+                        returnStatus = SystemUpdateStatus.Processing;
                     }
                     else if (module.UpdateProcessStatus == SystemUpdateStatus.Skipped)
                     {
@@ -1692,7 +1691,7 @@ namespace TorreNix.UpdaterModels
         public void SetAllHeartBeats(bool enabled)
         {
             // Does nothing when disconnected; when connected, systemModuleList must be collected.
-            if (SystemConnect.GARSAREXConnected)
+            if (SystemConnect.LEALConnected)
             {
                 foreach (var module in systemModuleList)
                     SystemConnect.SetModuleHeartBeatEnabled(module.ModuleId, enabled);
@@ -1730,7 +1729,7 @@ namespace TorreNix.UpdaterModels
             {
                 SetModuleConfigAndAction(module);
             }
-            UpdateStatus = SystemUpdateStatus.NotStarted;
+            UpdateStatus = SystemUpdateStatus.None;
             BuildModuleInfos();
         }
 
@@ -2020,13 +2019,13 @@ namespace TorreNix.UpdaterModels
             if (SystemConfig == null || string.IsNullOrEmpty(SystemConfig.ConfigFileName) || !SystemConfig.ConfigReady || !SystemConfig.ConfigValidated)
             {
                 PrivitixLogger.ErrorNotify("Updater Module", "System is not configured or the configuration is not ready, update cannot start");
-                UpdateStatus = SystemUpdateStatus.NewlyFailed;
+                UpdateStatus = SystemUpdateStatus.Failed;
                 return false;
             }
             if (systemModuleList == null || systemModuleList.Count == 0)
             {
                 PrivitixLogger.ErrorNotify("Updater Module", "The system module list is null or empty, update cannot start");
-                UpdateStatus = SystemUpdateStatus.NewlyFailed;
+                UpdateStatus = SystemUpdateStatus.Failed;
                 return false;
             }
             // ModuleInfos must be built for the same list, because skip flags are read from it.
@@ -2034,19 +2033,19 @@ namespace TorreNix.UpdaterModels
             if (ModulesToUpdate == null || ModulesToUpdate.Length == 0)
             {
                 PrivitixLogger.ErrorNotify("Updater Module", "PrepareSystemForUpdate could not find any module to update, update cannot start");
-                UpdateStatus = SystemUpdateStatus.NewlyFailed;
+                UpdateStatus = SystemUpdateStatus.Failed;
                 return false;
             }
             if (!ArrangeUpdatingModules(ref ModulesToUpdate))
             {
                 PrivitixLogger.ErrorNotify("Updater Module", "PrepareSystemForUpdate failed to arrange the orders for the update, update cannot start");
-                UpdateStatus = SystemUpdateStatus.StillFailed;
+                UpdateStatus = SystemUpdateStatus.Failed;
                 return false;
             }
             InitialModuleInfo = GetModuleReportInfo();
             _initialModuleCount = systemModuleList.Count;
             SetTimeLimits();
-            UpdateStatus = SystemUpdateStatus.Connecting;
+            UpdateStatus = SystemUpdateStatus.Starting;
 
             // Outside AutoRun, finding modules already in boot mode raises ModuleInBoot before
             // anything is sent.
@@ -2068,7 +2067,7 @@ namespace TorreNix.UpdaterModels
                 if (!BackupUserWeldSet())
                 {
                     PrivitixLogger.ErrorNotify("Updater Module", "PrepareSystemForUpdate failed to backup user weld set.");
-                    UpdateStatus = SystemUpdateStatus.StillFailed;
+                    UpdateStatus = SystemUpdateStatus.Failed;
                     return false;
                 }
             }
@@ -2155,7 +2154,7 @@ namespace TorreNix.UpdaterModels
                 return true;
             }
             //if Main code running module is updating, pause the Keep alive thread
-            SystemConnect.GARSAREXConnection.PauseKeepAlive = true;
+            SystemConnect.LEALConnection.PauseKeepAlive = true;
             // Keep-alive is paused and heartbeats are off while modules drop into boot and remap.
             // The remap wait uses the module count taken before the burst, and its result is
             // returned.
@@ -2165,7 +2164,7 @@ namespace TorreNix.UpdaterModels
             SystemConnect.WaitForModulesToRemap(numberOfModules, out result, 60);
 
             //unpause the Keep Alive thread
-            SystemConnect.GARSAREXConnection.PauseKeepAlive = false;
+            SystemConnect.LEALConnection.PauseKeepAlive = false;
             return result;
         }
 
@@ -2267,18 +2266,18 @@ namespace TorreNix.UpdaterModels
             if (numModulesToUpdate == 0)
             {
                 PrivitixLogger.Info("Updater Module", "No modules to update.");
-                UpdateStatus = SystemUpdateStatus.NewlyFailed;
+                UpdateStatus = SystemUpdateStatus.Failed;
                 return true;
             }
             PrivitixLogger.Report(string.Empty);
             PrivitixLogger.Report("************************************************");
             PrivitixLogger.Report("***************  Modules Updated ***************");
             PrivitixLogger.Report(string.Empty);
-            UpdateStatus = SystemUpdateStatus.Updating;
+            UpdateStatus = SystemUpdateStatus.Processing;
             if (!PutModulesIntoBootstrap())
             {
                 PrivitixLogger.ErrorNotify("Updater Module", "Failed to put modules into bootstrap.");
-                UpdateStatus = SystemUpdateStatus.StillFailed;
+                UpdateStatus = SystemUpdateStatus.Failed;
                 return false;
             }
 
@@ -2300,8 +2299,8 @@ namespace TorreNix.UpdaterModels
 
                 // The loop stops at the first canceled, failed or timed-out overall status, which
                 // UpdateModule and the property handler set as each module runs.
-                if (updateStatus == SystemUpdateStatus.UserCanceled || updateStatus == SystemUpdateStatus.NewlyFailed || 
-                    updateStatus == SystemUpdateStatus.CommunicationTimeout || updateStatus == SystemUpdateStatus.StillFailed)
+                if (updateStatus == SystemUpdateStatus.Cancelled || updateStatus == SystemUpdateStatus.Failed || 
+                    updateStatus == SystemUpdateStatus.TimedOut || updateStatus == SystemUpdateStatus.Failed)
                 {
                     break;
                 }
@@ -2316,13 +2315,13 @@ namespace TorreNix.UpdaterModels
                 SystemConnect.SendBootstrapBurst(false,null);
             }
 
-            else if (UpdateStatus == SystemUpdateStatus.Completed || UpdateStatus == SystemUpdateStatus.Skipped)
+            else if (UpdateStatus == SystemUpdateStatus.Succeeded || UpdateStatus == SystemUpdateStatus.Skipped)
             {
-                SystemConnect.RestartAllModules(300, controller_board_serial,_initialModuleCount);
+                SystemConnect.RestartAllModules(300, controller_board_serial);
             }
             else
             {
-                SystemConnect.RestartAllModules(2, null, _initialModuleCount);
+                SystemConnect.RestartAllModules(2, null);
             }
             PrivitixLogger.Debug("Update Status", "RestartAllModules done", controller_board_serial);
 
@@ -2335,14 +2334,14 @@ namespace TorreNix.UpdaterModels
             // Completed. Otherwise, if updated plus skipped falls short of the total, it becomes
             // StillFailed: 4 modules with 2 updated and 1 skipped ends StillFailed, while 2
             // updated and 2 skipped leaves the status as it was.
-            if (updateStatus == SystemUpdateStatus.UserCanceled || updateStatus == SystemUpdateStatus.NewlyFailed)
+            if (updateStatus == SystemUpdateStatus.Cancelled || updateStatus == SystemUpdateStatus.Failed)
             {
                 sb.Append(updateStatus + " with " + numModulesUpdated + " out of " + numModulesToUpdate + " modules updated");
             }
             else if (numModulesUpdated == numModulesToUpdate)
             {
                 sb.Append(numModulesUpdated == 1 ? "successfully updated module" : $"successfully updated all {numModulesToUpdate} modules");
-                UpdateStatus = SystemUpdateStatus.Completed;
+                UpdateStatus = SystemUpdateStatus.Succeeded;
             }
             else
             {
@@ -2354,7 +2353,7 @@ namespace TorreNix.UpdaterModels
                 }
                 if (numModulesToUpdate > numModulesUpdated + numSkipped)
                 {
-                    UpdateStatus = SystemUpdateStatus.StillFailed;
+                    UpdateStatus = SystemUpdateStatus.Failed;
                 }
             }
             PrivitixLogger.Info("Updater Module", sb.ToString(), controller_board_serial);
@@ -2388,7 +2387,7 @@ namespace TorreNix.UpdaterModels
                 PrivitixLogger.Report("Module(s) in the system before update:");
                 PrivitixLogger.Report(string.Empty);
                 PrivitixLogger.Report(InitialModuleInfo);
-                UpdateStatus = SystemUpdateStatus.StillFailed;
+                UpdateStatus = SystemUpdateStatus.Failed;
                 return true;
             }
             // When the count differs after a run that was not canceled, fewer modules end
@@ -2396,9 +2395,9 @@ namespace TorreNix.UpdaterModels
             if (!sameNumModules)
             {
                 PrivitixLogger.Report("Note: The number of modules after updating the system is different from the initial number.");
-                if (UpdateStatus != SystemUpdateStatus.UserCanceled)
+                if (UpdateStatus != SystemUpdateStatus.Cancelled)
                 {
-                    UpdateStatus = systemModuleList.Count < _initialModuleCount ? SystemUpdateStatus.StillFailed : SystemUpdateStatus.Completed;
+                    UpdateStatus = systemModuleList.Count < _initialModuleCount ? SystemUpdateStatus.Failed : SystemUpdateStatus.Succeeded;
                 }
                 PrivitixLogger.Report(string.Empty);
                 PrivitixLogger.Warn("Updater Module", $"The number of modules after the system update ({systemModuleList.Count}) are different from the original ({_initialModuleCount})", controller_board_serial);
@@ -2450,11 +2449,11 @@ namespace TorreNix.UpdaterModels
             PrivitixLogger.Debug("ModuleUpdaterModel.UpdateModule");
             if (cancelUpdateToken.IsCancellationRequested)
             {
-                UpdateStatus = SystemUpdateStatus.UserCanceled;
+                UpdateStatus = SystemUpdateStatus.Cancelled;
             }
-            if (updateStatus == SystemUpdateStatus.NewlyFailed ||
-                updateStatus == SystemUpdateStatus.StillFailed ||
-                updateStatus == SystemUpdateStatus.UserCanceled)
+            if (updateStatus == SystemUpdateStatus.Failed ||
+                updateStatus == SystemUpdateStatus.Failed ||
+                updateStatus == SystemUpdateStatus.Cancelled)
             {
                 return;
             }
@@ -2490,7 +2489,7 @@ namespace TorreNix.UpdaterModels
             if (currentModule == null)
             {
                 PrivitixLogger.ErrorNotify("Updater Module", $"Failed at creating the updating module for ssn: {module.SiliconSerialNum}");
-                UpdateStatus = SystemUpdateStatus.StillFailed;
+                UpdateStatus = SystemUpdateStatus.Failed;
                 return;
             }
             BuildModuleFirmwareInfos(module);
@@ -2512,13 +2511,13 @@ namespace TorreNix.UpdaterModels
                 success = true;
             }
 
-            if (currentModule.UpdateProgressStatus != SystemUpdateStatus.Completed)    // basically has no change...
+            if (currentModule.UpdateProgressStatus != SystemUpdateStatus.Succeeded)    // basically has no change...
             {
                 PrivitixLogger.Info("Module Status", $"{currentModule.UpdateProgressStatus} at {UpdateStep}", controller_board_serial);
             }
             // Only Completed together with a success return counts as updated. At Distributor
             // access the record's label is then printed, and a print failure is only logged.
-            if (success && currentModule.UpdateProgressStatus == SystemUpdateStatus.Completed)
+            if (success && currentModule.UpdateProgressStatus == SystemUpdateStatus.Succeeded)
             {
                 ++numModulesUpdated;
                 PrivitixLogger.Report("Status: Success");
@@ -2539,8 +2538,8 @@ namespace TorreNix.UpdaterModels
                     }
                 }
             }
-            else if (currentModule.UpdateProgressStatus == SystemUpdateStatus.UserCanceled ||
-                     currentModule.UpdateProgressStatus == SystemUpdateStatus.NewlyFailed)
+            else if (currentModule.UpdateProgressStatus == SystemUpdateStatus.Cancelled ||
+                     currentModule.UpdateProgressStatus == SystemUpdateStatus.Failed)
             {
                 // A cancel or a new failure is copied to the overall status, so Update stops after
                 // this module.
@@ -2551,7 +2550,7 @@ namespace TorreNix.UpdaterModels
             {
                 PrivitixLogger.Report("Status: Skipped");
             }
-            else if (currentModule.UpdateProgressStatus == SystemUpdateStatus.CommunicationTimeout)
+            else if (currentModule.UpdateProgressStatus == SystemUpdateStatus.TimedOut)
             {
                 PrivitixLogger.Report("Status: Timed Out");
             }
@@ -2566,13 +2565,13 @@ namespace TorreNix.UpdaterModels
             {
                 module.ConfigRecord.SfPage.Firmwares = fullFirmwareList;
             }
-            if (updateStatus == SystemUpdateStatus.UserCanceled || updateStatus == SystemUpdateStatus.NewlyFailed)
+            if (updateStatus == SystemUpdateStatus.Cancelled || updateStatus == SystemUpdateStatus.Failed)
             {
                 return;
             }
-            if (updateStatus == SystemUpdateStatus.StillFailed && module.IsController)
+            if (updateStatus == SystemUpdateStatus.Failed && module.IsController)
             {
-                UpdateStatus = SystemUpdateStatus.StillFailed;
+                UpdateStatus = SystemUpdateStatus.Failed;
                 return;
             }
         }
@@ -2621,7 +2620,7 @@ namespace TorreNix.UpdaterModels
                 }
                 else
                 {
-                    TerminateSoftwareUpdate(SystemUpdateStatus.UserCanceled);
+                    TerminateSoftwareUpdate(SystemUpdateStatus.Cancelled);
                 }
             }
             catch (Exception e)
@@ -2645,9 +2644,9 @@ namespace TorreNix.UpdaterModels
             // check.
             if (updateStatus != terminateReasonStatus)
             {
-                if (terminateReasonStatus == SystemUpdateStatus.UserCanceled ||
-                    terminateReasonStatus == SystemUpdateStatus.NewlyFailed ||
-                    terminateReasonStatus != SystemUpdateStatus.CommunicationTimeout)
+                if (terminateReasonStatus == SystemUpdateStatus.Cancelled ||
+                    terminateReasonStatus == SystemUpdateStatus.Failed ||
+                    terminateReasonStatus != SystemUpdateStatus.TimedOut)
                 {
                     if (currentModule != null)
                     {
@@ -2695,7 +2694,7 @@ namespace TorreNix.UpdaterModels
             {
                 if (CurrentModule.CurrentFile.FTPTransfer || CurrentModule.CurrentFile.HTTPTransfer)
                 {
-                    if (updateStatus != SystemUpdateStatus.Updating) { return string.Empty; }
+                    if (updateStatus != SystemUpdateStatus.Processing) { return string.Empty; }
                     TCPUpdateState state = CurrentModule.GetTCPUpdateState();
                     // A negative percent shows the failure message, a percent above 1 shows the
                     // in-progress messages, and 0 or 1 shows the starting messages.

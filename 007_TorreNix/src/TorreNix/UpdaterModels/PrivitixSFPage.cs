@@ -315,7 +315,7 @@ namespace TorreNix.UpdaterModels
         // Check DIP switch setting
         if (DipsBank1 != -1)
         {
-          if ((dips != DipsBank1) && TorreNixAccess.Updater == access)
+          if ((dips != DipsBank1) && TorreNixAccess.Limited == access)
           {
             string enforceDIPSMatch = PrivitixWeldCommonParams.DefaultStrParms["SystemUpdateEnforceDIPSMatch"];
             if (!string.IsNullOrEmpty(enforceDIPSMatch) &&

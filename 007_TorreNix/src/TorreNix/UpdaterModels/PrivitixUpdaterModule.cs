@@ -77,9 +77,15 @@ namespace TorreNix.UpdaterModels {
         public bool HardwareOverride { get; set; }
         public bool BypassUpdateAllowed { get; set; }
         public bool SkipUpdate { get; set; }
+        public string BootCodeBinHash { get; set; }
+        public string MainCodeBinHash { get; set; }
+        public string CPU2BootCodeBinHash { get; set; }
+        public string CPU2MainCodeBinHash { get; set; }
+        public string OverrideVersion { get; set; }
+        public List<string> OverrideSNumbers { get; set; }
         public UpdaterActionEnum ActionEnum {
             get { return actionEnum; }
-            private set {
+            internal set {
                 actionEnum = value;
             }
         }
@@ -177,7 +183,7 @@ namespace TorreNix.UpdaterModels {
             isCONT = false;
             IsSEQ = false;
             UpdateStep = UpdateStepEnum.None;
-            updateProcessStatus = SystemUpdateStatus.Unknown;
+            updateProcessStatus = SystemUpdateStatus.None;
             _hwRevOverride = string.Empty;
             _updatingFile = string.Empty;
             _configRecord = null;
@@ -460,7 +466,7 @@ namespace TorreNix.UpdaterModels {
         /// <param name="connection"></param>
         /// <param name="reset"></param>
         /// <returns></returns>
-        public Dictionary<int, PrivitixFirmwareFlashRecord> ReadFirmwareFlashRecords(LEAL_Connection connection, bool reset) {
+        public Dictionary<int, PrivitixFirmwareFlashRecord> ReadFirmwareFlashRecords(LEAL_Connection connection, bool reset = false) {
             if (!reset && firmwareFlashRecords != null && firmwareFlashRecords.Count > 0) {
                 return firmwareFlashRecords;
             }

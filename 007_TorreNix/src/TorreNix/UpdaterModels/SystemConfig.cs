@@ -18,55 +18,55 @@ namespace TorreNix.UpdaterModels
     public enum UpdaterActionEnum
     {
         [DescriptionAttribute("No update available")]
-        [EnumImagePathAttribute("/UpdaterViewModels;component/Images/red_no.bmp")]
+        [EnumImagePath("/UpdaterViewModels;component/Images/red_no.bmp")]
         Action_NO,
 
         [DescriptionAttribute("Reinstall same version")]
-        [EnumImagePathAttribute("/UpdaterViewModels;component/Images/green_go.bmp")]
+        [EnumImagePath("/UpdaterViewModels;component/Images/green_go.bmp")]
         Action_SAMEVERSION,
 
         [DescriptionAttribute("Major version upgrade")]
-        [EnumImagePathAttribute("/UpdaterViewModels;component/Images/green_doubleup.bmp")]
+        [EnumImagePath("/UpdaterViewModels;component/Images/green_doubleup.bmp")]
         Action_MAJORUPGRADE,
 
         [DescriptionAttribute("Minor version upgrade")]
-        [EnumImagePathAttribute("/UpdaterViewModels;component/Images/green_up.bmp")]
+        [EnumImagePath("/UpdaterViewModels;component/Images/green_up.bmp")]
         Action_MINORUPGRADE,
 
         [DescriptionAttribute("Major version downgrade")]
-        [EnumImagePathAttribute("/UpdaterViewModels;component/Images/green_doubledown.bmp")]
+        [EnumImagePath("/UpdaterViewModels;component/Images/green_doubledown.bmp")]
         Action_MAJORDOWNGRADE,
 
         [DescriptionAttribute("Minor version downgrade")]
-        [EnumImagePathAttribute("/UpdaterViewModels;component/Images/green_down.bmp")]
+        [EnumImagePath("/UpdaterViewModels;component/Images/green_down.bmp")]
         Action_MINORDOWNGRADE,
 
         [DescriptionAttribute("Different product firmware")]
-        [EnumImagePathAttribute("/UpdaterViewModels;component/Images/green_change.bmp")]
+        [EnumImagePath("/UpdaterViewModels;component/Images/green_change.bmp")]
         Action_CHANGE,
 
         [DescriptionAttribute("Stopped due to system/config mismatch or update failure")]
-        [EnumImagePathAttribute("/UpdaterViewModels;component/Images/red_stop.bmp")]
+        [EnumImagePath("/UpdaterViewModels;component/Images/red_stop.bmp")]
         Action_STOP,
 
         [DescriptionAttribute("Skip update")]
-        [EnumImagePathAttribute("/UpdaterViewModels;component/Images/green_skip.bmp")]
+        [EnumImagePath("/UpdaterViewModels;component/Images/green_skip.bmp")]
         Action_SKIP,
 
         [DescriptionAttribute("Blocked due to unsupported firmware change")]
-        [EnumImagePathAttribute("/UpdaterViewModels;component/Images/red_block.bmp")]
+        [EnumImagePath("/UpdaterViewModels;component/Images/red_block.bmp")]
         Action_BLOCK,
 
         [DescriptionAttribute("Updating")]
-        [EnumImagePathAttribute("/UpdaterViewModels;component/Images/green_continue.bmp")]
+        [EnumImagePath("/UpdaterViewModels;component/Images/green_continue.bmp")]
         Action_UPDATING,
 
         [DescriptionAttribute("Updated")]
-        [EnumImagePathAttribute("/UpdaterViewModels;component/Images/green_yes.bmp")]
+        [EnumImagePath("/UpdaterViewModels;component/Images/green_yes.bmp")]
         Action_SUCCESS,
 
         [DescriptionAttribute("Update failed/canceled")]
-        [EnumImagePathAttribute("/UpdaterViewModels;component/Images/red_failed.bmp")]
+        [EnumImagePath("/UpdaterViewModels;component/Images/red_failed.bmp")]
         Action_FAILED
     };
 

@@ -1387,6 +1387,8 @@ namespace TorreNix.UpdaterModels
             }
         }
 
+        public string ConnectionStatus => SystemConnectionInfo;
+
         public string SystemConnectionInfo
         {
             get
@@ -1952,6 +1954,17 @@ namespace TorreNix.UpdaterModels
             {
                 PrivitixLogger.Exception("WaitForSystemToDisconnect", "WaitForSystemToDisconnect() caused an exception. ", exc);
             }
+        }
+
+        /// <summary>
+        /// Token of the running update, set by ModuleUpdaterModel when the update starts.
+        /// </summary>
+        public CancellationToken CancelUpdateToken { get; set; }
+
+        public void WaitForSystemConnectedAndBusAvailable(int timeoutSeconds)
+        {
+            WaitForSystemToReconnect(CancelUpdateToken, timeoutSeconds);
+            WaitForBusAvailable(timeoutSeconds);
         }
 
         public void WaitForSystemToReconnect(CancellationToken cancelUpdateToken, int timeoutSeconds = 60)

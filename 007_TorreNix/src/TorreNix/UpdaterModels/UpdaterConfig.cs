@@ -347,7 +347,7 @@ namespace TorreNix.UpdaterModels
                     Access = configKey.GetPasswordKeyFileAccessLevel(ConfigFileName, inputUserPassword);
                 }
 
-                if (Access > SystemConfigAccess.Off)
+                if (Access > SystemConfigAccess.None)
                 {
                     PrivitixLogger.Info("Updater Config", "User password passed the key file validation");
                     return true;
@@ -382,7 +382,7 @@ namespace TorreNix.UpdaterModels
                 if (!factoryReload)
                 {
                     Access = configKey.GetPasswordKeyFileAccessLevel(ConfigFileName, sUserPassword);
-                    if (Access > SystemConfigAccess.Off)
+                    if (Access > SystemConfigAccess.None)
                     {
                         PrivitixLogger.Info("Updater Config", "The configuration file " + ConfigFileName + " is validated by its key file.");
                         return true;

@@ -78,7 +78,7 @@ namespace TorreNix.UpdaterModels
         /// </summary>
         public SystemUpdateStatus UpdateProgressStatus
         {
-            get => (Module == null) ? SystemUpdateStatus.unknown : Module.UpdateProcessStatus;
+            get => (Module == null) ? SystemUpdateStatus.None : Module.UpdateProcessStatus;
             set { if (Module != null && Module.UpdateProcessStatus != value) { Module.UpdateProcessStatus = value; NotifyPropertyChanged(); } }
         }
 
@@ -92,8 +92,8 @@ namespace TorreNix.UpdaterModels
         {
             get
             {
-                if ((Module.UpdateProcessStatus == SystemUpdateStatus.canceled) ||
-                    (Module.UpdateProcessStatus == SystemUpdateStatus.stopped))
+                if ((Module.UpdateProcessStatus == SystemUpdateStatus.Cancelled) ||
+                    (Module.UpdateProcessStatus == SystemUpdateStatus.Stopped))
                 {
                     return 0;
                 }
@@ -323,17 +323,17 @@ namespace TorreNix.UpdaterModels
         /// </summary>
         private void UpdateWaitingProgress(int val)
         {
-            if (UpdateProgressStatus == SystemUpdateStatus.canceled)
+            if (UpdateProgressStatus == SystemUpdateStatus.Cancelled)
             {
                 throw new ModuleUpdaterUserCancelException();
             }
 
-            if (UpdateProgressStatus == SystemUpdateStatus.stopped)
+            if (UpdateProgressStatus == SystemUpdateStatus.Stopped)
             {
                 throw new ModuleUpdaterSystemStopException();
             }
 
-            if (UpdateProgressStatus == SystemUpdateStatus.timeout)
+            if (UpdateProgressStatus == SystemUpdateStatus.TimedOut)
             {
                 throw new ModuleUpdaterFileTransferTimeoutException();
             }
@@ -347,11 +347,11 @@ namespace TorreNix.UpdaterModels
         /// </summary>
         private bool UpdateProgressStopped()
         {
-            return ((UpdateProgressStatus == SystemUpdateStatus.ready) ||
-                    (UpdateProgressStatus == SystemUpdateStatus.canceled) ||
-                    (UpdateProgressStatus == SystemUpdateStatus.stopped) ||
-                    (UpdateProgressStatus == SystemUpdateStatus.failed) ||
-                    (UpdateProgressStatus == SystemUpdateStatus.timeout));
+            return ((UpdateProgressStatus == SystemUpdateStatus.Succeeded) ||
+                    (UpdateProgressStatus == SystemUpdateStatus.Cancelled) ||
+                    (UpdateProgressStatus == SystemUpdateStatus.Stopped) ||
+                    (UpdateProgressStatus == SystemUpdateStatus.Failed) ||
+                    (UpdateProgressStatus == SystemUpdateStatus.TimedOut));
         }
 
         /// <summary>
@@ -463,7 +463,7 @@ namespace TorreNix.UpdaterModels
             WaitingProgress = 0;
 
             // Cancellation wins over any step and ends the sequence with Canceled.
-            if (UpdateProgressStatus == SystemUpdateStatus.canceled)
+            if (UpdateProgressStatus == SystemUpdateStatus.Cancelled)
             {
                 UpdateStep = UpdateStepEnum.Canceled;
                 return false;
@@ -708,8 +708,8 @@ namespace TorreNix.UpdaterModels
                         {
                             PrivitixLogger.Info("Updater Module", "User chose to stop the update due to the weldset mismatch. STOP the whole update");
 
-                            UpdateProgressStatus = SystemUpdateStatus.stopped;
-                            moduleUpdater.TerminateSoftwareUpdate(SystemUpdateStatus.stopped);
+                            UpdateProgressStatus = SystemUpdateStatus.Stopped;
+                            moduleUpdater.TerminateSoftwareUpdate(SystemUpdateStatus.Stopped);
                         }
                         else if (bootCodeIndex >= 0)
                         {
@@ -732,7 +732,7 @@ namespace TorreNix.UpdaterModels
                 catch (OperationCanceledException ex)
                 {
                     PrivitixLogger.Exception("Updater Module", "StartModuleUpdate caused an exception: ", ex);
-                    UpdateProgressStatus = SystemUpdateStatus.failed;
+                    UpdateProgressStatus = SystemUpdateStatus.Failed;
                 }
             }
 
@@ -920,7 +920,7 @@ namespace TorreNix.UpdaterModels
                 string errMsg = string.Empty;
                 // Starting as true makes the first pass set failedRetries to 0.
                 bool updateSuccess = true;              // assume what was successful must continue to be successful
-                if (UpdateProgressStatus == SystemUpdateStatus.canceled)
+                if (UpdateProgressStatus == SystemUpdateStatus.Cancelled)
                 {
                     UpdateStep = UpdateStepEnum.Canceled;
                     return true;
@@ -932,7 +932,7 @@ namespace TorreNix.UpdaterModels
 
                 // Every run starts again from Starting and marks the module busy.
                 UpdateStep = UpdateStepEnum.Starting;
-                UpdateProgressStatus = SystemUpdateStatus.busy;
+                UpdateProgressStatus = SystemUpdateStatus.Processing;
 
                 UpdateStepEnum nextStep;
                 UpdateStepEnum targetEnum;
@@ -948,9 +948,9 @@ namespace TorreNix.UpdaterModels
                     // reported as a user cancel.
                     if ((cancelProcessTokenSource != null) &&
                         cancelProcessTokenSource.Token.IsCancellationRequested &&
-                        (UpdateProgressStatus != SystemUpdateStatus.timeout))
+                        (UpdateProgressStatus != SystemUpdateStatus.TimedOut))
                     {
-                        UpdateProgressStatus = SystemUpdateStatus.canceled;
+                        UpdateProgressStatus = SystemUpdateStatus.Cancelled;
                     }
 
                     // Counts consecutive failures; for example, with maxRetries at 3 the third
@@ -959,7 +959,7 @@ namespace TorreNix.UpdaterModels
 
                     // A canceled status sets nextStep to Canceled, which the end check below turns
                     // into leaving the loop.
-                    if (UpdateProgressStatus == SystemUpdateStatus.canceled)
+                    if (UpdateProgressStatus == SystemUpdateStatus.Cancelled)
                     {
                         errMsg = string.Format("Module (SSN:{0}) was canceled by the user at step {1}. STOP current update", Module.SiliconSerialNum, UpdateStep);
                         nextStep = UpdateStepEnum.Canceled;
@@ -984,7 +984,7 @@ namespace TorreNix.UpdaterModels
                             errMsg = string.Format("Module ({0}) has failed {1} times at step {2}. User decided to try again", Module.ModuleInfoShortString, failedRetries, UpdateStep);
                             failedRetries = 0;
                             Thread.Sleep(1000);
-                            UpdateProgressStatus = SystemUpdateStatus.busy;
+                            UpdateProgressStatus = SystemUpdateStatus.Processing;
                             // A USB update that failed validation goes back to Preparing, so its
                             // files are offered for copying again.
                             if (usesUSB && UpdateStep == UpdateStepEnum.Validating)
@@ -1002,7 +1002,7 @@ namespace TorreNix.UpdaterModels
                             // always fails the module.
                             errMsg = string.Format("Module ({0}) has failed {1} times at step {2}. Stop!", Module.ModuleInfoShortString, failedRetries, UpdateStep);
                             nextStep = UpdateStepEnum.Failed;
-                            UpdateProgressStatus = SystemUpdateStatus.failed;
+                            UpdateProgressStatus = SystemUpdateStatus.Failed;
                         }
                     }
                     else if (failedRetries > 0)
@@ -1024,7 +1024,7 @@ namespace TorreNix.UpdaterModels
                                 {
                                     PrivitixLogger.Info("Module Status", "Update cancelled by user due to connection issue.");
 
-                                    UpdateProgressStatus = SystemUpdateStatus.failed;
+                                    UpdateProgressStatus = SystemUpdateStatus.Failed;
                                     return false;
                                 }
                             }
@@ -1032,7 +1032,7 @@ namespace TorreNix.UpdaterModels
 
                         // A timeout ends the loop. UpdateWaitingProgress throws for the timeout
                         // status, so control leaves through the catch below.
-                        if (UpdateProgressStatus == SystemUpdateStatus.timeout)
+                        if (UpdateProgressStatus == SystemUpdateStatus.TimedOut)
                         {
                             PrivitixLogger.Info("Module Status", "TIMED OUT", moduleUpdater.controller_board_serial);
                             UpdateWaitingProgress(0);
@@ -1043,7 +1043,7 @@ namespace TorreNix.UpdaterModels
                         // Retries the same step after a one-second pause, without calling
                         // FindNextUpdateStep.
                         Thread.Sleep(1000);
-                        UpdateProgressStatus = SystemUpdateStatus.busy;
+                        UpdateProgressStatus = SystemUpdateStatus.Processing;
                         updateSuccess = await HandleUpdateStepAsync();
                         continue;
                     }
@@ -1054,7 +1054,7 @@ namespace TorreNix.UpdaterModels
                     {
                         // Only a ready status is recorded as success; every other ending,
                         // including a cancel, is recorded as a failed action.
-                        SetModuleAction(UpdateProgressStatus == SystemUpdateStatus.ready ?
+                        SetModuleAction(UpdateProgressStatus == SystemUpdateStatus.Succeeded ?
                                         UpdaterActionEnum.Action_SUCCESS : UpdaterActionEnum.Action_FAILED);
                         PrivitixLogger.Info("Module Update", errMsg);
                         UpdateWaitingProgress(0);
@@ -1072,7 +1072,7 @@ namespace TorreNix.UpdaterModels
                     if (UpdateStep == UpdateStepEnum.Succeeded)
                     {
                         SetModuleAction(UpdaterActionEnum.Action_SUCCESS);
-                        UpdateProgressStatus = SystemUpdateStatus.ready;
+                        UpdateProgressStatus = SystemUpdateStatus.Succeeded;
                         PrivitixLogger.Info("Updating Module", "Successfully updated module " + Module.ModuleInfoShortString);
                         break;
                     }
@@ -1080,7 +1080,7 @@ namespace TorreNix.UpdaterModels
                     {
                         errMsg = string.Format("Error at step {0}, {1}. Check log for details.", UpdateStep, Module.ModuleInfoShortString);
                         SetModuleAction(UpdaterActionEnum.Action_FAILED);
-                        UpdateProgressStatus = SystemUpdateStatus.failed;
+                        UpdateProgressStatus = SystemUpdateStatus.Failed;
                         PrivitixLogger.ErrorNotify("Updating Module", errMsg);
                         break;
                     }
@@ -1905,12 +1905,12 @@ namespace TorreNix.UpdaterModels
                 if (timeoutTask != null && timeoutTask.Status == TaskStatus.RanToCompletion)
                 {
                     PrivitixLogger.Info("Updating Module", $"Downloading file timed out after {timeoutInSeconds} seconds.");
-                    UpdateProgressStatus = SystemUpdateStatus.timeout;
+                    UpdateProgressStatus = SystemUpdateStatus.TimedOut;
                 }
                 else if (cancelProcessTokenSource != null && cancelProcessTokenSource.IsCancellationRequested)
                 {
                     PrivitixLogger.Info("Updating Module", "Download file cancelled.");
-                    UpdateProgressStatus = SystemUpdateStatus.canceled;
+                    UpdateProgressStatus = SystemUpdateStatus.Cancelled;
                 }
             }
         
@@ -1934,7 +1934,7 @@ namespace TorreNix.UpdaterModels
             // Cancels only when the delay completed and the transfer had not disarmed the timeout.
             if (cancelTaskTokenSource != null && !timeoutTokenSource.IsCancellationRequested && delayTask.IsCompleted)
             {
-                CancelUpdateProcess(SystemUpdateStatus.timeout);
+                CancelUpdateProcess(SystemUpdateStatus.TimedOut);
                 PrivitixLogger.Info("Update Status", Module.ModuleModelName + ": Transferring " + CurrentFile.FileName + " TIMED OUT after " + seconds + " seconds", moduleUpdater.controller_board_serial);
             }
         }
@@ -2153,7 +2153,7 @@ namespace TorreNix.UpdaterModels
             if (!transferred && !CurrentFile.FTPTransfer && !CurrentFile.HTTPTransfer)
             {
                 PrivitixLogger.Info("Updating Module", "Resetting connection after file transfer failed.");
-                if (UpdateProgressStatus != SystemUpdateStatus.canceled)
+                if (UpdateProgressStatus != SystemUpdateStatus.Cancelled)
                 {
                     moduleUpdater.SystemConnect.ResetConnection();
                     Thread.Sleep(1000);
@@ -2324,7 +2324,7 @@ namespace TorreNix.UpdaterModels
                 }
             }
 
-            if (moduleUpdater.UpdateAccess == TorreNixAccess.factory || moduleUpdater.UpdateAccess == TorreNixAccess.factoryAdmin)
+            if (moduleUpdater.UpdateAccess == TorreNixAccess.Factory || moduleUpdater.UpdateAccess == TorreNixAccess.Full)
             {
                 if ((Module.ConfigRecord?.EEInitFactory?.ConfigSet != null) && Module.ConfigRecord.EEInitFactory.ConfigSet.Count > 0 && !repairCustomerUnit)
                 {
@@ -2708,7 +2708,7 @@ namespace TorreNix.UpdaterModels
 
                     if (!isOk)
                     {
-                        UpdateProgressStatus = SystemUpdateStatus.stopped;
+                        UpdateProgressStatus = SystemUpdateStatus.Stopped;
                         return false;
                     }
 
@@ -3088,7 +3088,7 @@ namespace TorreNix.UpdaterModels
                 if (inBootstrap != CurrentFile.UpdateInBoot)
                 {
                     moduleUpdater.SystemConnect.SetModuleBootstrap(Module.ModuleId, CurrentFile.UpdateInBoot);
-                    moduleUpdater.SystemConnect.WaitForSystemToDisconnect(10);
+                    moduleUpdater.SystemConnect.WaitForSystemToDisconnect(moduleUpdater.SystemConnect.CancelUpdateToken, 10);
                 }
             }
         }
@@ -3152,11 +3152,11 @@ namespace TorreNix.UpdaterModels
 
                     if (moduleUpdater.IsEVCharger)
                     {
-                        moduleUpdater.SystemConnect.WaitForSystemToDisconnect(120);
+                        moduleUpdater.SystemConnect.WaitForSystemToDisconnect(moduleUpdater.SystemConnect.CancelUpdateToken, 120);
                     }
                     else
                     {
-                        moduleUpdater.SystemConnect.WaitForSystemToDisconnect(10);
+                        moduleUpdater.SystemConnect.WaitForSystemToDisconnect(moduleUpdater.SystemConnect.CancelUpdateToken, 10);
                     }
 
                 }
@@ -3221,7 +3221,7 @@ namespace TorreNix.UpdaterModels
                     {
                         if (cancelProcessTokenSource.Token.IsCancellationRequested)
                         {
-                            UpdateProgressStatus = SystemUpdateStatus.canceled;
+                            UpdateProgressStatus = SystemUpdateStatus.Cancelled;
                             break;
                         }
                     }
@@ -3290,7 +3290,7 @@ namespace TorreNix.UpdaterModels
         /// </summary>
         private bool SendFileProgressHandler(double percent)
         {
-            if (UpdateProgressStatus == SystemUpdateStatus.canceled)
+            if (UpdateProgressStatus == SystemUpdateStatus.Cancelled)
             {
                 // The reached percent is kept before throwing, so the display shows where the
                 // cancel happened.
@@ -3300,7 +3300,7 @@ namespace TorreNix.UpdaterModels
                 throw new ModuleUpdaterUserCancelException();
             }
 
-            if (UpdateProgressStatus == SystemUpdateStatus.stopped)
+            if (UpdateProgressStatus == SystemUpdateStatus.Stopped)
             {
                 throw new ModuleUpdaterSystemStopException();
             }
@@ -3503,7 +3503,7 @@ namespace TorreNix.UpdaterModels
                             // An EV charger is first given up to 150 to drop its link before the
                             // wait.
                             if (moduleUpdater.IsEVCharger)
-                                moduleUpdater.SystemConnect.WaitForSystemToDisconnect(150);
+                                moduleUpdater.SystemConnect.WaitForSystemToDisconnect(moduleUpdater.SystemConnect.CancelUpdateToken, 150);
                             bool mapped = WaitForModuleBackOnline();
                             bool actuallyStuck = true;    // assume still stuck
 
@@ -3556,7 +3556,7 @@ namespace TorreNix.UpdaterModels
 
                             // Licences are renewed only with factory access, on a controller that
                             // is not an EV charger.
-                            if (updateSuccess && moduleUpdater.UpdateAccess == TorreNixAccess.factory &&
+                            if (updateSuccess && moduleUpdater.UpdateAccess == TorreNixAccess.Factory &&
                                Module.IsController && !moduleUpdater.SystemConnect.IsEVCharger())
                             {
                                 updateSuccess = TryInitializeLicenseKey();
@@ -3615,7 +3615,7 @@ namespace TorreNix.UpdaterModels
         /// </summary>
         private bool StepConditionsAreValid(UpdateStepEnum updateStep)
         {
-            if (UpdateProgressStatus == SystemUpdateStatus.canceled)
+            if (UpdateProgressStatus == SystemUpdateStatus.Cancelled)
             {
                 actionTaken = true;
                 return false;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
-using GARSAREX.ArcLink;
+using LEAL.ArcLink;
 using SydeRen;
 using DraveTec;
 
