@@ -25,11 +25,9 @@ using DraveTec.BaseClasses;
 using DraveTecUI;
 
 using SydeRen;
-using GARSAREX;
-using GARSAREX.ArcLink;
-using GARSAREX.Configuration;
-using GARSAREX.GARSAREXObjects;
-using GARSAREX.Operations;
+using LEAL;
+using LEAL.ArcLink;
+using LEAL.LEALObjects;
 using DraveTec.CommonDefs;
 using CyriDex;
 
@@ -120,7 +118,7 @@ namespace TorreNix.UpdaterViewModels
         /// Has no null guard: it needs both ModuleUpdater and SystemConnect, so reading it after
         /// Close throws NullReferenceException.
         /// </summary>
-        public GARSAREX_Connection SystemGARSAREXConnect => this.SystemConnect.GARSAREXConnection;
+        public LEAL_Connection SystemGARSAREXConnect => this.SystemConnect.LEALConnection;
 
         public bool ChangeSwAllowed => this.ModuleUpdater?.ChangeSwAllowed ?? false;
 
@@ -270,7 +268,7 @@ namespace TorreNix.UpdaterViewModels
 		/// update or install for the machine, or a field update/installation.
         /// </summary>
 		public bool IsFactoryUpdate => this.ModuleUpdater != null &&
-                                       this.ModuleUpdater.UpdateAccess == TorreNixAccess.INSTALL;
+                                       this.ModuleUpdater.UpdateAccess == TorreNixAccess.Factory;
 		
 		/// <summary>
 		/// Gets a value indicating whether this is a limited update such as update all firmware,
@@ -279,8 +277,8 @@ namespace TorreNix.UpdaterViewModels
 		/// </summary>
 		public bool IsLimitedUpdate => 
             this.ModuleUpdater != null &&
-            (this.ModuleUpdater.UpdateAccess == TorreNixAccess.FWUPDATEALL ||
-             this.ModuleUpdater.UpdateAccess == TorreNixAccess.FWREPAIR);
+            (this.ModuleUpdater.UpdateAccess == TorreNixAccess.Limited ||
+             this.ModuleUpdater.UpdateAccess == TorreNixAccess.Repair);
 
         /// <summary>
         /// Gets or sets a value indicating whether the user wants to install all of the
@@ -326,7 +324,7 @@ namespace TorreNix.UpdaterViewModels
 		/// Gets the current status of the module updater's update process.
 		/// </summary>
 		public SystemUpdateStatus UpdaterStatus =>
-            this.ModuleUpdater?.UpdateStatus ?? SystemUpdateStatus.UPDATE_NOT_STARTED;
+            this.ModuleUpdater?.UpdateStatus ?? SystemUpdateStatus.None;
         
         /// <summary>
         /// Recomputes OverrideAllowed and ShowUpdateAction before restarting the model. It then
@@ -338,7 +336,7 @@ namespace TorreNix.UpdaterViewModels
             // The "== true" turns the nullable result of the null-conditional chain into false
             // whenever the config, file config or model is missing.
             this.OverrideAllowed =
-                this.SystemConfig?.FileConfig?.Access.HasFlag(SystemConfigAccess.MODULE_SELECTION_ALLOWED) == true;
+                this.SystemConfig?.FileConfig?.Access.HasFlag(SystemConfigAccess.ModuleSelect) == true;
             this.ShowUpdateAction = this.OverrideAllowed ? "Collapsed" : "Visible";
 
             this.ModuleUpdater?.Restart();
@@ -388,7 +386,7 @@ namespace TorreNix.UpdaterViewModels
 			string retVal = string.Empty;
             // This return happens before UpdateStatusFileName is cleared, so a not-started or
             // missing model leaves the previous file line as it was.
-            if (this.ModuleUpdater == null || this.ModuleUpdater.UpdateStatus == SystemUpdateStatus.UPDATE_NOT_STARTED)
+            if (this.ModuleUpdater == null || this.ModuleUpdater.UpdateStatus == SystemUpdateStatus.None)
                 return retVal;
 
             this.UpdateStatusFileName = string.Empty;
@@ -397,26 +395,26 @@ namespace TorreNix.UpdaterViewModels
 			{
 				// Timed out, failed and stopped all clear the file text and total progress. The
 				// canceled case below keeps them and shows only a wait message.
-				case SystemUpdateStatus.UPDATE_TIMED_OUT:
+				case SystemUpdateStatus.TimedOut:
                     this.ClearUpdateFileProgress();
 					retVal = "Update has timed out.";
 					break;
 					
-				case SystemUpdateStatus.UPDATE_FAILED:
+				case SystemUpdateStatus.Failed:
                     this.ClearUpdateFileProgress();
 					retVal = "Update has failed.";
 					break;
 
-				case SystemUpdateStatus.UPDATE_STOPPED:
+				case SystemUpdateStatus.Stopped:
 					this.ClearUpdateFileProgress();
 					retVal = "Update has stopped.";
 					break;
 
-				case SystemUpdateStatus.UPDATE_CANCELED:
+				case SystemUpdateStatus.Cancelled:
 					retVal = "Cancelling update.  Please wait...";
 					break;
 
-				case SystemUpdateStatus.UPDATE_DONE_OK:
+				case SystemUpdateStatus.Succeeded:
                     // With a current module, success is reported for that module and the second
                     // line says it is finishing up. With no current module, the whole system is
                     // reported as updated.
@@ -431,7 +429,7 @@ namespace TorreNix.UpdaterViewModels
                     }
 					break;
 
-				case SystemUpdateStatus.UPDATE_DONE_FIRMWAREOK:
+				case SystemUpdateStatus.Skipped:
                     // Same split as the success case: per-module "up-to-date" text when a module
                     // is current, otherwise a system-wide completion message.
                     if (this.ModuleUpdater.CurrentModule != null)
@@ -445,11 +443,11 @@ namespace TorreNix.UpdaterViewModels
 
 					break;
 		
-                case SystemUpdateStatus.UPDATE_PREPARING_FILES:
+                case SystemUpdateStatus.Starting:
                     retVal = "Preparing to update...";
                     break;
 
-				case SystemUpdateStatus.UPDATE_IN_PROGRESS:
+				case SystemUpdateStatus.Processing:
                     {
                         // The next step should be check connect system, which finds modules that are out there.
                         // Look for case of no CurrentModule here.
@@ -463,10 +461,10 @@ namespace TorreNix.UpdaterViewModels
 
                         // Transfer and boot steps show "Updating <model>" and set
                         // UpdateStatusFileName to the kind of file being sent.
-                        if (this.ModuleUpdater.UpdateStep == UpdateStepEnum.SEND_IMAGE ||
-                            this.ModuleUpdater.UpdateStep == UpdateStepEnum.PRE_FILE_UPDATE_ACTIONS ||
-                            this.ModuleUpdater.UpdateStep == UpdateStepEnum.IN_BOOT_MODE ||
-                            this.ModuleUpdater.UpdateStep == UpdateStepEnum.GET_READY_FOR_SECOND_FILE)
+                        if (this.ModuleUpdater.UpdateStep == UpdateStepEnum.TransferringBootCode ||
+                            this.ModuleUpdater.UpdateStep == UpdateStepEnum.PreTransferringBootCode ||
+                            this.ModuleUpdater.UpdateStep == UpdateStepEnum.Transferring ||
+                            this.ModuleUpdater.UpdateStep == UpdateStepEnum.PreTransferring)
                         {
                             if (this.ModuleUpdater.CurrentModule != null)
                             {
@@ -474,8 +472,8 @@ namespace TorreNix.UpdaterViewModels
                                 break;
                             }
                         }
-                        else if (this.ModuleUpdater.UpdateStep == UpdateStepEnum.CLEANUP ||
-                                 this.ModuleUpdater.UpdateStep == UpdateStepEnum.POST_FILE_UPDATE_ACTIONS)
+                        else if (this.ModuleUpdater.UpdateStep == UpdateStepEnum.PostTransferringBootCode ||
+                                 this.ModuleUpdater.UpdateStep == UpdateStepEnum.PostTransferring)
                			{
                             if (this.ModuleUpdater.CurrentModule != null)
                             {
@@ -492,33 +490,33 @@ namespace TorreNix.UpdaterViewModels
                                 break;
                             }
                			}
-               			else if (this.ModuleUpdater.UpdateStep == UpdateStepEnum.RESET_AND_WAIT)
+               			else if (this.ModuleUpdater.UpdateStep == UpdateStepEnum.DoneTransferring)
                			{
                             // Reads CurrentModule.Module directly; the null test at the start of
                             // this case already guarantees a current module.
                             retVal = "Restarting " + this.ModuleUpdater.CurrentModule.Module.ModuleModelName + ".  Please wait...";
                			}
-               			else if (this.ModuleUpdater.UpdateStep == UpdateStepEnum.POST_MODULE_UPDATE_ACTIONS)
+               			else if (this.ModuleUpdater.UpdateStep == UpdateStepEnum.EEInitializing)
                			{
                             // Under INSTALL access this step is reported as attribute
                             // initialisation; every other access level shows the generic wrap-up
                             // text for the module.
-                            retVal = this.ModuleUpdater.UpdateAccess == TorreNixAccess.INSTALL
+                            retVal = this.ModuleUpdater.UpdateAccess == TorreNixAccess.Factory
                                          ? "Initializing attributes..."
                                          : "Wrapping up " + this.ModuleUpdater.CurrentModule.Module.ModuleModelName +
                                            "...";
                			}
-               			else if (this.ModuleUpdater.UpdateStep == UpdateStepEnum.POST_MODULE_VERIFY_ACTIONS)
+               			else if (this.ModuleUpdater.UpdateStep == UpdateStepEnum.Validating)
                			{
                             // INSTALL access shows validation of the module here, other levels
                             // show wrap-up, matching the split used for the previous step.
-                            retVal = this.ModuleUpdater.UpdateAccess == TorreNixAccess.INSTALL
+                            retVal = this.ModuleUpdater.UpdateAccess == TorreNixAccess.Factory
                                          ? "Validating " + this.ModuleUpdater.CurrentModule.Module.ModuleModelName +
                                            "..."
                                          : "Wrapping up " + this.ModuleUpdater.CurrentModule.Module.ModuleModelName +
                                            "...";
                			}
-               			else if (this.ModuleUpdater.UpdateStep == UpdateStepEnum.POST_UPDATE)
+               			else if (this.ModuleUpdater.UpdateStep == UpdateStepEnum.Finishing)
                			{
                             retVal = "Wrapping up " + this.ModuleUpdater.CurrentModule.Module.ModuleModelName + "...";
                			}
@@ -542,7 +540,7 @@ namespace TorreNix.UpdaterViewModels
 				default:
                     // ABORTED, which Close sets, shows nothing. Any other unlisted status shows
                     // its enum name in the form "Update process is in <status> state".
-                    if (this.ModuleUpdater.UpdateStatus == SystemUpdateStatus.ABORTED)
+                    if (this.ModuleUpdater.UpdateStatus == SystemUpdateStatus.Closing)
                         retVal = string.Empty;
                     else
 					    retVal = string.Format("Update process is in {0} state", this.ModuleUpdater.UpdateStatus);
@@ -615,7 +613,7 @@ namespace TorreNix.UpdaterViewModels
 				case FirmwareFileType.NonModuleFile:
 					// Non-module files show their file name only under INSTALL access; other
 					// access levels leave the second line empty.
-					this.UpdateStatusFileName = this.ModuleUpdater.UpdateAccess == TorreNixAccess.INSTALL
+					this.UpdateStatusFileName = this.ModuleUpdater.UpdateAccess == TorreNixAccess.Factory
 						? this.ModuleUpdater.CurrentModule.CurrentFile.FirmwareInfo.FileName
 						: string.Empty;
 					break;
@@ -652,26 +650,26 @@ namespace TorreNix.UpdaterViewModels
 			var stepstring = "Watch the wheels go round and round";
 			switch (this.ModuleUpdater.UpdateStep)
 			{
-				case UpdateStepEnum.PREPARE_FILE_LISTS:
+				case UpdateStepEnum.Preparing:
 					var fromInfo =
 						$"{this.ModuleUpdater.CurrentModule?.Module?.ModuleInfoShortString}";
 					stepstring = "Prepare files for transfer to " + fromInfo;
 					break;
 								
-				case UpdateStepEnum.PRE_FILE_UPDATE_ACTIONS:
+				case UpdateStepEnum.PreTransferringBootCode:
 					// The file's UpdateInBoot flag chooses the bootstrap text; a null file always
 					// takes the second text.
 					stepstring = currentFile != null && currentFile.UpdateInBoot ? "Put into bootstrap" : "Get ready to send boot code";
 					break;
 								
-				case UpdateStepEnum.SEND_IMAGE:
+				case UpdateStepEnum.TransferringBootCode:
 					if (currentFile != null)
 					{
 						stepstring = "Send " + namePart;
 					}
 					break;
 								
-				case UpdateStepEnum.CLEANUP:
+				case UpdateStepEnum.PostTransferringBootCode:
 					// The bootstrap-exit text appears only when a file both updates in boot and
 					// requires a reset. If either flag is false, or there is no file, the cleanup
 					// text is used.
@@ -680,34 +678,34 @@ namespace TorreNix.UpdaterViewModels
 						: "Post-transfer cleanup";
 					break;
 								
-				case UpdateStepEnum.GET_READY_FOR_SECOND_FILE:
+				case UpdateStepEnum.PreTransferring:
 					stepstring = currentFile != null && currentFile.UpdateInBoot ? "Put into bootstrap" : "Get ready to send the next file";
 					break;
 								
-				case UpdateStepEnum.IN_BOOT_MODE:
+				case UpdateStepEnum.Transferring:
 					if (currentFile != null)
 						stepstring = "Send " + namePart;
 					break;
 
-				case UpdateStepEnum.POST_FILE_UPDATE_ACTIONS:
+				case UpdateStepEnum.PostTransferring:
 					stepstring = ((currentFile != null) && currentFile.UpdateInBoot && currentFile.RequireReset)
 						? "Take out of bootstrap"
 						: "Post-transfer stuff";
 					break;
 									
-				case UpdateStepEnum.RESET_AND_WAIT:
+				case UpdateStepEnum.DoneTransferring:
 					stepstring = "Take out of bootstrap/wait for module to come back online";
 					break;
 							
-				case UpdateStepEnum.POST_MODULE_UPDATE_ACTIONS:
+				case UpdateStepEnum.EEInitializing:
 					stepstring = "Initalize EE attributes";
 					break;
 								
-				case UpdateStepEnum.POST_MODULE_VERIFY_ACTIONS:
+				case UpdateStepEnum.Validating:
 					stepstring = "Validate attributes";
 					break;
 
-				case UpdateStepEnum.POST_UPDATE:
+				case UpdateStepEnum.Finishing:
 					stepstring = "Wrap it up!";
 					break;
 
@@ -785,7 +783,7 @@ namespace TorreNix.UpdaterViewModels
         {
             if (this.ModuleUpdater != null)
             {
-                this.ModuleUpdater.TerminateSoftwareUpdate(SystemUpdateStatus.ABORTED);
+                this.ModuleUpdater.TerminateSoftwareUpdate(SystemUpdateStatus.Closing);
                 this.ModuleUpdater = null;
             }
 
@@ -976,13 +974,19 @@ namespace TorreNix.UpdaterViewModels
         {
             PrivitixLogger.Debug("ModuleUpdaterVM", "ModuleUpdaterModel.ModuleInfos property changed.");
             this.ModuleInfos = this.ModuleUpdater?.ModuleInfos;
+            // The modules have their records and actions: tell the view an update can start
+            // (SystemUpdaterView starts it by itself in -AUTO factory mode).
+            if (this.ModuleUpdater?.StartUpdateCanExecute() == true && !this.SystemConnect.ResetInProgress)
+            {
+                this.RaisePropertyChanged("ModuleUpdateReady");
+            }
         }
 
         private void OnModuleUpdaterFirmwareInfosChanged(object sender, EventArgs e)
         {
             // Relies on the enum's numeric order: only access values above INSTALL refresh
             // FirmwareInfos, so INSTALL and anything below it never notify.
-            if (this.ModuleUpdater.UpdateAccess > TorreNixAccess.INSTALL)
+            if (this.ModuleUpdater.UpdateAccess > TorreNixAccess.Factory)
             {
                 this.RaisePropertyChanged("FirmwareInfos");
             }
@@ -1001,7 +1005,7 @@ namespace TorreNix.UpdaterViewModels
                 PrivitixLogger.Info("Module Updater VM", "User choose termination of system update due to module in boot strap");
                 if (this.ModuleUpdater != null)
                 {
-                    this.ModuleUpdater.TerminateSoftwareUpdate(SystemUpdateStatus.UPDATE_CANCELED);
+                    this.ModuleUpdater.TerminateSoftwareUpdate(SystemUpdateStatus.Cancelled);
                     this.ModuleUpdater = null;
                 }                    
             }
@@ -1015,26 +1019,26 @@ namespace TorreNix.UpdaterViewModels
 			// do, it is "System update completed successfully".
 			switch (this.UpdaterStatus)
 			{
-				case SystemUpdateStatus.UPDATE_DONE_OK:
+				case SystemUpdateStatus.Succeeded:
 					message = "System update completed successfully.";
 					break;
 
-				case SystemUpdateStatus.UPDATE_DONE_FIRMWAREOK:
-					message = this.ModuleUpdater.ModulesToUpdate.Length == this.ModuleUpdater.ModulesToUpdate.Count(m => m.UpdateProcessStatus == SystemUpdateStatus.UPDATE_DONE_FIRMWAREOK)
+				case SystemUpdateStatus.Skipped:
+					message = this.ModuleUpdater.ModulesToUpdate.Length == this.ModuleUpdater.ModulesToUpdate.Count(m => m.UpdateProcessStatus == SystemUpdateStatus.Skipped)
 						? "System firmware is up-to-date."
 						: "System update completed successfully.";
 					
 					break;
 
-				case SystemUpdateStatus.UPDATE_TIMED_OUT:
+				case SystemUpdateStatus.TimedOut:
 					message = "Timed out after updating " + this.ModuleUpdater.SuccessModuleRate + " modules.";
 					break;
 
-				case SystemUpdateStatus.UPDATE_CANCELED:
+				case SystemUpdateStatus.Cancelled:
 					message = "Canceled after updating " + this.ModuleUpdater.SuccessModuleRate + " modules.";
 					break;
 
-				case SystemUpdateStatus.UPDATE_STOPPED:
+				case SystemUpdateStatus.Stopped:
 					message = "Stopped after updating " + this.ModuleUpdater.SuccessModuleRate + " modules.";
 					break;
 
@@ -1047,12 +1051,12 @@ namespace TorreNix.UpdaterViewModels
 			}
 
             // ABORTED, as set by Close, skips both the popup and the pause below.
-            if (this.ModuleUpdater.UpdateStatus != SystemUpdateStatus.ABORTED)
+            if (this.ModuleUpdater.UpdateStatus != SystemUpdateStatus.Closing)
 			{
 				var popupReminderType =
-                    this.ModuleUpdater.UpdateAccess == TorreNixAccess.INSTALL && this.autoProcess ? 3 : 0;
+                    this.ModuleUpdater.UpdateAccess == TorreNixAccess.Factory && this.autoProcess ? 3 : 0;
 
-                if (this.ModuleUpdater.UpdateStatus != SystemUpdateStatus.UPDATE_DONE_OK)
+                if (this.ModuleUpdater.UpdateStatus != SystemUpdateStatus.Succeeded)
                 {
                     TorreNixControls.PopupMessage("Final Update Status", message, popupReminderType);
                 }
@@ -1082,7 +1086,7 @@ namespace TorreNix.UpdaterViewModels
 						{
 							if (!this.ModuleUpdater.MoveUSBDriveToUI())
 							{
-								this.ModuleUpdater?.TerminateSoftwareUpdate(SystemUpdateStatus.UPDATE_CANCELED);
+								this.ModuleUpdater?.TerminateSoftwareUpdate(SystemUpdateStatus.Cancelled);
 								this.ClearUpdateFileProgress();
 							}
 						}),
@@ -1098,9 +1102,9 @@ namespace TorreNix.UpdaterViewModels
                 new Action(
                     () =>
 						{
-							if (this.ModuleUpdater.PrepareUSBDrive() == USBCopyOption.CANCELED)
+							if (this.ModuleUpdater.PrepareUSBDrive() == USBCopyOption.Cancel)
 							{
-								this.ModuleUpdater?.TerminateSoftwareUpdate(SystemUpdateStatus.UPDATE_CANCELED);
+								this.ModuleUpdater?.TerminateSoftwareUpdate(SystemUpdateStatus.Cancelled);
 								this.ClearUpdateFileProgress();
 							}
 						}),
@@ -1172,10 +1176,10 @@ namespace TorreNix.UpdaterViewModels
         /// </summary>
         public void StartSoftwareUpdate()
         {
-            if (this.SystemConnect == null || !this.SystemConnect.GARSAREXConnection.Connected)
+            if (this.SystemConnect == null || !this.SystemConnect.LEALConnection.Connected)
             {
                 var popupReminderType =
-                    this.ModuleUpdater.UpdateAccess == TorreNixAccess.INSTALL && this.autoProcess ? 3 : 0;
+                    this.ModuleUpdater.UpdateAccess == TorreNixAccess.Factory && this.autoProcess ? 3 : 0;
                 PrivitixLogger.Debug("StartSoftwareUpdate", "System is not connected.");
                 TorreNixControls.PopupMessage(
                     "Start Update",
@@ -1201,10 +1205,10 @@ namespace TorreNix.UpdaterViewModels
                 return;
             }
 
-            if (!this.SystemConnect.GARSAREXConnection.Connected)
+            if (!this.SystemConnect.LEALConnection.Connected)
             {
                 var popupReminderType =
-                    this.ModuleUpdater.UpdateAccess == TorreNixAccess.INSTALL && this.autoProcess ? 3 : 0;
+                    this.ModuleUpdater.UpdateAccess == TorreNixAccess.Factory && this.autoProcess ? 3 : 0;
                 PrivitixLogger.Debug("StartSoftwareUpdate", "System is not connected.");
                 TorreNixControls.PopupMessage(
                     "Start Update",
@@ -1233,7 +1237,7 @@ namespace TorreNix.UpdaterViewModels
         /// </summary>
         /// <returns></returns>
 		public bool ModuleBypassAllowed() => 
-            this.ModuleUpdater?.SystemConfig?.FileConfig?.Access.HasFlag(SystemConfigAccess.MODULE_BYPASS_ALLOWED) ==
+            this.ModuleUpdater?.SystemConfig?.FileConfig?.Access.HasFlag(SystemConfigAccess.ModuleBypass) ==
                 true;
 
         public bool IsFileAccessBasic()
@@ -1241,7 +1245,7 @@ namespace TorreNix.UpdaterViewModels
             // Masks Access with FILE_ACCESS_BITS and compares numerically, so any masked level at
             // or below FILE_ACCESS_BASIC counts as basic. Needs model, config and file config to
             // be set.
-            return (this.ModuleUpdater.SystemConfig.FileConfig.Access & SystemConfigAccess.FILE_ACCESS_BITS) <= SystemConfigAccess.FILE_ACCESS_BASIC;
+            return (this.ModuleUpdater.SystemConfig.FileConfig.Access & SystemConfigAccess.AllAccess) <= SystemConfigAccess.Basic;
         }
 
 		/// <summary>
@@ -1250,14 +1254,14 @@ namespace TorreNix.UpdaterViewModels
 		/// </summary>
 		/// <returns></returns>
         public bool SoftwareOverrideAllowed() => 
-            this.ModuleUpdater?.SystemConfig?.FileConfig?.Access.HasFlag(SystemConfigAccess.FILE_SELECTION_ALLOWED) == true;
+            this.ModuleUpdater?.SystemConfig?.FileConfig?.Access.HasFlag(SystemConfigAccess.FileBypass) == true;
 
         /// <summary>
         /// As in the other access checks, "== true" makes a missing model, config or file config
         /// read as false.
         /// </summary>
         public bool FileBypassAllowed() => 
-            this.ModuleUpdater?.SystemConfig?.FileConfig?.Access.HasFlag(SystemConfigAccess.CUSTOM_CONFIG_ALLOWED) == true;
+            this.ModuleUpdater?.SystemConfig?.FileConfig?.Access.HasFlag(SystemConfigAccess.IniChange) == true;
 
         /// <summary>
         /// Sets the updater into single step mode.
@@ -1393,7 +1397,7 @@ namespace TorreNix.UpdaterViewModels
                             "Update Failed",
                             "No modules found to update.  Check hardware revision.",
 							5);
-                        this.ModuleUpdater?.TerminateSoftwareUpdate(SystemUpdateStatus.UPDATE_CANCELED);
+                        this.ModuleUpdater?.TerminateSoftwareUpdate(SystemUpdateStatus.Cancelled);
                     }
                 }
 
@@ -1416,8 +1420,8 @@ namespace TorreNix.UpdaterViewModels
         /// </summary>
         public bool CancelCommand_CanExecute =>
             this.ModuleUpdater != null &&
-            (this.ModuleUpdater.UpdateStatus == SystemUpdateStatus.UPDATE_PREPARING_FILES ||
-             this.ModuleUpdater.UpdateStatus == SystemUpdateStatus.UPDATE_IN_PROGRESS);
+            (this.ModuleUpdater.UpdateStatus == SystemUpdateStatus.Starting ||
+             this.ModuleUpdater.UpdateStatus == SystemUpdateStatus.Processing);
 
         /// <summary>
         /// Nothing happens without a model or when the user answers no. A yes terminates the update
@@ -1436,7 +1440,7 @@ namespace TorreNix.UpdaterViewModels
 
             if (execute)
             {
-                this.ModuleUpdater?.TerminateSoftwareUpdate(SystemUpdateStatus.UPDATE_CANCELED);
+                this.ModuleUpdater?.TerminateSoftwareUpdate(SystemUpdateStatus.Cancelled);
                 this.ClearUpdateFileProgress();
             }
         }

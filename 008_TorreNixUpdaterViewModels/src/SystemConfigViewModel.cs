@@ -63,14 +63,14 @@ namespace TorreNix.UpdaterViewModels
         /// <summary>
         /// Gets the list of SF page info.
         /// </summary>
-        public ObservableCollection<CommonDefs.ConfigSFPageInfo> SFPageInfos => SystemConfig?.SFPageInfos;
+        public ObservableCollection<ConfigSFPageInfo> SFPageInfos => SystemConfig?.SFPageInfos;
 
         /// <summary>
         /// Initializes the configuration file.
         /// </summary>
         /// <param name="reload">Whether the configuration file is reloaded.</param>
         /// <param name="access">The access level.</param>
-        public void InitializeConfigFile(bool reload = false, TorreNixAccess access = TorreNixAccess.Unknown)
+        public void InitializeConfigFile(bool reload = false, TorreNixAccess access = TorreNixAccess.None)
         {
             // Passes the reload flag and access level to the model unchanged, with defaults of
             // false and Unknown; after Close this does nothing.
@@ -178,7 +178,7 @@ namespace TorreNix.UpdaterViewModels
         /// Builds the firmware information list for the SF page.
         /// </summary>
         /// <param name="sfInfo">The configuration SF page information.</param>
-        public void BuildFirmwareInfoList(CommonDefs.ConfigSFPageInfo sfInfo)
+        public void BuildFirmwareInfoList(ConfigSFPageInfo sfInfo)
         {
             // Requires that Close has not run, since the model is used without a null check.
             SystemConfig.BuildSFPageFwInfos(sfInfo);

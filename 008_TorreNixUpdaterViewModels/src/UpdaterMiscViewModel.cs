@@ -4,7 +4,7 @@
  * the notification for the content it shows: the report text, the log text or the label list.
  * Those content properties are computed on every read, so each notification makes the view fetch
  * fresh data. The commands do no work themselves; each one raises a named notification such as
- * ShowReport, FactoryContinue or FinishSystemUpdate for a listener to act on. After Close, the
+ * RptFileContent, FactoryContinue or FinishSystemUpdate for a listener to act on. After Close, the
  * text properties return empty strings and the label list is empty.
  */
 using TorreNix.UpdaterModels;
@@ -64,7 +64,7 @@ namespace TorreNix.UpdaterViewModels
             // Access levels are compared as integers, so only levels whose enum value is above
             // SuperUser get all three items; SuperUser itself sees only "Display Report".
             if (UpdaterMisc?.ModuleUpdater != null &&
-                (int)UpdaterMisc.ModuleUpdater.UpdateAccess > (int)TorreNixAccess.SuperUser)
+                (int)UpdaterMisc.ModuleUpdater.UpdateAccess > (int)TorreNixAccess.Super)
                 updaterMiscList = updaterMiscList.Concat(factoryList).ToArray();
         }
 
@@ -184,7 +184,7 @@ namespace TorreNix.UpdaterViewModels
                 {
                     // Used only when there is no module list: each SF page adds one row with its
                     // caption as the label, with no filter.
-                    foreach (CommonDefs.ConfigSFPageInfo info in ModuleUpdater.SystemConfig.SFPageInfos)
+                    foreach (ConfigSFPageInfo info in ModuleUpdater.SystemConfig.SFPageInfos)
                     {
                         infos.Add(new PrintLabelInfo
                         {
@@ -212,9 +212,7 @@ namespace TorreNix.UpdaterViewModels
 
         public void ShowReportCommand_Executed()
         {
-            // Raises "ShowReport", a name with no matching property here, so a listener must act
-            // on it; RptFileContent is not raised.
-            RaisePropertyChanged("ShowReport");
+            DisplayReport();
         }
 
         public ICommand ShowReportCommand
@@ -242,7 +240,7 @@ namespace TorreNix.UpdaterViewModels
 
         public void DisplayLogCommand_Executed()
         {
-            RaisePropertyChanged("DisplayLog");
+            DisplayLog();
         }
 
         public ICommand DisplayLogCommand
@@ -304,7 +302,7 @@ namespace TorreNix.UpdaterViewModels
         /// level above SuperUser.
         /// </summary>
         public bool FactoryContinueCommand_CanExecute => (ModuleUpdater != null) &&
-                                                         (ModuleUpdater.UpdateAccess == TorreNixAccess.PrivitixFactory);
+                                                         (ModuleUpdater.UpdateAccess == TorreNixAccess.Factory);
 
         public void FactoryContinueCommand_Executed()
         {

@@ -5,6 +5,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using LEAL.ArcLink;
 using LEAL.LEALObjects;
@@ -212,15 +214,35 @@ namespace LEAL
 
         public string MacAddress { get; private set; }
         public bool IsVirtualPort { get; set; }
-        public string LocalEndPointAddress => Connected ? "127.0.0.1" : string.Empty;
+
+        /// <summary>The local address the route to the machine's address leaves from.</summary>
+        public string LocalEndPointAddress
+        {
+            get
+            {
+                try
+                {
+                    using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                    {
+                        socket.Connect(Address, Port > 0 ? Port : 1);
+                        return ((IPEndPoint)socket.LocalEndPoint).Address.ToString();
+                    }
+                }
+                catch (Exception)
+                {
+                    return string.Empty;
+                }
+            }
+        }
 
         public string GetAdapterMACAddress() => Connected ? machine.MacAddress : string.Empty;
 
         /// <summary>Reconnects to the machine with that MAC address (the data file's); null keeps the last known one.</summary>
         public void ResetConnectionByMAC(string macAddress)
         {
-            string wanted = macAddress ?? MacAddress;
-            SimulatedMachineInfo found = SimulatedMachine.ListMachines().FirstOrDefault(m => string.Equals(m.MacAddress, wanted, StringComparison.OrdinalIgnoreCase));
+            Func<string, string> hex = mac => new string((mac ?? string.Empty).Where(Uri.IsHexDigit).ToArray()).ToUpperInvariant();
+            string wanted = hex(macAddress ?? MacAddress);
+            SimulatedMachineInfo found = SimulatedMachine.ListMachines().FirstOrDefault(m => wanted.Length > 0 && hex(m.MacAddress) == wanted);
             if (found != null)
             {
                 Address = found.Address;

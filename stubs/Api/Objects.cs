@@ -40,13 +40,11 @@ namespace LEAL.LEALObjects
         public LEALModule(int moduleId, int vendorId, int ssn, int dips = -1)
         {
             ModuleId = moduleId;
-            VendorId = vendorId;
             SiliconSerialNum = ssn;
             Dips = dips;
         }
 
         public int ModuleId { get; protected set; }
-        public int VendorId { get; protected set; }
         public int SiliconSerialNum { get; protected set; }
         public int Dips { get; protected set; }
         public string ModuleModelName { get; protected set; }

@@ -32,7 +32,7 @@ namespace LEAL
         public ServerException(ServerError error, string customMessage) : base(customMessage ?? error.ToString())
         {
             this.error = error;
-            this.customMessage = customMessage;
+            this.customMessage = customMessage ?? string.Empty;
         }
 
         public ServerError error { get; }
@@ -86,7 +86,7 @@ namespace LEAL.FileOps
             version = Encoding.ASCII.GetString(headerBytes, 12, 16).TrimEnd('\0');
         }
 
-        public byte[] GetBytes()
+        internal byte[] GetBytes()
         {
             byte[] bytes = new byte[FileHeaderSize];
             bytes[0] = 0x4C;

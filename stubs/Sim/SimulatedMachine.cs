@@ -74,9 +74,13 @@ namespace LEAL.Support
             { (int)FirmwareFileType.WeldSetUser, new[] { (int)Attributes.WeldController.USERWDATALNAME, (int)Attributes.WeldController.USERWDATALCKSUM } },
         };
 
+        // One lock for the data, every machine and the state file.
         private static readonly object loadLock = new object();
-        private static string loadedPath;
-        private static List<SimulatedMachine> machines = new List<SimulatedMachine>();
+        // The machines of each data file loaded in this process.
+        private static readonly Dictionary<string, List<SimulatedMachine>> loaded = new Dictionary<string, List<SimulatedMachine>>();
+
+        private List<SimulatedMachine> group;
+        private string statePath;
 
         private readonly List<SimObject> objects = new List<SimObject>();
         private readonly Dictionary<int, List<SimRegion>> flash = new Dictionary<int, List<SimRegion>>();
@@ -148,14 +152,14 @@ namespace LEAL.Support
 
         private string Key => info.Address + ":" + info.Port + ":" + info.SerialPort;
         internal string MacAddress => info.MacAddress;
-        internal int ObjectCount { get { lock (this) { return objects.Count; } } }
+        internal int ObjectCount { get { lock (loadLock) { return objects.Count; } } }
 
         /// <summary>True unless the machine is restarting.</summary>
         internal bool Online
         {
             get
             {
-                lock (this)
+                lock (loadLock)
                 {
                     if (DateTime.UtcNow < offlineUntil)
                     {
@@ -207,26 +211,26 @@ namespace LEAL.Support
                     return new List<SimulatedMachine>();
                 }
                 path = Path.GetFullPath(path);
-                if (path != loadedPath)
+                if (!loaded.TryGetValue(path, out List<SimulatedMachine> machines))
                 {
+                    // The HTTP upload endpoints follow the data file loaded last.
+                    loaded.Values.SelectMany(g => g).ToList().ForEach(m => m.http?.Close());
                     string baseDir = Path.GetDirectoryName(path);
-                    machines = XDocument.Load(path).Root.Elements("machine").Select(m => new SimulatedMachine(m, baseDir)).ToList();
-                    loadedPath = path;
-                    LoadState();
+                    loaded[path] = machines = XDocument.Load(path).Root.Elements("machine").Select(m => new SimulatedMachine(m, baseDir)).ToList();
+                    machines.ForEach(m => { m.group = machines; m.statePath = path + ".state.xml"; });
+                    LoadState(machines, path + ".state.xml");
                 }
                 return machines;
             }
         }
 
-        private static string StatePath => loadedPath + ".state.xml";
-
-        private static void LoadState()
+        private static void LoadState(List<SimulatedMachine> machines, string statePath)
         {
-            if (!File.Exists(StatePath))
+            if (!File.Exists(statePath))
             {
                 return;
             }
-            foreach (XElement element in XDocument.Load(StatePath).Root.Elements("machine"))
+            foreach (XElement element in XDocument.Load(statePath).Root.Elements("machine"))
             {
                 SimulatedMachine m = machines.FirstOrDefault(x => x.Key == (string)element.Attribute("key"));
                 if (m == null || element.Elements("object").Count() != m.objects.Count)
@@ -259,23 +263,20 @@ namespace LEAL.Support
             lock (loadLock)
             {
                 var root = new XElement("state");
-                foreach (SimulatedMachine m in machines)
+                foreach (SimulatedMachine m in group)
                 {
-                    lock (m)
-                    {
-                        root.Add(new XElement("machine", new XAttribute("key", m.Key),
-                            m.objects.Select(o => new XElement("object", new XAttribute("id", o.Id),
-                                o.Attributes.Select(a => new XElement("attr", new XAttribute("id", a.Key), new XAttribute("type", a.Value.Type), new XAttribute("ee", a.Value.EE), a.Value.Value)))),
-                            m.memory.SelectMany(mod => mod.Value.Select(s => new XElement("memory", new XAttribute("module", mod.Key), new XAttribute("address", s.Key), Convert.ToBase64String(s.Value))))));
-                    }
+                    root.Add(new XElement("machine", new XAttribute("key", m.Key),
+                        m.objects.Select(o => new XElement("object", new XAttribute("id", o.Id),
+                            o.Attributes.Select(a => new XElement("attr", new XAttribute("id", a.Key), new XAttribute("type", a.Value.Type), new XAttribute("ee", a.Value.EE), a.Value.Value)))),
+                        m.memory.SelectMany(mod => mod.Value.Select(s => new XElement("memory", new XAttribute("module", mod.Key), new XAttribute("address", s.Key), Convert.ToBase64String(s.Value))))));
                 }
-                new XDocument(root).Save(StatePath);
+                new XDocument(root).Save(statePath);
             }
         }
 
         internal List<LEALObject> Objects()
         {
-            lock (this)
+            lock (loadLock)
             {
                 return objects.Select(o => new LEALObject(o.Id, o.Vendor, o.Embedded, o.Class)).ToList();
             }
@@ -283,7 +284,7 @@ namespace LEAL.Support
 
         internal int SearchForObject(int startId, ObjectClass classId)
         {
-            lock (this)
+            lock (loadLock)
             {
                 SimObject found = objects.FirstOrDefault(o => o.Id >= startId && LEALObject.NormalizeClass(o.Class) == LEALObject.NormalizeClass(classId));
                 return found == null ? -1 : found.Id;
@@ -292,7 +293,7 @@ namespace LEAL.Support
 
         internal bool AttributeExists(int objectId, int attributeId)
         {
-            lock (this)
+            lock (loadLock)
             {
                 return Object(objectId).Attributes.ContainsKey(attributeId);
             }
@@ -300,7 +301,7 @@ namespace LEAL.Support
 
         internal SimAttribute Attribute(int objectId, int attributeId)
         {
-            lock (this)
+            lock (loadLock)
             {
                 if (!Object(objectId).Attributes.TryGetValue(attributeId, out SimAttribute attribute))
                 {
@@ -313,7 +314,7 @@ namespace LEAL.Support
 
         internal string Read(int objectId, int attributeId)
         {
-            lock (this)
+            lock (loadLock)
             {
                 SimAttribute attribute = Attribute(objectId, attributeId);
                 int command = UpdateCommandAttributes.FirstOrDefault(c => c + 1 == attributeId);
@@ -332,7 +333,7 @@ namespace LEAL.Support
 
         internal void Write(int objectId, int attributeId, string value, PropertyType type)
         {
-            lock (this)
+            lock (loadLock)
             {
                 SimObject obj = Object(objectId);
                 Set(obj, attributeId, value, obj.Attributes.TryGetValue(attributeId, out SimAttribute old) ? old.Type : type);
@@ -361,7 +362,7 @@ namespace LEAL.Support
         /// <summary>Restart of the machine; every module except the excluded ones enters or leaves bootstrap.</summary>
         internal void Restart(List<int> excludedModules, bool bootstrap)
         {
-            lock (this)
+            lock (loadLock)
             {
                 foreach (int moduleId in flash.Keys.Where(id => excludedModules == null || !excludedModules.Contains(id)))
                 {
@@ -374,7 +375,7 @@ namespace LEAL.Support
 
         internal void FindRegion(int objectId, int type, ref uint address, ref uint size)
         {
-            lock (this)
+            lock (loadLock)
             {
                 SimRegion region = flash[Object(objectId).ModuleId].FirstOrDefault(r => r.Type == type);
                 if (region != null)
@@ -388,7 +389,7 @@ namespace LEAL.Support
         /// <summary>The module's memory at that address (0xFF where nothing was written).</summary>
         internal byte[] ReadMemory(int objectId, uint address, uint size)
         {
-            lock (this)
+            lock (loadLock)
             {
                 byte[] bytes = Enumerable.Repeat((byte)0xFF, (int)size).ToArray();
                 foreach (KeyValuePair<uint, byte[]> segment in memory[Object(objectId).ModuleId])
@@ -407,7 +408,7 @@ namespace LEAL.Support
         /// <summary>Stores a file sent to the module and installs it: the region's version and checksum attributes take the file's.</summary>
         internal void StoreFile(int objectId, uint address, byte[] bytes, string fileName)
         {
-            lock (this)
+            lock (loadLock)
             {
                 int moduleId = Object(objectId).ModuleId;
                 SortedDictionary<uint, byte[]> segments = memory[moduleId];
@@ -427,7 +428,7 @@ namespace LEAL.Support
 
         internal byte[] Action(int objectId, int actionId, byte[] data)
         {
-            lock (this)
+            lock (loadLock)
             {
                 SimObject obj = Object(objectId);
                 switch (actionId)

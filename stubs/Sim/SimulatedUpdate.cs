@@ -32,9 +32,9 @@ namespace LEAL.Support
             if (command == InstallUpdate)
             {
                 var received = new List<KeyValuePair<string, byte[]>>();
-                if (commandAttribute == UpdateCommandAttributes[0] && ftpRoot != null && Directory.Exists(ftpRoot))
+                if (commandAttribute == UpdateCommandAttributes[0])
                 {
-                    foreach (string file in Directory.GetFiles(ftpRoot))
+                    foreach (string file in ftpRoot != null && Directory.Exists(ftpRoot) ? Directory.GetFiles(ftpRoot) : new string[0])
                     {
                         received.Add(new KeyValuePair<string, byte[]>(file, File.ReadAllBytes(file)));
                         File.Delete(file);
@@ -71,7 +71,7 @@ namespace LEAL.Support
         /// <summary>Opens the machine's HTTP upload endpoint (once per process).</summary>
         internal void StartHttp()
         {
-            lock (this)
+            lock (loadLock)
             {
                 if (http != null || httpPort == 0)
                 {
@@ -79,7 +79,14 @@ namespace LEAL.Support
                 }
                 http = new HttpListener();
                 http.Prefixes.Add($"http://{info.Address}:{httpPort}/");
-                http.Start();
+                try
+                {
+                    http.Start();
+                }
+                catch (Exception)
+                {
+                    return;     // the port is taken: this machine offers no HTTP upload
+                }
             }
             new Thread(ServeHttp) { IsBackground = true, Name = "Simulated machine HTTP" }.Start();
         }
@@ -110,7 +117,7 @@ namespace LEAL.Support
                     status = file == null ? 400 : 200;
                     if (file != null)
                     {
-                        lock (this)
+                        lock (loadLock)
                         {
                             httpUpload = file;
                             SimObject obj = objects.FirstOrDefault(o => o.Attributes.ContainsKey(UpdateCommandAttributes[1]));

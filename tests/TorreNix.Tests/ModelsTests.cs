@@ -14,8 +14,15 @@ using Xunit;
 namespace TorreNix.Tests
 {
     // 007's models against the simulated machine of stubs/sim-machine.xml (one power source, controller G9870, software 1.2.0).
-    public class ModelsTests
+    public class ModelsTests : IDisposable
     {
+        private string runDir;
+
+        public void Dispose()
+        {
+            try { Directory.Delete(runDir, true); } catch (Exception) { }
+        }
+
         // The configuration's key check refuses every key: behind it, the tests mark the configuration validated through
         // the class's own protected member, as if its key had been accepted.
         private class ValidatedIniConfig : PrivitixIniConfig
@@ -36,10 +43,10 @@ namespace TorreNix.Tests
 
         // A fresh machine (a copy of the sample data file in a temp folder) and a copy of the configuration files.
         // Only the HTTP test opens the machine's HTTP port.
-        private static string NewRun(bool http = false)
+        private string NewRun(bool http = false)
         {
             string root = Root();
-            string dir = Path.Combine(Path.GetTempPath(), "tnx-models-" + Guid.NewGuid().ToString("N"));
+            string dir = runDir = Path.Combine(Path.GetTempPath(), "tnx-models-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             string machine = File.ReadAllText(Path.Combine(root, "stubs", "sim-machine.xml"));
             File.WriteAllText(Path.Combine(dir, "sim-machine.xml"), http ? machine : machine.Replace("httpPort=\"8080\"", "httpPort=\"0\""));
@@ -148,7 +155,16 @@ namespace TorreNix.Tests
             Assert.Equal(0x3C4Eu, after.MainCodeChecksum);
             string report = File.ReadAllText(PrivitixLogger.ReportFilePath);
             Assert.Contains("Updating from 1.2.0 to 1.3.0", report);
-            Assert.Contains("Module(s) in the system before update", report);
+            int afterUpdate = report.IndexOf("Module(s) in the system after update:");
+            Assert.True(afterUpdate > report.IndexOf("Module(s) in the system before update:"));
+            Assert.Matches(@"Main Code Version: +1\.2\.0", report.Substring(0, afterUpdate));
+            Assert.Matches(@"Main Code Version: +1\.3\.0", report.Substring(afterUpdate));
+
+            // The next run finds the machine on the configured software: nothing differs, nothing is sent.
+            var again = new ModuleUpdaterModel(Connect(), ValidatedConfig(Path.Combine(dir, "system.ini")), TorreNixAccess.Factory);
+            again.SetConfigAndActionForModules(null);
+            Assert.Equal(UpdaterActionEnum.Action_SAMEVERSION, again.SystemModuleList.Single().ActionEnum);
+            Assert.Empty(again.GetChangedFirmwareList(again.SystemModuleList.Single()));
         }
         // The machine's FTP server (as stubs/run-ftp.sh starts it), serving the machine's ftpRoot of this run.
         private static Process StartFtpServer(string root)
@@ -185,7 +201,7 @@ namespace TorreNix.Tests
             }
             finally
             {
-                ftp.Kill();
+                if (!ftp.HasExited) ftp.Kill();
             }
             var module = connect.GetSystemModules(true).Single();
             Assert.Equal("1.4.0 5056", $"{module.MainCodeVersion} {module.MainCodeChecksum}");
@@ -203,14 +219,14 @@ namespace TorreNix.Tests
             var backupRestore = new BackupRestoreModel(Connect()) { BackupRestoreDir = dir };
 
             Assert.True(backupRestore.ReadWeldSets());
-            Assert.Equal(new[] { "MyWelds" }, backupRestore.WeldSetInfos.Select(w => w.FirmwareName));
+            Assert.Equal(new[] { "MyWelds.weldsetv11" }, backupRestore.WeldSetInfos.Select(w => w.FirmwareName));
             Assert.True(backupRestore.BackupCustomWeldSet());
-            byte[] backup = File.ReadAllBytes(Path.Combine(dir, "MyWelds"));
+            byte[] backup = File.ReadAllBytes(Path.Combine(dir, "MyWelds.weldsetv11"));
             Assert.Equal(backupRestore.WeldSetUser.Checksum, (uint)backup.Skip(64).Sum(b => b));
 
             Assert.True(backupRestore.RestoreWeldSetFromFile(Path.Combine(dir, "Shop.weldsetv11")));
             Assert.True(backupRestore.ReadWeldSets());
-            Assert.Equal("Shop 5488", $"{backupRestore.BackupUserWeldSetName} {backupRestore.WeldSetUser.Checksum}");
+            Assert.Equal("Shop.weldsetv11 5488", $"{backupRestore.BackupUserWeldSetName} {backupRestore.WeldSetUser.Checksum}");
         }
 
         [Fact]

@@ -311,7 +311,7 @@ namespace TorreNix.UpdaterModels
         }
 
         public void LocateAndValidateConfigFile(bool reload = false,
-                                                TorreNixAccess access = TorreNixAccess.Super)
+                                                TorreNixAccess access = TorreNixAccess.Repair)
         {
             string cfgPath = string.IsNullOrEmpty(ConfigDirectory) ? AppDomain.CurrentDomain.BaseDirectory : ConfigDirectory;
             string cfgFile = FindConfigFile(cfgPath);

@@ -232,6 +232,8 @@ namespace TorreNix.UpdaterModels
                     ActiveWeldSet = WeldSetUser;
                 }
             }
+            CollectWeldSetInfos();
+            CollectWeldSetFiles();
 
             return true;
         }
