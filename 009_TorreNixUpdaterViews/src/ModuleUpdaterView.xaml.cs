@@ -125,6 +125,12 @@ namespace TorreNix.UpdaterViews
             DataContext = ModuleUpdaterVM;
             ModuleUpdaterVM.ModuleUpdateStarted += OnModuleUpdaterVMModuleUpdateStarted;
             ModuleUpdaterVM.ModuleUpdateStopped += OnModuleUpdaterVMModuleUpdateStopped;
+            // Passes the view model's ready notice on to the host, which starts an -AUTO update on it.
+            ModuleUpdaterVM.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == "ModuleUpdateReady")
+                    Dispatcher.Invoke(() => NotifyPropertyChanged(e.PropertyName));
+            };
         }
 
         /// <summary>
