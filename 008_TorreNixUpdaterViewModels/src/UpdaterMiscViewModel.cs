@@ -62,9 +62,9 @@ namespace TorreNix.UpdaterViewModels
 
             updaterMiscList = limitedList;
             // Access levels are compared as integers, so only levels whose enum value is above
-            // SuperUser get all three items; SuperUser itself sees only "Display Report".
+            // Repair get all three items; Repair itself sees only "Display Report".
             if (UpdaterMisc?.ModuleUpdater != null &&
-                (int)UpdaterMisc.ModuleUpdater.UpdateAccess > (int)TorreNixAccess.Super)
+                (int)UpdaterMisc.ModuleUpdater.UpdateAccess > (int)TorreNixAccess.Repair)
                 updaterMiscList = updaterMiscList.Concat(factoryList).ToArray();
         }
 
