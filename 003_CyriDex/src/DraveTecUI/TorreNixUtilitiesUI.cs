@@ -96,10 +96,14 @@ namespace DraveTecUI
             string driveLetter = drive.Name.TrimEnd('\\');
             try
             {
-                using (var searcher = new ManagementObjectSearcher($"SELECT * FROM Win32_Volume WHERE DriveLetter = '{driveLetter}'"))
+                using (var volumes = new ManagementClass("Win32_Volume"))
                 {
-                    foreach (ManagementObject volume in searcher.Get())
+                    foreach (ManagementObject volume in volumes.GetInstances())
                     {
+                        if (!string.Equals(volume["DriveLetter"] as string, driveLetter, StringComparison.OrdinalIgnoreCase))
+                        {
+                            continue;
+                        }
                         ManagementBaseObject inParams = volume.GetMethodParameters("Format");
                         inParams["FileSystem"] = "FAT32";
                         inParams["QuickFormat"] = true;
