@@ -292,7 +292,7 @@ namespace SystemUpdaterCmdStd
 
 				LEAL_Logger.LoggingEnabled = true;
 
-				garsarexConn = new LEAL_TcpConnection(ipAddress, true, true); //Set confirm connection and GARSAREX library wait flag to true.
+				garsarexConn = new LEAL_TcpConnection(ipAddress, port, true, true); //Set confirm connection and GARSAREX library wait flag to true.
 				garsarexConn.AutoReconnectAttempts = 10;
 
 				garsarexConn.Connect();

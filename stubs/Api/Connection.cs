@@ -257,7 +257,6 @@ namespace LEAL
     {
         public const int DefaultPort = 4321;
 
-        public LEAL_TcpConnection(string host, bool keepConnectionAlive, bool autoReconnect) : base(host, DefaultPort, null, keepConnectionAlive, autoReconnect) { }
         public LEAL_TcpConnection(string host, int port, bool keepConnectionAlive, bool autoReconnect) : base(host, port, null, keepConnectionAlive, autoReconnect) { }
         public LEAL_TcpConnection(string host, int port, byte[] mac, bool keepConnectionAlive, bool autoReconnect, bool useAlternateIP) : base(host, port, mac, keepConnectionAlive, autoReconnect) { }
     }
