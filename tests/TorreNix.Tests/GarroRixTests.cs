@@ -1,17 +1,40 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using GarroRix.WPF;
 using LEAL;
+using Microsoft.Win32;
 using Xunit;
 
 namespace TorreNix.Tests
 {
     // 004's connect model (J7), as the WPF ConnectView drives it: discovery of the simulated machine and the connect.
-    public class GarroRixTests
+    public class GarroRixTests : IDisposable
     {
+        // A connect saves the dialog settings (form size 0 here, as no view sets it) under the user's key, which
+        // ConnectForm restores: put back what the user had.
+        const string SettingsKey = @"Software\Zalberix Electric\WeldManager";
+        readonly (string Name, object Value, RegistryValueKind Kind)[] savedSettings;
+
+        public GarroRixTests()
+        {
+            using (var key = Registry.CurrentUser.OpenSubKey(SettingsKey))
+                savedSettings = key?.GetValueNames().Select(n => (n, key.GetValue(n), key.GetValueKind(n))).ToArray();
+        }
+
+        public void Dispose()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(SettingsKey, false);
+            if (savedSettings == null)
+                return;
+            using (var key = Registry.CurrentUser.CreateSubKey(SettingsKey))
+                foreach (var (name, value, kind) in savedSettings)
+                    key.SetValue(name, value, kind);
+        }
+
         // A copy of the sample machine (stubs/sim-machine.xml, at 127.0.0.1) in a temp folder, without its HTTP port.
         static void UseSampleMachine([CallerFilePath] string source = "")
         {

@@ -17,7 +17,7 @@ namespace TorreNix.UpdaterModels
                                                           "RESTART_IN_BOOT", "MODULE", "DIPS_BANK1", "ALLOW_NO_SAV_LOAD" };
     private string[] firmwareParamTokens = new string[] { "FILENAME", "FILETYPE", "FILEADDRESS", "FILELOADSTATE",
                                                           "FILERESTART", "FILETIMEOUT", "FILETARGET" };
-    private string[] firmwarTypeTokens = new string[] { "BOOT", "MAIN", "EN_MAIN", "WELD", "WELD2", "WEILUSER",
+    private string[] firmwarTypeTokens = new string[] { "BOOT", "MAIN", "EN_MAIN", "WELD", "WELD2", "WELDUSER",
                                                         "PARAM", "FPGA", "FGEN", "DSP", "SWBD", "CUSTOM1", "CUSTOM2",
                                                         "WELD_USER", "LN_MAIN", "LN_WELD", "LN_PARAM", "LN_FPGA", "LN_BOOT" };
 

@@ -285,7 +285,7 @@ namespace TorreNix.UpdaterModels
 
                     if (!ConfigReady)
                     {
-                        if (FileConfig.ConfigRecordList[0].SfPage.ErrorMessage != null)
+                        if (FileConfig.ConfigRecordList.Count > 0 && FileConfig.ConfigRecordList[0].SfPage.ErrorMessage != null)
                         {
                             FileConfig.ErrorMessage = FileConfig.ConfigRecordList[0].SfPage.ErrorMessage;
                         }
