@@ -1638,7 +1638,6 @@ namespace TorreNix.UpdaterModels
             foreach (var module in beingUpdatedModules)
             {
                 if (SystemUpdateStatus.Cancelled == module.UpdateProcessStatus
-                    || SystemUpdateStatus.Failed == module.UpdateProcessStatus
                     || SystemUpdateStatus.Failed == module.UpdateProcessStatus)
                 {
                     return UpdateStatus = module.UpdateProcessStatus;
@@ -2300,7 +2299,7 @@ namespace TorreNix.UpdaterModels
                 // The loop stops at the first canceled, failed or timed-out overall status, which
                 // UpdateModule and the property handler set as each module runs.
                 if (updateStatus == SystemUpdateStatus.Cancelled || updateStatus == SystemUpdateStatus.Failed || 
-                    updateStatus == SystemUpdateStatus.TimedOut || updateStatus == SystemUpdateStatus.Failed)
+                    updateStatus == SystemUpdateStatus.TimedOut)
                 {
                     break;
                 }
@@ -2452,7 +2451,6 @@ namespace TorreNix.UpdaterModels
                 UpdateStatus = SystemUpdateStatus.Cancelled;
             }
             if (updateStatus == SystemUpdateStatus.Failed ||
-                updateStatus == SystemUpdateStatus.Failed ||
                 updateStatus == SystemUpdateStatus.Cancelled)
             {
                 return;
