@@ -86,6 +86,8 @@ namespace LEAL.Support
         private readonly Dictionary<int, List<SimRegion>> flash = new Dictionary<int, List<SimRegion>>();
         private readonly Dictionary<int, SortedDictionary<uint, byte[]>> memory = new Dictionary<int, SortedDictionary<uint, byte[]>>();
         private readonly SimulatedMachineInfo info;
+        // {object, attribute} of the attributes that hold the machine address ("=address" in the data file).
+        private readonly List<int[]> addressAttributes = new List<int[]>();
         private readonly double rebootSeconds;
         private readonly string ftpRoot;
         private readonly int httpPort;
@@ -104,6 +106,7 @@ namespace LEAL.Support
                 SerialPort = (string)machine.Attribute("serialPort"),
                 Bluetooth = (bool?)machine.Attribute("bluetooth") ?? false,
             };
+            Key = info.Address + ":" + info.Port + ":" + info.SerialPort;
             rebootSeconds = (double?)machine.Attribute("rebootSeconds") ?? 3;
             string ftp = (string)machine.Attribute("ftpRoot");
             ftpRoot = string.IsNullOrEmpty(ftp) ? null : Path.Combine(baseDir, ftp);
@@ -132,6 +135,10 @@ namespace LEAL.Support
                         PropertyType type = typeName != null ? (PropertyType)Enum.Parse(typeof(PropertyType), typeName)
                             : (TryNumber(value, out _) ? PropertyType.PT_ULONG : PropertyType.PT_STRING);
                         Set(obj, AttributeId((string)attr.Attribute("id")), value, type).EE = (bool?)attr.Attribute("ee") ?? false;
+                        if (attr.Value.Trim() == "=address")
+                        {
+                            addressAttributes.Add(new[] { obj.Id, AttributeId((string)attr.Attribute("id")) });
+                        }
                     }
                     objects.Add(obj);
                 }
@@ -150,7 +157,8 @@ namespace LEAL.Support
             }
         }
 
-        private string Key => info.Address + ":" + info.Port + ":" + info.SerialPort;
+        // The machine's name in the state file: its data file address, whatever address it was given since.
+        private string Key { get; }
         internal string MacAddress => info.MacAddress;
         internal int ObjectCount { get { lock (loadLock) { return objects.Count; } } }
 
@@ -190,12 +198,13 @@ namespace LEAL.Support
 
         internal static SimulatedMachine Find(string address, int port, string serialPort)
         {
-            SimulatedMachine found = Load().FirstOrDefault(m => string.IsNullOrEmpty(address)
+            bool bySerialPort = string.IsNullOrEmpty(address) && !string.IsNullOrEmpty(serialPort);
+            SimulatedMachine found = Load().FirstOrDefault(m => bySerialPort
                 ? string.Equals(m.info.SerialPort, serialPort, StringComparison.OrdinalIgnoreCase)
-                : string.Equals(m.info.Address, address, StringComparison.OrdinalIgnoreCase) && (m.info.Port == 0 || m.info.Port == port));
+                : !string.IsNullOrEmpty(address) && string.Equals(m.info.Address, address, StringComparison.OrdinalIgnoreCase) && (m.info.Port == 0 || m.info.Port == port));
             if (found == null)
             {
-                string where = string.IsNullOrEmpty(address) ? serialPort : address + ":" + port;
+                string where = bySerialPort ? serialPort : address + ":" + port;
                 throw new ServerException(ServerError.ConnectionNotEstablished, $"No machine answers at {where}");
             }
             return found;
@@ -219,6 +228,7 @@ namespace LEAL.Support
                     loaded[path] = machines = XDocument.Load(path).Root.Elements("machine").Select(m => new SimulatedMachine(m, baseDir)).ToList();
                     machines.ForEach(m => { m.group = machines; m.statePath = path + ".state.xml"; });
                     LoadState(machines, path + ".state.xml");
+                    ListenForAssignments();
                 }
                 return machines;
             }
@@ -237,6 +247,7 @@ namespace LEAL.Support
                 {
                     continue;
                 }
+                m.info.Address = (string)element.Attribute("address") ?? m.info.Address;
                 foreach (XElement o in element.Elements("object"))
                 {
                     SimObject obj = m.objects[(int)o.Attribute("id")];
@@ -265,7 +276,7 @@ namespace LEAL.Support
                 var root = new XElement("state");
                 foreach (SimulatedMachine m in group)
                 {
-                    root.Add(new XElement("machine", new XAttribute("key", m.Key),
+                    root.Add(new XElement("machine", new XAttribute("key", m.Key), new XAttribute("address", m.info.Address),
                         m.objects.Select(o => new XElement("object", new XAttribute("id", o.Id),
                             o.Attributes.Select(a => new XElement("attr", new XAttribute("id", a.Key), new XAttribute("type", a.Value.Type), new XAttribute("ee", a.Value.EE), a.Value.Value)))),
                         m.memory.SelectMany(mod => mod.Value.Select(s => new XElement("memory", new XAttribute("module", mod.Key), new XAttribute("address", s.Key), Convert.ToBase64String(s.Value))))));

@@ -93,12 +93,13 @@ namespace LEAL.Support
 
         private void ServeHttp()
         {
-            while (http.IsListening)
+            HttpListener listener = http;
+            while (listener.IsListening)
             {
                 HttpListenerContext context;
                 try
                 {
-                    context = http.GetContext();
+                    context = listener.GetContext();
                 }
                 catch (Exception)
                 {
