@@ -333,6 +333,7 @@ namespace TorreNix
                     case "LEALGOS":
                         privitixApplication = new SystemUpdaterView(appName, TorreNixAccess.Factory, childPanelWidth);
                         break;
+                    case "LEALGOS(SUPERUSER)":
                     case "LEALGOSSUPER":
                         privitixApplication = new SystemUpdaterView(appName, TorreNixAccess.Full, childPanelWidth);
                         break;
