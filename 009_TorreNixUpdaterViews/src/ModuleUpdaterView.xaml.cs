@@ -313,8 +313,8 @@ namespace TorreNix.UpdaterViews
             // during sort OR initializing view and will not be processed
             if ((string)comboBox?.SelectedValue != comboBox?.Text)
             {
-                // Applies the chosen firmware serial to the module at the grid's selected row.
-                ModuleUpdaterVM?.ModuleUpdater.SetModuleOverrideVersion(DataGridModuleList.SelectedIndex, firmwareSerial);
+                // Applies the chosen firmware serial to the module of the combo box's row.
+                ModuleUpdaterVM?.ModuleUpdater.SetModuleOverrideVersion(((UpdaterModels.PrivitixUpdaterModuleInfo)comboBox.DataContext).SiliconSerialNum, firmwareSerial);
             }
         }
 

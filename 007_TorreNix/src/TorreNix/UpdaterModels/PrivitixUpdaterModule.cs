@@ -147,7 +147,9 @@ namespace TorreNix.UpdaterModels {
                 HardwareOverrideAllowed = HardwareOverrideAllowed,
                 HardwareOverride = HardwareOverride,
                 SkipUpdateAllowed = BypassUpdateAllowed,
-                SkipUpdate = SkipUpdate
+                SkipUpdate = SkipUpdate,
+                OverrideSNumbers = OverrideSNumbers,
+                OverrideVersion = OverrideVersion
             };
 
             if (_configRecord?.SfPage?.Firmwares != null) {

@@ -33,6 +33,21 @@ namespace TorreNix.UpdaterModels {
             }
         }
 
+        private List<string> _overrideSNumbers = new List<string>() { "None" };
+        public List<string> OverrideSNumbers {
+            get { return _overrideSNumbers; }
+            set {
+                _overrideSNumbers = value;
+                OnPropertyChanged("OverrideSNumbers");
+            }
+        }
+
+        private string _overrideVersion;
+        public string OverrideVersion {
+            get { return string.IsNullOrEmpty(_overrideVersion) ? "None" : _overrideVersion; }
+            set { SetField(ref _overrideVersion, value); }
+        }
+
         public bool HardwareOverrideAllowed { get; set; }
         private bool _hardwareOverride;
         public bool HardwareOverride {
