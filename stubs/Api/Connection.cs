@@ -240,9 +240,8 @@ namespace LEAL
         /// <summary>Reconnects to the machine with that MAC address (the data file's); null keeps the last known one.</summary>
         public void ResetConnectionByMAC(string macAddress)
         {
-            Func<string, string> hex = mac => new string((mac ?? string.Empty).Where(Uri.IsHexDigit).ToArray()).ToUpperInvariant();
-            string wanted = hex(macAddress ?? MacAddress);
-            SimulatedMachineInfo found = SimulatedMachine.ListMachines().FirstOrDefault(m => wanted.Length > 0 && hex(m.MacAddress) == wanted);
+            string wanted = SimulatedMachine.MacHex(macAddress ?? MacAddress);
+            SimulatedMachineInfo found = SimulatedMachine.ListMachines().FirstOrDefault(m => wanted.Length > 0 && SimulatedMachine.MacHex(m.MacAddress) == wanted);
             if (found != null)
             {
                 Address = found.Address;

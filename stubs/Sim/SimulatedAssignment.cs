@@ -51,7 +51,7 @@ namespace LEAL.Support
                 // Header (network order), MAC, DHCP flag, then the new address (MachineFinderRecord.GetAssignment).
                 if (packet.Length >= 15 && Functions.conv_endian(BitConverter.ToUInt32(packet, 0)) == MachineFinderRecord.AssignmentHeader)
                 {
-                    Assign(BitConverter.ToString(packet, 4, 6).Replace("-", string.Empty), packet[10] != 0, new IPAddress(packet.Skip(11).Take(4).ToArray()).ToString());
+                    Assign(MacHex(BitConverter.ToString(packet, 4, 6)), packet[10] != 0, new IPAddress(packet.Skip(11).Take(4).ToArray()).ToString());
                 }
             }
         }
@@ -60,14 +60,15 @@ namespace LEAL.Support
         {
             lock (loadLock)
             {
-                foreach (SimulatedMachine m in loaded.Values.SelectMany(g => g).Where(m => new string(m.info.MacAddress.Where(Uri.IsHexDigit).ToArray()).ToUpperInvariant() == mac))
+                foreach (SimulatedMachine m in loaded.Values.SelectMany(g => g).Where(m => MacHex(m.info.MacAddress) == mac))
                 {
                     if (!dhcp)
                     {
                         m.info.Address = address;
+                        string number = AddressNumber(address).ToString();
                         foreach (int[] at in m.addressAttributes)
                         {
-                            m.objects[at[0]].Attributes[at[1]].Value = AddressNumber(address).ToString();
+                            m.objects[at[0]].Attributes[at[1]].Value = number;
                         }
                         // The HTTP upload endpoint opens again on the new address at the next connection.
                         m.http?.Close();

@@ -130,14 +130,16 @@ namespace LEAL.Support
                     Set(obj, (int)Attributes.General.NodeAddress, node.ToString(), PropertyType.PT_USHORT);
                     foreach (XElement attr in element.Elements("attr"))
                     {
-                        string value = attr.Value.Trim() == "=address" ? AddressNumber(info.Address).ToString() : attr.Value.Trim();
+                        int id = AttributeId((string)attr.Attribute("id"));
+                        bool isAddress = attr.Value.Trim() == "=address";
+                        string value = isAddress ? AddressNumber(info.Address).ToString() : attr.Value.Trim();
                         string typeName = (string)attr.Attribute("type");
                         PropertyType type = typeName != null ? (PropertyType)Enum.Parse(typeof(PropertyType), typeName)
                             : (TryNumber(value, out _) ? PropertyType.PT_ULONG : PropertyType.PT_STRING);
-                        Set(obj, AttributeId((string)attr.Attribute("id")), value, type).EE = (bool?)attr.Attribute("ee") ?? false;
-                        if (attr.Value.Trim() == "=address")
+                        Set(obj, id, value, type).EE = (bool?)attr.Attribute("ee") ?? false;
+                        if (isAddress)
                         {
-                            addressAttributes.Add(new[] { obj.Id, AttributeId((string)attr.Attribute("id")) });
+                            addressAttributes.Add(new[] { obj.Id, id });
                         }
                     }
                     objects.Add(obj);
@@ -625,6 +627,12 @@ namespace LEAL.Support
                 return true;
             }
             return long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
+        }
+
+        /// <summary>A MAC address as its hex digits, upper case ("02-00-00-00-00-01" and "02:00:00:00:00:01" read alike).</summary>
+        internal static string MacHex(string mac)
+        {
+            return new string((mac ?? string.Empty).Where(Uri.IsHexDigit).ToArray()).ToUpperInvariant();
         }
 
         /// <summary>An attribute's text as a number (decimal, 0x hex, or true/false).</summary>
