@@ -37,7 +37,7 @@ namespace DraveTec
                 WrappedTarget = fileTarget,
             };
 
-            logConfig.AddRule(levelMin, LogLevel.Fatal, fileTarget);
+            logConfig.AddRule(levelMin, LogLevel.Fatal, asyncTarget);
 
             LogManager.Configuration = logConfig;
         }
