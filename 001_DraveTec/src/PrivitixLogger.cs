@@ -29,7 +29,7 @@ namespace DraveTec
             {
                 case "SYSTEMUPDATE":
                 case "LEALGOS":
-                case "LEALGOSSuper":
+                case "LEALGOSSUPER":
                     rtnStr = "SystemUpdate";
                     break;
             }
@@ -136,7 +136,7 @@ namespace DraveTec
             if (Directory.Exists(reportDir) && SetFilePath(reportDir, outputFileNameBuilder, LogFileType.Report))
             {
                 Report($"Zalberix Electric Welder System Update Report");
-                Report(DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss"));
+                Report(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             }
         }
 
@@ -184,7 +184,7 @@ namespace DraveTec
                 }
                 else if (fileType == LogFileType.Log)
                 {
-                    lock (lockRptObj)
+                    lock (lockLogObj)
                     {
                         if (File.Exists(fileToBeUsed))
                         {
@@ -199,15 +199,15 @@ namespace DraveTec
                         }
 
                         logFilePath = fileToBeUsed;
-                    }
 
-                    if (cachedLog.Length > 0)
-                    {
-                        using (TextWriter txtWriter = new StreamWriter(logFilePath, true))
+                        if (cachedLog.Length > 0)
                         {
-                            txtWriter.WriteLine(cachedLog.ToString());
+                            using (TextWriter txtWriter = new StreamWriter(logFilePath, true))
+                            {
+                                txtWriter.WriteLine(cachedLog.ToString());
+                            }
+                            cachedLog = new StringBuilder();
                         }
-                        cachedLog = new StringBuilder();
                     }
                 }
                 else
