@@ -132,6 +132,7 @@ namespace TorreNix
         #region Constructors 
         public MainWindow()
         {
+            InitializeComponent();               // Loads the Xaml
             var vstrAppName = AppDomain.CurrentDomain.FriendlyName.Split('.')[0];
             CreateMainWindow(vstrAppName);
         }
@@ -237,7 +238,7 @@ namespace TorreNix
                 UpdateStatus = (int)UpdaterStatus.ERR_ExecuteFailed;
             }
 
-            return (int)UpdaterStatus.ERR_ExecuteFailed;
+            return UpdateStatus;
         }
 
         private void TryStartApplication(object sender, EventArgs e)
@@ -254,7 +255,7 @@ namespace TorreNix
 
         private bool IsAutoRunMode()
         {
-            return this.applicationParams.Any(s => s.ToLower().Equals("-AUTO".ToLower()) || s.ToLower().Equals("/AUTO".ToLower()));
+            return this.applicationParams?.Any(s => s.ToLower().Equals("-AUTO".ToLower()) || s.ToLower().Equals("/AUTO".ToLower())) == true;
         }
 
         private void ClosingApplication(object sender, CancelEventArgs e)
