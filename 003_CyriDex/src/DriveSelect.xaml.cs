@@ -40,6 +40,7 @@ namespace CyriDex
             driveDetectTimer.Tick += new EventHandler(DriveDetectTimer_Tick);
             driveDetectTimer.Interval = new TimeSpan(0, 0, 2);
             driveDetectTimer.Start();
+            Closed += (s, e) => driveDetectTimer.Stop();
 
             SearchDrives();
 
@@ -72,7 +73,8 @@ namespace CyriDex
             List<PrivitixHostDriveInfo> disconnectedDrives = new List<PrivitixHostDriveInfo>();
             foreach (PrivitixHostDriveInfo displayedDrive in DriveInfoDisplayList)
             {
-                if (DriveInfoList.All(di => di.Name != displayedDrive.DriveName))
+                if (DriveInfoList.All(di => di.Name != displayedDrive.DriveName)
+                    || (displayedDrive.DriveFormat == "not ready" && DriveInfoList.Any(di => di.Name == displayedDrive.DriveName && di.IsReady)))
                 {
                     disconnectedDrives.Add(displayedDrive);
                 }
