@@ -30,6 +30,7 @@ namespace CyriDex
             timeoutTimer = new System.Threading.Timer(OnTimerElapsed, null, closeInSecond * 1000, -1);
 
             MessageBox.Show(message, caption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            timeoutTimer.Dispose();
         }
 
         private void OnTimerElapsed(object state)
