@@ -84,7 +84,7 @@ namespace CyriDex
         public static string PromptFileName(string folderPath, string filter)
         {
             OpenFileDialog dlg = new OpenFileDialog();
-            dlg.InitialDirectory = Path.GetDirectoryName(folderPath);
+            dlg.InitialDirectory = Directory.Exists(folderPath) ? folderPath : Path.GetDirectoryName(folderPath);
             dlg.Filter = filter;
             dlg.RestoreDirectory = true;
 
