@@ -250,13 +250,14 @@ namespace GarroRix
 
       // read registry values
       // --------------------
+      RegistryKey rk = null;
       try
       {
         // All restores share one try block. If the key is absent, or any value read before the end
         // is missing, the cast throws and the remaining controls keep their designer defaults; for
         // example, a missing tbRetries also skips the COM port, protocol and saved-address
         // restores.
-        RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"Software\Zalberix Electric\WeldManager");
+        rk = Registry.CurrentUser.OpenSubKey(@"Software\Zalberix Electric\WeldManager");
 
         comboIP.Text = (String)rk.GetValue("ipAddress");
         int rb_type = (int)rk.GetValue("connectionType");
@@ -332,6 +333,10 @@ namespace GarroRix
 			catch( Exception )
 			{
 			}
+      finally
+      {
+        if (rk != null) rk.Close();
+      }
          
 
 			if( cbSerialPort.Items.Count > 0 )
@@ -525,13 +530,13 @@ namespace GarroRix
           str += "Operation: " + e.ErrorInformation["Operation"];
           str += Environment.NewLine;
 
-          str += "ParameterInfo: " + e.ErrorInformation["ParamaeterInfo"];
+          str += "ParameterInfo: " + e.ErrorInformation["ParameterInfo"];
           str += Environment.NewLine;
 
           str += "ProviderName: " + e.ErrorInformation["ProviderName"];
           str += Environment.NewLine;
 
-          str += "StatusCode: " + String.Format("{0:x}", e.ErrorInformation["Description"]);
+          str += "StatusCode: " + String.Format("{0:x}", e.ErrorInformation["StatusCode"]);
           str += Environment.NewLine;
 
           str += "ErrorCode: " + String.Format("{0:x}", e.ErrorCode);
@@ -1070,7 +1075,8 @@ namespace GarroRix
             rkIndex++;
           }
 
-          rk.SetValue("lastKnownGoodPort", lastKnownGoodPort);
+          if (lastKnownGoodPort != null)
+            rk.SetValue("lastKnownGoodPort", lastKnownGoodPort);
 
           rk.Close();
         }
@@ -1300,7 +1306,8 @@ namespace GarroRix
       }
       else if (e.KeyCode == Keys.Return)
       {
-        cmdConnect_Click(cmdConnect, new EventArgs());
+        if (connectThread == null || !connectThread.IsAlive)
+          cmdConnect_Click(cmdConnect, new EventArgs());
       }
       else if (e.KeyCode == Keys.Escape)
       {
@@ -1447,13 +1454,14 @@ namespace GarroRix
             Random rnd = new Random();
             do
             {
+                mustRetry = true;
                 uint randomIP = (uint)rnd.Next();
                 randomIP &= ~ifSubmask;
                 randomIP |= ifIp & ifSubmask;
 
                 // Rejects the adapter's own address and host parts that are all zeros or all ones.
-                // continue jumps to the loop condition, so whether another draw follows depends on
-                // mustRetry from the previous pass.
+                // continue jumps to the loop condition with mustRetry set, so another draw follows
+                // while retries remain.
                 if (randomIP == ifIp)
                     continue;
                 if ((randomIP & ~ifSubmask) == 0)
@@ -1473,6 +1481,7 @@ namespace GarroRix
                 }
 
             } while (mustRetry && (retries++ < 10)) ;
+            if (ipAddr == null) return false;
         }
         else
         {
@@ -1545,9 +1554,14 @@ namespace GarroRix
             }
         }
 
+        if (mfRecord.interfaceIndex == -1)
+        {
+          MessageBox.Show( Localizer.GetLocalizedUIString( "Error_NetworkAdapterNotConnected" ), Localizer.GetLocalizedUIString( "Message_Error" ), MessageBoxButtons.OK, MessageBoxIcon.Warning );
+          return;
+        }
         // The settings form gets the finder socket for the adapter that found the machine; TopMost
         // keeps it above other windows.
-        NetworkSettingsForm form = new NetworkSettingsForm(this,mfRecord,machineFinder.Sockets[mfRecord.interfaceIndex]) { TopMost = true };
+        using NetworkSettingsForm form = new NetworkSettingsForm(this,mfRecord,machineFinder.Sockets[mfRecord.interfaceIndex]) { TopMost = true };
         if(form.ShowDialog() == DialogResult.OK)
         {
           MessageBox.Show(Localizer.GetLocalizedUIString("enet_waitReset"), Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -1588,7 +1602,7 @@ namespace GarroRix
       // Callback given to the connection as SelectPort. It lists the offered ports, marks those
       // whose text contains the localized no-port-captured message with image 1, preselects the
       // first, and returns the chosen port.
-      PortSelectForm psForm = new PortSelectForm();
+      using PortSelectForm psForm = new PortSelectForm();
       
       for (int i=0;i< portChoices.Count;i++)
       {
