@@ -269,6 +269,11 @@ namespace GarroRix
                         byte[] asgnmt = rec.GetAssignment();
                         socket.SendTo(asgnmt, 0, asgnmt.Length, SocketFlags.None, MultSender);
                     }
+                    else
+                    {
+                        DialogResult = System.Windows.Forms.DialogResult.Cancel;
+                        return;
+                    }
                 }
                 DialogResult = System.Windows.Forms.DialogResult.OK;
             }
