@@ -51,10 +51,11 @@ namespace GarroRix
         /// <param name="e">PaintEventArgs</param>
         protected override void OnPaint(PaintEventArgs e)
         {
+            base.OnPaint(e);
             if (rendererUp == null) return;
-            // The element is stretched over the clip rectangle, which is the region Windows asks
+            // The element is stretched over the client area and clipped to the region Windows asks
             // to repaint.
-            rendererUp.DrawBackground(e.Graphics, e.ClipRectangle);
+            rendererUp.DrawBackground(e.Graphics, this.ClientRectangle, e.ClipRectangle);
         }
         /// <summary>
         /// Performs the MouseEnter action of the figure.
@@ -66,8 +67,7 @@ namespace GarroRix
             // While the control is disabled, mouse events are ignored, so the disabled look set in
             // SpinButton_EnabledChanged stays in place.
             if (!this.Enabled) return;
-            rendererUp = new VisualStyleRenderer(VisualStyleElement.Spin.Up.Hot);
-            rendererDown = new VisualStyleRenderer(VisualStyleElement.Spin.Down.Hot);
+            SetRenderers(VisualStyleElement.Spin.Up.Hot, VisualStyleElement.Spin.Down.Hot);
             isHot = true;
             this.Invalidate();
         }
@@ -79,8 +79,7 @@ namespace GarroRix
         private void SpinButton_MouseLeave(object sender, EventArgs e)
         {
             if (!this.Enabled) return;
-            rendererUp = new VisualStyleRenderer(VisualStyleElement.Spin.Up.Normal);
-            rendererDown = new VisualStyleRenderer(VisualStyleElement.Spin.Down.Normal);
+            SetRenderers(VisualStyleElement.Spin.Up.Normal, VisualStyleElement.Spin.Down.Normal);
             isHot = false;
             this.Invalidate();
         }
@@ -93,8 +92,7 @@ namespace GarroRix
         {
             if (!this.Enabled) return;
             // The pressed look replaces the hot or normal look without changing isHot.
-            rendererUp = new VisualStyleRenderer(VisualStyleElement.Spin.Up.Pressed);
-            rendererDown = new VisualStyleRenderer(VisualStyleElement.Spin.Down.Pressed);
+            SetRenderers(VisualStyleElement.Spin.Up.Pressed, VisualStyleElement.Spin.Down.Pressed);
             this.Invalidate();
         }
         /// <summary>
@@ -107,8 +105,8 @@ namespace GarroRix
             if (!this.Enabled) return;
             // If the pointer is still over the control, isHot is true and the hot elements return.
             // Otherwise the normal ones do.
-            rendererUp = new VisualStyleRenderer(isHot ? VisualStyleElement.Spin.Up.Hot : VisualStyleElement.Spin.Up.Normal);
-            rendererDown = new VisualStyleRenderer(isHot ? VisualStyleElement.Spin.Down.Hot : VisualStyleElement.Spin.Down.Normal);
+            SetRenderers(isHot ? VisualStyleElement.Spin.Up.Hot : VisualStyleElement.Spin.Up.Normal,
+                isHot ? VisualStyleElement.Spin.Down.Hot : VisualStyleElement.Spin.Down.Normal);
             this.Invalidate();
         }
         /// <summary>
@@ -122,15 +120,22 @@ namespace GarroRix
             {
                 // Re-enabling always returns to the normal look, even with the pointer over the
                 // control. isHot is not changed here.
-                rendererUp = new VisualStyleRenderer(VisualStyleElement.Spin.Up.Normal);
-                rendererDown = new VisualStyleRenderer(VisualStyleElement.Spin.Down.Normal);
+                SetRenderers(VisualStyleElement.Spin.Up.Normal, VisualStyleElement.Spin.Down.Normal);
             }
             else
             {
-                rendererUp = new VisualStyleRenderer(VisualStyleElement.Spin.Up.Disabled);
-                rendererDown = new VisualStyleRenderer(VisualStyleElement.Spin.Down.Disabled);
+                SetRenderers(VisualStyleElement.Spin.Up.Disabled, VisualStyleElement.Spin.Down.Disabled);
             }
             this.Invalidate();
+        }
+        /// <summary>
+        /// Replaces both renderers when visual styles are on and both elements are defined.
+        /// </summary>
+        private void SetRenderers(VisualStyleElement up, VisualStyleElement down)
+        {
+            if (!Application.RenderWithVisualStyles || !VisualStyleRenderer.IsElementDefined(up) || !VisualStyleRenderer.IsElementDefined(down)) return;
+            rendererUp = new VisualStyleRenderer(up);
+            rendererDown = new VisualStyleRenderer(down);
         }
         /// <summary>
         /// Required designer variable.
