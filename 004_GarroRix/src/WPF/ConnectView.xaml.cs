@@ -228,7 +228,7 @@ public partial class ConnectView
     /// <param name="portChoices"></param>
     private string SelectRobotPort(List<string> portChoices)
     {
-        var f = new PortSelectForm();
+        using var f = new PortSelectForm();
 
         for (var i = 0; i < portChoices.Count; i++)
         {
@@ -380,7 +380,7 @@ public partial class ConnectView
         // Get the selected machine record from the view model
         var machineFinderRecord = ViewModel.SelectedMachine.MFRecord;
         var socket = ViewModel.GetSelectedMachineSocket();
-        var f = new NetworkSettingsForm(null, machineFinderRecord, socket, ViewModel.Adapters,
+        using var f = new NetworkSettingsForm(null, machineFinderRecord, socket, ViewModel.Adapters,
             ViewModel.multicastIP, ViewModel.multicastPort) { TopMost = true };
 
         if (f.ShowDialog() == System.Windows.Forms.DialogResult.OK)
