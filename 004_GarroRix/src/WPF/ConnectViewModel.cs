@@ -69,8 +69,8 @@ namespace GarroRix.WPF
         private bool isUDP;
         private bool isTCP;
         /// <summary>
-        /// Set once, in RestoreAdvancedSettings, from Initialize's argument. It forces UDP and
-        /// makes ProtocolSelectEnabled read false.
+        /// Set in RestoreAdvancedSettings from Initialize's argument, and by the
+        /// ProtocolSelectEnabled setter. It forces UDP and makes ProtocolSelectEnabled read false.
         /// </summary>
         private bool forcedUDP;
         /// <summary>
@@ -641,7 +641,7 @@ namespace GarroRix.WPF
             {
                 if (value != !forcedUDP)
                 {
-                    value = !forcedUDP;
+                    forcedUDP = !value;
                     NotifyPropertyChanged();
                 }
             }
@@ -1590,7 +1590,7 @@ namespace GarroRix.WPF
                 RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Zalberix Electric\WeldManager", true) ?? Registry.CurrentUser.CreateSubKey(@"Software\Zalberix Electric\WeldManager");
                 // Only addresses that were actually dialed, not temporary alternate IPs, become
                 // the restored default.
-                if (rememberIP)
+                if (rememberIP && SelectedIP != null)
                 {
                     key.SetValue("ipAddress", SelectedIP);
                 }
@@ -1644,7 +1644,10 @@ namespace GarroRix.WPF
                     index++;
                 }
                 // If no connection has succeeded and nothing was restored, this value is null.
-                key.SetValue("lastKnownGoodPort", lastKnownGoodPort);
+                if (lastKnownGoodPort != null)
+                {
+                    key.SetValue("lastKnownGoodPort", lastKnownGoodPort);
+                }
                 key.Close();
             }
             catch
@@ -1679,14 +1682,14 @@ namespace GarroRix.WPF
             // marked true only when the whole sequence finished without throwing.
             foreach (string port in ports)
             {
-                bool portAcquired;
+                bool portAcquired = false;
                 bool releaseGood = false;
                 string moduleModelNumber = string.Empty;
                 try
                 {
                     conn.AcquirePort(port);
-                    conn.Connect(port, false);
                     portAcquired = true;
+                    conn.Connect(port, false);
                     bool test = conn.Connected;
                     // A connected port that cannot report its model number is still counted as
                     // good, and it is labeled with the localized unknown text.
@@ -1706,6 +1709,16 @@ namespace GarroRix.WPF
                 }
                 catch (Exception)
                 {
+                    if (portAcquired)
+                    {
+                        try
+                        {
+                            conn.ReleasePort();
+                        }
+                        catch
+                        {
+                        }
+                    }
                     portAcquired = releaseGood = false;
                     moduleModelNumber = Localizer.GetLocalizedUIString("ServerError_NoPortCaptured");
                 }
