@@ -45,9 +45,10 @@ namespace GarroRix
             set
             {
                 theImage = value;
-                // AddStrip appends frames that are each ImageSize wide, so assigning another image
-                // adds to the existing frames instead of replacing them. Assigning null stops
+                // AddStrip appends frames that are each ImageSize wide, so the existing frames are
+                // cleared first and assigning another image replaces them. Assigning null stops
                 // painting, because both the tick and OnPaint need a non-null image.
+                imageList1.Images.Clear();
                 if(theImage != null)imageList1.Images.AddStrip(theImage);
             }
         }
@@ -93,9 +94,9 @@ namespace GarroRix
             if (!animating) return;
             if (theImage == null) return;                
             currentFrame++;
-            // The index wraps to 1, not 0. With a four-frame strip the sequence is 0, 1, 2, 3, 1,
-            // 2, 3, so the first frame appears only once.
-            if (!(currentFrame < imageList1.Images.Count)) currentFrame = 1;
+            // The index wraps to 0. With a four-frame strip the sequence is 0, 1, 2, 3, 0,
+            // 1, 2, 3, so every frame is shown on each loop.
+            if (!(currentFrame < imageList1.Images.Count)) currentFrame = 0;
             this.Invalidate();
         }
         /// <summary>
