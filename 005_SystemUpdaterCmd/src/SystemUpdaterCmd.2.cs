@@ -180,7 +180,8 @@ namespace SystemUpdaterCmd
 			if (appsAccess >= TorreNixAccess.DeveloperAccess) // need password for Full or above
 			{
 				Console.WriteLine("Please enter password -> ");
-				if (SystemConfigKey.IsBypassUserPassword(Console.ReadLine().Trim()) == false)
+				string enteredPassword = Console.ReadLine();
+				if ((enteredPassword == null) || (SystemConfigKey.IsBypassUserPassword(enteredPassword.Trim()) == false))
 				{
 					PrivitixLogger.Error("Updater Command", "Validation failed for FULL access.", null);
 					return;
