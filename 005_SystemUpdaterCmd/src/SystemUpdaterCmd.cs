@@ -264,7 +264,7 @@ namespace SystemUpdaterCmd
                 Console.WriteLine("Please enter password -> ");
 
                 // full password check
-                string userInput = Console.ReadLine().Trim();
+                string userInput = (Console.ReadLine() ?? string.Empty).Trim();
                 bool access = SystemConfigKey.IsBypassUserPassword(userInput);
 
                 if (!access)
