@@ -270,7 +270,7 @@ namespace SydeRen
         {
             get
             {
-                if (string.IsNullOrEmpty(FileName))
+                if (_firmwareInfo == null || _firmwareInfo.FileName != Path.GetFileName(FileName))
                 {
                     SetFirmwareInfo();
                 }
@@ -303,7 +303,8 @@ namespace SydeRen
                 Size = (uint)new FileInfo(fileName).Length;
             }
 
-            return FirmwareHeaderType == "LE" ? Checksum == CalculateChecksum(fileName) : true;  //non-LE products do not need checksum
+            FileValid = FirmwareHeaderType == "LE" ? Checksum == CalculateChecksum(fileName) : true;  //non-LE products do not need checksum
+            return FileValid;
         }
 
         public virtual bool SetDeviceFirmwareParams(byte[] headerBytes)
