@@ -49,6 +49,8 @@ namespace TorreNix.UpdaterModels
         {
             lock (backupRestoreLock) // If there is a working thread for backing up or restoring, wait
             {
+                if (systemConnect != null)
+                    systemConnect.PropertyChanged -= HandlePropertyChanged;
                 systemConnect = null;
             }
         }
@@ -217,6 +219,8 @@ namespace TorreNix.UpdaterModels
             catch (Exception ex)
             {
                 PrivitixLogger.Exception("WeldSet BackupRestore", "SaveWeldSetToFile the weld set caused an exception: ", ex);
+                if (systemConnect?.LEALConnection != null)
+                    systemConnect.LEALConnection.OnReadMemoryProgress -= ProgressCallback;
                 return false;
             }
 
@@ -364,6 +368,7 @@ namespace TorreNix.UpdaterModels
                 if(watch.ElapsedMilliseconds > rebootTimeout)
                 {
                     PrivitixLogger.Error("WeldSet BackupRestore", "Restore weldset took too long to enter bootstrap, STOP");
+                    systemConnect.SetModuleBootstrap(systemConnect.SystemSequencerId, false);
                     return false;
                 }
 
@@ -373,15 +378,24 @@ namespace TorreNix.UpdaterModels
                 }
                 systemConnect.SetModuleBootstrap(systemConnect.SystemSequencerId, false);
 
-                watch.Start();
+                watch.Restart();
                 do
                 {
                     Thread.Sleep(_oneSecond);
                 }
                 while (systemConnect.ModuleInBootstrap(systemConnect.SystemSequencerId) && watch.ElapsedMilliseconds <= rebootTimeout);
             }
-            catch
+            catch (Exception ex)
             {
+                PrivitixLogger.Exception("WeldSet BackupRestore", "Restore weldset caused an exception: ", ex);
+                try
+                {
+                    systemConnect.SetModuleBootstrap(systemConnect.SystemSequencerId, false);
+                }
+                catch (Exception ex2)
+                {
+                    PrivitixLogger.Exception("WeldSet BackupRestore", "Restore weldset failed to leave bootstrap: ", ex2);
+                }
                 return false;
             }
             finally
@@ -463,7 +477,7 @@ namespace TorreNix.UpdaterModels
             }
 
             source.ReadAndValidateHeader(restoreFileName);
-            if (source.FirmwareName == target.FirmwareName && source.Checksum == target.Checksum)
+            if (target != null && source.FirmwareName == target.FirmwareName && source.Checksum == target.Checksum)
             {
                 PrivitixLogger.Info("WeldSet BackupRestore", "Target and source have the same file, no need to restore, stop.");
                 return true;
@@ -483,10 +497,10 @@ namespace TorreNix.UpdaterModels
 
             lock (backupRestoreLock)
             {
-                uint cs = 0;
+                uint cs = source.Checksum;
 
-                target.SetFileName(restoreFileName);
-                target.SetChecksum(cs);
+                target?.SetFileName(restoreFileName);
+                target?.SetChecksum(cs);
 
                 NotifyPropertyChanged("WeldSetBackup");
                 NotifyPropertyChanged("WeldSetRestore");
