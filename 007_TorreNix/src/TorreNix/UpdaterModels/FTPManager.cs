@@ -65,7 +65,7 @@ namespace TorreNix.UpdaterModels
 
         protected override string GetServerIPAddress()
         {
-            if (ftpServerEthernetObject == -1 && ftpServerWifiObject == -1)
+            if (ftpServerEthernetObject == null && ftpServerWifiObject == null)
                 throw new NotSupportedException("Could not locate Ethernet or WiFi FTP server. Cannot send FTP Files");
 
             string ethernetIP = String.Empty;
@@ -145,6 +145,7 @@ namespace TorreNix.UpdaterModels
         protected override async Task<bool> UploadFilesAsync(List<string> filesToSend, CancellationToken token, string server)
         {
             bool result = false;
+            bool anyFailed = false;
 
             using (FtpClient ftp = new FtpClient(server, FTP_USER, FTP_PWD))
             {
@@ -209,7 +210,8 @@ namespace TorreNix.UpdaterModels
                     string fw = Path.GetFileName(file);
                     var ftpstatus = await ftp.UploadFileAsync(file, fw, FtpRemoteExists.Overwrite, false, progress: progress, token: token);
 
-                    result = (ftpstatus == FtpStatus.Success);
+                    anyFailed |= (ftpstatus != FtpStatus.Success);
+                    result = !anyFailed;
                 }
 
                 if (token.IsCancellationRequested)
@@ -324,7 +326,7 @@ namespace TorreNix.UpdaterModels
 
                 for (var j = 0; j < objs.Length; j++)
                 {
-                    var objectClass = systemConnect.LEALConnection.ReadShortAttribute(j,
+                    var objectClass = systemConnect.LEALConnection.ReadShortAttribute(objs[j],
                         LEAL.ArcLink.Attributes.General.OBJ_CLASS, true);
                     if (objectClass == (ushort)ObjectClass.LEAL_OBJECT_PROCESS_MANAGER ||
                         objectClass == (ushort)ObjectClass.LEAL_OBJECT_PROCESS_MANAGER_EXTENDED)
@@ -333,8 +335,8 @@ namespace TorreNix.UpdaterModels
                         try
                         {
                             // Should throw exception if does not support FTP
-                            systemConnect.LEALConnection.ReadByteAttribute(j, FTP_UPDATE_STATE_ATTR, true);
-                            systemConnect.LEALConnection.ReadByteAttribute(j, FTP_UPDATE_COMPLETION_ATTR, true);
+                            systemConnect.LEALConnection.ReadByteAttribute(objs[j], FTP_UPDATE_STATE_ATTR, true);
+                            systemConnect.LEALConnection.ReadByteAttribute(objs[j], FTP_UPDATE_COMPLETION_ATTR, true);
                             supportsFTP = true;
                         }
                         catch
@@ -344,7 +346,7 @@ namespace TorreNix.UpdaterModels
 
                         if (supportsFTP)
                         {
-                            return j; // found controller that supports FTP
+                            return objs[j]; // found controller that supports FTP
                         }
                     }
                 }
@@ -384,14 +386,14 @@ namespace TorreNix.UpdaterModels
                     // search objects for wifi associated with pm
                     for (int i = 0; i < objs.Length; i++)
                     {
-                        ushort objectClass = systemConnect.LEALConnection.ReadShortAttribute(i,
+                        ushort objectClass = systemConnect.LEALConnection.ReadShortAttribute(objs[i],
                             LEAL.ArcLink.Attributes.General.OBJ_CLASS, true);
-                        ushort nodeAdr = systemConnect.LEALConnection.ReadShortAttribute(i,
+                        ushort nodeAdr = systemConnect.LEALConnection.ReadShortAttribute(objs[i],
                             LEAL.ArcLink.Attributes.General.NodeAddress, true);
 
                         if (objectClass == (ushort)classID && wcNodeAdr == nodeAdr)
                         {
-                            return i;
+                            return objs[i];
                         }
                     }
                 }
