@@ -79,7 +79,7 @@ namespace TorreNix.UpdaterModels
                         UseProxy = true,
                     };
 
-                    httpClient = new HttpClient(httpClientHandler, disposeHandler: false);
+                    httpClient = new HttpClient(httpClientHandler, disposeHandler: true);
                 }
                 else
                 {
@@ -105,6 +105,7 @@ namespace TorreNix.UpdaterModels
                 BypassRestart = false;
                 PrivitixLogger.Info("Updating Module", "HTTP POST");
                 // Get Progress Task
+                monitorProgress = true;
                 var progressTask = Task.Run(() => MonitorUploadProgress(token));
                 var httpTask = httpClient.PostAsync(url, formData, token);
                 var taskResult = await Task.WhenAny(progressTask, httpTask);
@@ -120,6 +121,7 @@ namespace TorreNix.UpdaterModels
                 }
                 monitorProgress = false;
                 uploadSuccess = true;
+                httpClient.Dispose();
 
             }
 
@@ -180,7 +182,6 @@ namespace TorreNix.UpdaterModels
             bool initProgressCheck = true;
             bool progressRecorded = false;
             PrivitixLogger.Info("Updating Module", "Monitoring progress");
-            monitorProgress = true;
             while (monitorProgress && !token.IsCancellationRequested)
             {
                 // Sleep, so uploader has time to start
