@@ -849,6 +849,7 @@ namespace TorreNix.UpdaterModels
                         tempModule = modulesToUpdate[i];
                         modulesToUpdate[i] = modulesToUpdate[EndPos];
                         modulesToUpdate[EndPos] = tempModule;
+                        --i;
                     }
                     --EndPos;
                 }
@@ -1006,7 +1007,7 @@ namespace TorreNix.UpdaterModels
                     continue;
                 }
                 // if a doc file is found, include it in the contructed list unless the list already has one with the same product and software version
-                if (!sbList.Any(rn => rn.Product == module.ModuleModelName && rn.Software == module.SoftwareVersion))
+                if (!sbList.Any(rn => rn.Product == module.ModuleModelName && rn.Software == swVersion))
                 {
                     // check if there is already a release note containing the module's name and software version
                     sbList.Add(new PrivitixWeldReleaseNote
@@ -1784,7 +1785,7 @@ namespace TorreNix.UpdaterModels
                 if (controller_board_serial == null)
                     await UpdateModule(module);
                 else
-                    UpdateModule(module);
+                    await UpdateModule(module);
                 if (UpdateStatus == SystemUpdateStatus.UserCancel || UpdateStatus == SystemUpdateStatus.Cancelled ||
                      UpdateStatus == SystemUpdateStatus.TimedOut || UpdateStatus == SystemUpdateStatus.Failed)
                 {
@@ -2059,7 +2060,7 @@ namespace TorreNix.UpdaterModels
                     UpdateStatus = terminateReasonStatus;
                     currentModule.CancelUpdateProcess(updateStatus);
                 }
-                else if (terminateReasonStatus != SystemUpdateStatus.Success || terminateReasonStatus != SystemUpdateStatus.Failed)
+                else if (terminateReasonStatus != SystemUpdateStatus.Success && terminateReasonStatus != SystemUpdateStatus.Failed)
                 {
                     UpdateStatus = terminateReasonStatus;
                     NotifyPropertyChanged("StopModuleUpdate");
