@@ -1176,6 +1176,8 @@ namespace TorreNix.UpdaterModels
                         tempModule = modulesToUpdate[index];
                         modulesToUpdate[index] = modulesToUpdate[bottomIndex];
                         modulesToUpdate[bottomIndex] = tempModule;
+                        // The module swapped in from the bottom is examined on the next iteration.
+                        index--;
                     }
                     // Shrinking bottomIndex fixes the PFC module at the end so it is not moved
                     // again.
@@ -1375,7 +1377,7 @@ namespace TorreNix.UpdaterModels
                 {
                     continue;
                 }
-                if (!releaseNoteContexts.Any(rn => rn.Product == module.ModuleModelName && rn.Software == module.SoftwareVersion))
+                if (!releaseNoteContexts.Any(rn => rn.Product == module.ModuleModelName && rn.Software == swVer))
                 {
                     // Only the first matching file is used.
                     releaseNoteContexts.Add(new PrivitixWeldReleaseNote() { Product = module.ModuleModelName, Software = swVer, ConfigFile = fileList[0] });
@@ -2294,7 +2296,7 @@ namespace TorreNix.UpdaterModels
                 if (controller_board_serial == null)
                     await UpdateModule(module);
                 else
-                    _ = UpdateModule(module);
+                    await UpdateModule(module);
 
                 // The loop stops at the first canceled, failed or timed-out overall status, which
                 // UpdateModule and the property handler set as each module runs.
