@@ -64,7 +64,7 @@ namespace TorreNix.UpdaterModels
         return false;
       }
 
-      switch (split[0].Trim().ToUpper())
+      switch (split[0].Trim().ToUpperInvariant())
       {
         case "REV":
           _updaterRev = split[1].Trim();
