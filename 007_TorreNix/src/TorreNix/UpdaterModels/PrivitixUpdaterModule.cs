@@ -286,7 +286,7 @@ namespace TorreNix.UpdaterModels {
         public List<string> UserActionSelections {
             get {
                 List<string> selections = new List<string>();
-                if (CanBeUpdated()) {
+                if (CanBeUpdated() && ActionEnum != UpdaterActionEnum.Action_SKIP) {
                     selections.Add("Skip Update");
                 }
                 else if (ActionEnum == UpdaterActionEnum.Action_SKIP) {
