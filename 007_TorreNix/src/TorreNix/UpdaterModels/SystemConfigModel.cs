@@ -218,6 +218,7 @@ namespace TorreNix.UpdaterModels
             ConfigDirectory = string.Empty;
             FileConfig = null;
             SFPageInfos = new ObservableCollection<ConfigSFPageInfo>();
+            NotifyPropertyChanged("SFPageInfos");
         }
 
         public PrivitixConfigRecord FindConfigRecord(PrivitixUpdaterModule updaterMod,
@@ -334,10 +335,10 @@ namespace TorreNix.UpdaterModels
             {
                 ReadAndValidateConfigFile(cfgFile, reload && access == TorreNixAccess.Factory);
 
-                if (cfgFile.EndsWith(ConfigFileLegoExt))
+                if (cfgFile.EndsWith(ConfigFileLegoExt, StringComparison.OrdinalIgnoreCase))
                 {
                     var legoCfg = FileConfig as PrivitixLegoConfig;
-                    if (legoCfg.IniConfigList.Count > 0 && legoCfg.IniConfigList[0].ConfigRecordList.Count > 0 &&
+                    if (legoCfg != null && legoCfg.IniConfigList.Count > 0 && legoCfg.IniConfigList[0].ConfigRecordList.Count > 0 &&
                         legoCfg.IniConfigList[0].ConfigRecordList[0].SfPage != null)
                     {
                         legoCfg.ErrorMessage = legoCfg.IniConfigList[0].ConfigRecordList[0].SfPage.ErrorMessage;
@@ -391,6 +392,7 @@ namespace TorreNix.UpdaterModels
         public void ClearSFPageFirmwares()
         {
             FirmwareInfos = new ObservableCollection<PrivitixFirmwareInfo>();
+            NotifyPropertyChanged("FirmwareInfos");
         }
     }
 }
