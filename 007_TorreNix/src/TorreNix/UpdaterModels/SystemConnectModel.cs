@@ -1428,18 +1428,21 @@ namespace TorreNix.UpdaterModels
 
             try
             {
-                Process pProcess = new Process();
-                pProcess.StartInfo.FileName = "arp";
-                pProcess.StartInfo.Arguments = "-a " + LEALConnection.Address;
-                pProcess.StartInfo.UseShellExecute = false;
-                pProcess.StartInfo.RedirectStandardOutput = true;
-                pProcess.Start();
-                string[] strOutput = pProcess.StandardOutput.ReadToEnd().Split('-');
-                PrivitixLogger.Debug("System Connect", $"GetMacAddressUsingARP: arp length = {strOutput.Length}");
-                if (8 <= strOutput.Length)
+                using (Process pProcess = new Process())
                 {
-                    String addr = strOutput[3].Substring(Math.Max(0, strOutput[3].Length - 2)) + strOutput[4] + strOutput[5] + strOutput[6] + strOutput[7] + strOutput[8].Substring(0, 2);
-                    ret = NormalizeStringMacAddress(addr);
+                    pProcess.StartInfo.FileName = "arp";
+                    pProcess.StartInfo.Arguments = "-a " + LEALConnection.Address;
+                    pProcess.StartInfo.UseShellExecute = false;
+                    pProcess.StartInfo.RedirectStandardOutput = true;
+                    pProcess.Start();
+                    string[] strOutput = pProcess.StandardOutput.ReadToEnd().Split('-');
+                    pProcess.WaitForExit();
+                    PrivitixLogger.Debug("System Connect", $"GetMacAddressUsingARP: arp length = {strOutput.Length}");
+                    if (8 <= strOutput.Length)
+                    {
+                        String addr = strOutput[3].Substring(Math.Max(0, strOutput[3].Length - 2)) + strOutput[4] + strOutput[5] + strOutput[6] + strOutput[7] + strOutput[8].Substring(0, 2);
+                        ret = NormalizeStringMacAddress(addr);
+                    }
                 }
             }
             catch (Exception exc)
@@ -1928,7 +1931,7 @@ namespace TorreNix.UpdaterModels
                     break;
                 Thread.Sleep(sleepMilliseconds);
             }
-            mapped = retries > 0;
+            mapped = retries >= 0;
         }
         public void WaitForSystemToDisconnect(CancellationToken cancelUpdateToken, int timeoutSeconds = 10)
         {
