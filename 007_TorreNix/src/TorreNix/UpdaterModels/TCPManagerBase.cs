@@ -280,7 +280,7 @@ namespace TorreNix.UpdaterModels
                         }
                     }
                 }
-                else
+                else if (String.IsNullOrEmpty(LastErrorDescription))
                 {
                     LastErrorDescription = "Failed to switch to updated software";
                 }
@@ -584,7 +584,8 @@ namespace TorreNix.UpdaterModels
                     
                     OnSetStatusText("Updates complete. Waiting for system to reboot/remap");
 
-                    for (int retries = 0; retries < 50; ++retries)
+                    int retries;
+                    for (retries = 0; retries < 50; ++retries)
                     {
                         if (token.IsCancellationRequested)
                         {
@@ -617,6 +618,8 @@ namespace TorreNix.UpdaterModels
                     }
                     if (remapped)
                         break;
+                    if (retries >= 50)
+                        ++connectFailures;
                 }
 
                 OnSetProgressBar(100);
