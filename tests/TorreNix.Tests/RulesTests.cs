@@ -214,6 +214,14 @@ namespace TorreNix.Tests
         }
 
         [Fact]
+        public void ValueWithABracketIsReadAsAValueNotASection()
+        {
+            var ini = new Ini(Write("caption.ini", Setup + "[SFPAGE1]|CAPTION=Cell [A]|HW_REV=G1234|SOFT_REV=S1-1"));
+
+            Assert.Equal("Cell [A]", ini.ConfigRecordList.Single().SfPage.Caption);
+        }
+
+        [Fact]
         public void UserWeldSetKeyNamesThePagesUserWeldSet()
         {
             WriteLe("Shop.weldsetv11", 11, "", 0x1234, 80);
@@ -230,7 +238,7 @@ namespace TorreNix.Tests
         [InlineData("S1-1", UpdaterActionEnum.Action_SKIP)]
         [InlineData("S3-1", UpdaterActionEnum.Action_BLOCK)]
         [InlineData("S6-3", UpdaterActionEnum.Action_MAJORUPGRADE)]
-        [InlineData("S4-1", UpdaterActionEnum.Action_NO)]
+        [InlineData("S4-1", UpdaterActionEnum.Action_CHANGE)]
         [InlineData("S5-1", UpdaterActionEnum.Action_NO)]
         [InlineData("S9-1", UpdaterActionEnum.Action_NO)]
         [InlineData("S9", UpdaterActionEnum.Action_NO)]
@@ -243,7 +251,7 @@ namespace TorreNix.Tests
             var record = lego.FindConfigRecord(Module("G1234-1", software), TorreNixAccess.Limited, out UpdaterActionEnum action);
 
             Assert.Equal(expected, action);
-            Assert.Equal(expected == UpdaterActionEnum.Action_MAJORUPGRADE ? "s6.ini" : null, record?.IniFileName);
+            Assert.Equal(expected == UpdaterActionEnum.Action_MAJORUPGRADE ? "s6.ini" : expected == UpdaterActionEnum.Action_CHANGE ? "s4.INI" : null, record?.IniFileName);
         }
 
         [Theory]

@@ -237,7 +237,7 @@ namespace TorreNix.UpdaterModels
     {
         protected List<PrivitixConfigRecord> configRecordList;
         protected string UserPassword { get; set; }
-        public static Regex SECTION_START = new Regex("[[a-zA-Z0-9]*]");
+        public static Regex SECTION_START = new Regex(@"^\[[^=]*\]");
         public static string SOFTWARE_START = "[SOFTWARE]";
         public static string SETUP_START = "[SETUP]";
         public static string SFPAGE_START = "[SFPAGE";
@@ -856,7 +856,7 @@ namespace TorreNix.UpdaterModels
                 return null;
             }
 
-            if (".ini" != Path.GetExtension(filePair.Value))
+            if (!string.Equals(".ini", Path.GetExtension(filePair.Value), StringComparison.OrdinalIgnoreCase))
             {
                 PrivitixLogger.Warn("Updater Config", "Module software " + updaterMod.SoftwareVersion 
                     + " is configured to a non ini file (" + filePair.Value + ")");
