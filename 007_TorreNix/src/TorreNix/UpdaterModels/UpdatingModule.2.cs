@@ -448,7 +448,7 @@ namespace TorreNix.UpdaterModels
                         }
                         else if (bootCodeIndex >= 0)
                         {
-                            if (Module.ConfigRecord?.SfPage?.AdvancedFileLoad == false && !MoveFirmwareInList(bootCodeIndex, 0))
+                            if (Module.ConfigRecord?.SfPage?.AdvancedFileLoad == false && (bootCodeIndex == 0 || MoveFirmwareInList(bootCodeIndex, 0)))
                             {
                                 bootCodeIndex = 0;
                                 PrivitixFirmware fw = FirmwareList[bootCodeIndex];
@@ -736,10 +736,22 @@ namespace TorreNix.UpdaterModels
                 PrivitixLogger.Info("Updating Module", $"Update {UpdateProgressStatus} on module {Module.ModuleInfoString}");
                 moduleUpdateTimer.Stop();
             }
+            catch (ModuleUpdaterUserCancelException) { }
+            catch (ModuleUpdaterSystemStopException) { }
+            catch (ModuleUpdaterFileTransferTimeoutException) { }
             catch (Exception ex)
             {
                 PrivitixLogger.Error("Updating Module", ex.StackTrace);
                 Console.WriteLine(ex);
+                UpdateProgressStatus = SystemUpdateStatus.Error;
+                return false;
+            }
+            finally
+            {
+                if (moduleUpdater?.SystemConnect?.LEALConnection != null)
+                {
+                    moduleUpdater.SystemConnect.LEALConnection.OnSendFileProgress -= SendFileProgressHandler;
+                }
             }
             return true;
         }
@@ -1275,7 +1287,6 @@ namespace TorreNix.UpdaterModels
                         ? moduleUpdater.SystemConnect.DownloadToTargetModuleWithToken(Module.ModuleId, fw, cancelProcessTokenSource.Token)
                         : moduleUpdater.SystemConnect.DownloadToTargetModule(Module.ModuleId, fw);
                 }
-                timeoutTokenSource.Cancel();
             }
             catch (Exception ex)
             {
@@ -1295,6 +1306,7 @@ namespace TorreNix.UpdaterModels
             {
                 UpdateProgressStatus = SystemUpdateStatus.Cancel;
             }
+            timeoutTokenSource.Cancel();
             return success;
         }
 
@@ -1369,6 +1381,8 @@ namespace TorreNix.UpdaterModels
                     if (!await TransferToTargetModuleAsync(fw))
                     {
                         PrivitixLogger.Error("Updating Module", "transferring the file " + fw.FileName + "(" + tempFileName1 + ") has failed");
+                        fw.FileName = savedFileName;
+                        fw.SetAddress(savedAddress);
                         return false;
                     }
 
@@ -1388,12 +1402,16 @@ namespace TorreNix.UpdaterModels
                     if (!await TransferToTargetModuleAsync(fw))
                     {
                         PrivitixLogger.Error("Updating Module", "Transferring the file " + fw.FileName + "(" + tempFileName2 + ") has failed");
+                        fw.FileName = savedFileName;
+                        fw.SetAddress(savedAddress);
                         return false;
                     }
 
                     fw.FileName = savedFileName;
                     fw.SetAddress(savedAddress);
                 }
+                else
+                    return await TransferToTargetModuleAsync(fw);
             }
             else
                 return await TransferToTargetModuleAsync(fw);
@@ -2068,7 +2086,11 @@ namespace TorreNix.UpdaterModels
                         return false;
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    PrivitixLogger.Exception("Updating Module", "PrepareModuleForUpdate failed at setting the PFC to bootstrap: ", ex);
+                    return false;
+                }
             }
             else if (Module.IsWIFI && !actionTaken)
             {
