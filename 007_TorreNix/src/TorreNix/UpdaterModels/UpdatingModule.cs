@@ -715,7 +715,7 @@ namespace TorreNix.UpdaterModels
                         {
                             // Without a prompt callback, boot code in the package is prepared for
                             // writing in bootstrap followed by a reset after its transfer.
-                            if (Module.ConfigRecord?.SfPage?.AdvancedFileLoad == false && !MoveFirmwareInList(bootCodeIndex, 0))
+                            if (Module.ConfigRecord?.SfPage?.AdvancedFileLoad == false && (bootCodeIndex == 0 || MoveFirmwareInList(bootCodeIndex, 0)))
                             {
                                 bootCodeIndex = 0;
                                 var backup = FirmwareList[bootCodeIndex];
@@ -1111,6 +1111,11 @@ namespace TorreNix.UpdaterModels
             {
                 PrivitixLogger.Error("Updating Module", ex.StackTrace);
                 Console.WriteLine(ex);
+            }
+            finally
+            {
+                if (moduleUpdater.SystemConnect?.LEALConnection != null)
+                    moduleUpdater.SystemConnect.LEALConnection.OnSendFileProgress -= new LEAL_Connection.SendFileProgressHandler(SendFileProgressHandler);
             }
 
             return true;
@@ -1979,7 +1984,7 @@ namespace TorreNix.UpdaterModels
 
             if (!allFF)
             {
-                return true;
+                return await TransferToTargetModuleAsync(fw);
             }
 
             // The caller's file name and address are saved so they can be restored after the two
@@ -2004,6 +2009,8 @@ namespace TorreNix.UpdaterModels
             if (!await TransferToTargetModuleAsync(fw))
             {
                 PrivitixLogger.Error("Updating Module", "transferring the file " + fw.FileName + "(" + tempFileName1 + ") has failed");
+                fw.FileName = savedFileName;
+                fw.SetAddress(savedAddress);
                 return false;
             }
             string tempFileName2 = Path.Combine(fileDir ?? string.Empty, "enMainTemp2.bin");
@@ -2022,6 +2029,8 @@ namespace TorreNix.UpdaterModels
             if (!await TransferToTargetModuleAsync(fw))
             {
                 PrivitixLogger.Error("Updating Module", "Transferring the file " + fw.FileName + "(" + tempFileName2 + ") has failed");
+                fw.FileName = savedFileName;
+                fw.SetAddress(savedAddress);
                 return false;
             }
             fw.FileName = savedFileName;
@@ -2328,11 +2337,12 @@ namespace TorreNix.UpdaterModels
             {
                 if ((Module.ConfigRecord?.EEInitFactory?.ConfigSet != null) && Module.ConfigRecord.EEInitFactory.ConfigSet.Count > 0 && !repairCustomerUnit)
                 {
-                    if (!InitObjectAttributes(Module.ConfigRecord.EEInitFactory.ConfigSet, ref saveFlashAttributes, out staticIPChanged))
+                    if (!InitObjectAttributes(Module.ConfigRecord.EEInitFactory.ConfigSet, ref saveFlashAttributes, out bool factoryStaticIPChanged))
                     {
                         PrivitixLogger.Error("Updating Module", "Reinitialize failed to initialize object factory attributes after booting to application");
                         return false;
                     }
+                    staticIPChanged |= factoryStaticIPChanged;
                 }
             }
 
@@ -2943,8 +2953,10 @@ namespace TorreNix.UpdaterModels
                         return false;
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    PrivitixLogger.Exception("Updating Module", "PrepareModuleForUpdate failed at setting the PFC to bootstrap: ", ex);
+                    return false;
                 }
             }
             else if (Module.IsWIFI && !actionTaken)
@@ -2981,7 +2993,7 @@ namespace TorreNix.UpdaterModels
             {
                 fileTransferManager = new FTPManager(moduleUpdater.SystemConnect);
             }
-            else if ( FirmwareList.Any(f => f.HTTPTransfer) )
+            else if ( usesHTTP )
             {
                 fileTransferManager = new HTTPManager(moduleUpdater.SystemConnect, Module, moduleUpdater.UpdateAccess, FirmwareList.Any(f => f.HTTPProxyRequired));
             }
@@ -3251,7 +3263,7 @@ namespace TorreNix.UpdaterModels
                 // out of this loop, because this call sits outside the try.
                 if (CurrentFile == null || (CurrentFile != null && !CurrentFile.FTPTransfer && !CurrentFile.HTTPTransfer))
                 {
-                    UpdateWaitingProgress(WaitingProgress++);
+                    UpdateWaitingProgress(WaitingProgress + 1);
                 }
 
                 if (waitMessage)
@@ -3514,7 +3526,7 @@ namespace TorreNix.UpdaterModels
                             if (actuallyStuck)
                             {
                                 PrivitixLogger.Info("Updating Module", "DoneTransferring is still in bootstrap");
-                                UpdateWaitingProgress(WaitingProgress++);
+                                UpdateWaitingProgress(WaitingProgress + 1);
                                 UpdateStepCompleted?.Invoke(this, updateStep);
                             }
 
