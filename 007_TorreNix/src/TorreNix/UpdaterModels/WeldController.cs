@@ -226,6 +226,17 @@ namespace TorreNix.UpdaterModels
                     return false;
                 }
 
+                if (ReadWeldSetInfo(systemConnect, FirmwareFileType.WeldSet1, weldDevFormat)
+                    && activeFirmwareName.Trim() == WeldSet1.FirmwareName.Trim())
+                {
+                    ActiveWeldSet = WeldSet1;
+                }
+                if (ReadWeldSetInfo(systemConnect, FirmwareFileType.WeldSet2, weldDevFormat)
+                    && activeFirmwareName.Trim() == WeldSet2.FirmwareName.Trim())
+                {
+                    ActiveWeldSet = WeldSet2;
+                }
+
                 bool result = ReadWeldSetInfo(systemConnect, FirmwareFileType.WeldSetUser, weldDevFormat);
                 if (result && activeFirmwareName.Trim() == WeldSetUser.FirmwareName.Trim())
                 {
