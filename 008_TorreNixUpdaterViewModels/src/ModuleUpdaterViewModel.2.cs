@@ -23,6 +23,7 @@ namespace TorreNix.UpdaterViewModels
     public class ModuleUpdaterViewModel : BaseViewModel
     {
         private bool autoProcess;
+        private SystemConnectModel subscribedConnect;
         private string firmwareSelectionGridLabel = "Select Files";
 
         #region Accessor Functions
@@ -54,6 +55,7 @@ namespace TorreNix.UpdaterViewModels
                 return;
             }
             systemConnect.PropertyChanged += OnSystemConnectPropertyChanged;
+            subscribedConnect = systemConnect;
             autoProcess = autoAccess;
             PrivitixLogger.Info("Updater ViewModel", string.Format("Auto run = {0}", autoAccess));
             ModuleUpdater.PropertyChanged += OnModuleUpdaterPropertyChanged;
@@ -412,6 +414,11 @@ namespace TorreNix.UpdaterViewModels
 
         public void Close()
         {
+            if (subscribedConnect != null)
+            {
+                subscribedConnect.PropertyChanged -= OnSystemConnectPropertyChanged;
+                subscribedConnect = null;
+            }
             if (ModuleUpdater != null)
             {
                 ModuleUpdater.TerminateSoftwareUpdate(SystemUpdateStatus.Login);
@@ -512,11 +519,15 @@ namespace TorreNix.UpdaterViewModels
             PrivitixLogger.Debug("ModuleUpdaterViewModel.StartSoftwareUpdateAsync");
             if (SystemConnect == null || !SystemConnect.GARSAREXConnection.Connected)
             {
-                int popupTime = ((ModuleUpdater.UpdateAccess == TorreNixAccess.Factory) && autoProcess) ? 3 : 0;
+                int popupTime = ((ModuleUpdater?.UpdateAccess == TorreNixAccess.Factory) && autoProcess) ? 3 : 0;
                 PrivitixLogger.Debug("StartSoftwareUpdate", "System is not connected.");
                 TorreNixControls.PopupMessage("Start Update", "Cannot communicate with the machine. Verify that it is properly connected to the computer and is powered on.", popupTime);
+                if (SystemConnect == null)
+                    return;
                 await SystemConnect.ResetConnectionAsync();
                 await SystemConnect.WaitForBusAvailableAsync();
+                if (SystemConnect == null || !SystemConnect.GARSAREXConnection.Connected)
+                    return;
             }
             OnPropertyChanged("PreparingUpdate");
             ModuleUpdater.PrepareSystemForUpdate();
@@ -686,6 +697,7 @@ namespace TorreNix.UpdaterViewModels
                     {
                         autoUpdateStarted = true;
                         var updateTask = this.StartSoftwareUpdateAsync();
+                        updateTask.ContinueWith(t => PrivitixLogger.Error("Updater ViewModel", t.Exception.ToString()), TaskContinuationOptions.OnlyOnFaulted);
                         result = ModuleUpdater != null && StartUpdateCanExecute() && !SystemConnect.ResetInProgress;
                     }
                     else if (SystemConnect.CheckSystemConnected())
@@ -712,7 +724,11 @@ namespace TorreNix.UpdaterViewModels
             {
                 await UpdateCommand_Executed();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                PrivitixLogger.Error("Updater ViewModel", ex.ToString());
+                TorreNixControls.PopupMessage("Update Failed", ex.Message, 0);
+            }
         }
 
         ExecutableCommand cancelCommand;
