@@ -149,8 +149,8 @@ namespace TorreNix.UpdaterViews
                 DplUpdaterStatus.Visibility = Visibility.Hidden;
                 UpdaterOptionsGrid.Visibility = Visibility.Visible;
                 CheckBoxUpdateUnchangedFirmware.Visibility = Visibility.Visible;
-                CheckBoxRepairMachineFirmware.Visibility = ModuleUpdaterVM.IsLimitedUpdate ? Visibility.Visible : Visibility.Hidden;
-                CheckBoxSkipCustomWeldSet.Visibility = ModuleUpdaterVM.HasCustomWeldSet ? Visibility.Visible : Visibility.Hidden;
+                CheckBoxRepairMachineFirmware.Visibility = (ModuleUpdaterVM?.IsLimitedUpdate ?? false) ? Visibility.Visible : Visibility.Hidden;
+                CheckBoxSkipCustomWeldSet.Visibility = (ModuleUpdaterVM?.HasCustomWeldSet ?? false) ? Visibility.Visible : Visibility.Hidden;
                 DataGridFileList.Visibility = Visibility.Collapsed;
                 ProgressBarUpdate.Visibility = Visibility.Hidden;
                 LabelFirmwareSelectionGrid.Visibility = Visibility.Hidden;
@@ -276,11 +276,11 @@ namespace TorreNix.UpdaterViews
             }
             // Must check here that these things are not null or re-enter process that
             // will hang the system.
-            if ((ModuleUpdater.SystemConfig.FileConfig.Access & TorreNixAccess.Developer) == TorreNixAccess.Developer &&
+            if ((ModuleUpdater?.SystemConfig?.FileConfig?.Access & TorreNixAccess.Developer) == TorreNixAccess.Developer &&
                 ModuleUpdaterVM != null && DataGridModuleList?.Items != null && DataGridModuleList.Items.Count > 0 && DataGridModuleList.SelectedItems.Count > 0)
             {
                 PrivitixUpdaterModuleInfo info = (PrivitixUpdaterModuleInfo)DataGridModuleList.SelectedItems[0];
-                bool workingFirmware = (info != null && info.Firmwares != null && info.UpdaterAction != UpdaterActionEnum.Skip && !info.SkipUpdate && access == TorreNixAccess.Technician);
+                bool workingFirmware = (info != null && info.Firmwares != null && info.UpdaterAction != UpdaterActionEnum.Skip && !info.SkipUpdate && access >= TorreNixAccess.Technician);
 
                 if (workingFirmware)
                 {
