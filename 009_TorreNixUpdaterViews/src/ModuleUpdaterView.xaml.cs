@@ -257,7 +257,7 @@ namespace TorreNix.UpdaterViews
             // FlipTemplateImageAndComboBox clears the selection.
             if (DataGridModuleList.SelectedIndex < 0)
             {
-                ModuleUpdaterVM.ModuleFileStatusText = string.Empty;
+                if (ModuleUpdaterVM != null) ModuleUpdaterVM.ModuleFileStatusText = string.Empty;
                 return;
             }
 
@@ -306,12 +306,12 @@ namespace TorreNix.UpdaterViews
         private void OverrideVersionColumnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             var comboBox = sender as ComboBox;
-            string firmwareSerial = comboBox?.SelectedValue.ToString();
+            string firmwareSerial = comboBox?.SelectedValue?.ToString();
 
             // Process and update UI only when the user selects the combo box cell (if ComboBox.SeletedIndexChanged event is fired without the user selecting the cell, ComboBox.SelectedValue 
             // will not equal to ComboBox.Text. User intention is verified by checking ComboBox.SelectedValue = ComboBox.Text); otherwise, the selected index (option) was clicked on programmatically
             // during sort OR initializing view and will not be processed
-            if ((string)comboBox?.SelectedValue != comboBox?.Text)
+            if (firmwareSerial != null && (string)comboBox?.SelectedValue != comboBox?.Text)
             {
                 // Applies the chosen firmware serial to the module of the combo box's row.
                 ModuleUpdaterVM?.ModuleUpdater.SetModuleOverrideVersion(((UpdaterModels.PrivitixUpdaterModuleInfo)comboBox.DataContext).SiliconSerialNum, firmwareSerial);
