@@ -39,13 +39,16 @@ namespace TorreNix.UpdaterViews
             }
 
             // 监听属性
-            this.SystemConfigVM.PropertyChanged += OnSystemConfigVMPropertyChanged;
+            if (this.SystemConfigVM != null)
+            {
+                this.SystemConfigVM.PropertyChanged += OnSystemConfigVMPropertyChanged;
+            }
 
             // 设置绑定
             this.DataContext = this.SystemConfigVM;
 
             // 初始化
-            if (this.SystemConfigVM.SystemConfig.SFPageInfos.Count > 0)
+            if (this.SystemConfigVM != null && this.SystemConfigVM.SystemConfig.SFPageInfos.Count > 0)
             {
                 this.DataGridSFPageList.SelectedIndex = 0;
             }
