@@ -156,8 +156,10 @@ namespace TorreNix.UpdaterViews
                     lealConnView.Name = "System Updater Leal Connect";
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                PrivitixLogger.Exception("System Connect View",
+                    "SystemConnectView failed at creating LEAL ConnectView with exception: ", ex);
             }
         }
 
@@ -268,6 +270,7 @@ namespace TorreNix.UpdaterViews
             keepConnectedToken.ThrowIfCancellationRequested();
 
             // call async method to keep "connection" active
+            var tokenSource = keepConnectedTokenSource;
             keepConnectedTask = Task.Run(() =>
             {
                 try
@@ -275,7 +278,7 @@ namespace TorreNix.UpdaterViews
                     // permanent loop to keep connection updated
                     while (true)
                     {
-                        if (keepConnectedTokenSource.IsCancellationRequested || this.SystemConnectVM == null)
+                        if (tokenSource.IsCancellationRequested || this.SystemConnectVM == null)
                         {
                             break; // break while
                         }
@@ -293,7 +296,10 @@ namespace TorreNix.UpdaterViews
                 }
                 finally
                 {
-                    keepConnectedTask = null;
+                    if (keepConnectedTokenSource == tokenSource)
+                    {
+                        keepConnectedTask = null;
+                    }
                 }
             }, keepConnectedToken);
 
@@ -323,9 +329,14 @@ namespace TorreNix.UpdaterViews
 
                 // Wait until task is done
                 int i = 60;
-                while (keepConnectedTask != null && i-- > 0)
+                while (keepConnectedTask?.IsCompleted == false && i-- > 0)
                 {
                     Thread.Sleep(KeepConnectedSleepTime);
+                }
+
+                if (keepConnectedTask?.IsCompleted == true)
+                {
+                    keepConnectedTask = null;
                 }
             }
 
