@@ -143,8 +143,9 @@ namespace TorreNix.UpdaterViews
                     lealConnView.Name = "System Updater Leal Connect";
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                PrivitixLogger.Exception("System Connect View", "CreateLealConnectionView failed at creating LEAL ConnectView with exception: ", ex);
             }
         }
 
@@ -227,6 +228,7 @@ namespace TorreNix.UpdaterViews
             monitorConnectionTokenSource = new CancellationTokenSource();
             monitorConnectionToken = monitorConnectionTokenSource.Token;
             monitorConnectionToken.ThrowIfCancellationRequested();
+            var tokenSource = monitorConnectionTokenSource;
             monitorConnectionTask = Task.Run(() =>
             {
                 try
@@ -238,7 +240,7 @@ namespace TorreNix.UpdaterViews
                         // second, so a stop request can take up to about a second to be noticed.
                         if (SystemConnectVM != null)
                         {
-                            if (monitorConnectionTokenSource.IsCancellationRequested)
+                            if (tokenSource.IsCancellationRequested)
                             {
                                 break;
                             }
@@ -257,9 +259,14 @@ namespace TorreNix.UpdaterViews
                 }
                 finally
                 {
-                    // Clearing the field is how StopMonitoringConnection learns the loop has
-                    // ended, including after an exception.
-                    monitorConnectionTask = null;
+                    // Clearing the field, or IsCompleted for a task that ended before its
+                    // assignment, is how StopMonitoringConnection learns the loop has ended,
+                    // including after an exception. A task that outlived the stop wait leaves a
+                    // newer task's field alone.
+                    if (monitorConnectionTokenSource == tokenSource)
+                    {
+                        monitorConnectionTask = null;
+                    }
                 }
             }, monitorConnectionToken);
 
@@ -284,9 +291,13 @@ namespace TorreNix.UpdaterViews
                     // Waits for up to 60 polls of 1000 ms, so a task that doesn't stop blocks the
                     // caller for about 60 seconds before the log reports failure.
                     int retry = 60;
-                    while ((null != monitorConnectionTask) && (retry-- > 0))
+                    while ((monitorConnectionTask?.IsCompleted == false) && (retry-- > 0))
                     {
                         Thread.Sleep(MonitorConnectionSleepMilliseconds);
+                    }
+                    if (monitorConnectionTask?.IsCompleted == true)
+                    {
+                        monitorConnectionTask = null;
                     }
                 }
             }
