@@ -37,7 +37,8 @@ namespace TorreNix.UpdaterViews
 
           if (moduleUpdaterView == null && systemConnectView != null && systemConnectView.Connected)
           {
-            StartModuleUpdater(systemConnectView, systemConfigView);
+            moduleUpdaterView = StartModuleUpdater(systemConnectView, systemConfigView);
+            moduleUpdaterView.PropertyChanged += new PropertyChangedEventHandler(this.OnModuleUpdaterViewPropertyChanged);
           }
 
           NotifyPropertyChanged("SystemConfigurationInfo");
@@ -60,7 +61,8 @@ namespace TorreNix.UpdaterViews
 
           if (systemConnectView != null && systemConnectView.Connected && moduleUpdaterView == null && systemConfigView != null && systemConfigView.ConfigFileReadyAndValidated)
           {
-            StartModuleUpdater(systemConnectView, systemConfigView);
+            moduleUpdaterView = StartModuleUpdater(systemConnectView, systemConfigView);
+            moduleUpdaterView.PropertyChanged += new PropertyChangedEventHandler(this.OnModuleUpdaterViewPropertyChanged);
           }
 
           NotifyPropertyChanged("SystemConnectionInfo");
@@ -292,13 +294,13 @@ namespace TorreNix.UpdaterViews
               {
                 byte[] fileBytes = File.ReadAllBytes(savFile);
                 string product = Encoding.UTF8.GetString(fileBytes, 134, 64);
-                product = product.Substring(0, product.IndexOf('\0'));
+                product = product.Split('\0')[0];
                 string sw = Encoding.UTF8.GetString(fileBytes, 70, 64);
-                sw = sw.Substring(0, sw.IndexOf('\0'));
+                sw = sw.Split('\0')[0];
 
                 string docName = Path.GetFileNameWithoutExtension(filename);
 
-                if (docName.Contains(sw.Substring(0, 6)) && !docName.Equals(productSw))
+                if (sw.Length >= 6 && docName.Contains(sw.Substring(0, 6)) && !docName.Equals(productSw))
                 {
                   notes.Add(new CommonDefs.PrivitixWeldReleaseNote()
                   {
@@ -386,7 +388,7 @@ namespace TorreNix.UpdaterViews
 
     public void Stop()
     {
-      systemUpdaterStopped = false;
+      systemUpdaterStopped = true;
 
       if (transitionView != null)
       {
@@ -423,6 +425,9 @@ namespace TorreNix.UpdaterViews
         systemConfigView.CloseView();
         systemConfigView = null;
       }
+      backupWeldSetView = null;
+      restoreWeldSetView = null;
+      showConfigDetailView = null;
 
       this.TabPnlModuleUpdater.Children.Clear();
       this.TabPnlConnection.Children.Clear();
@@ -1104,13 +1109,14 @@ namespace TorreNix.UpdaterViews
       {
         if (moduleUpdaterView == null)
         {
-          StartModuleUpdater(systemConnectView, systemConfigView);
+          moduleUpdaterView = StartModuleUpdater(systemConnectView, systemConfigView);
           if (moduleUpdaterView == null)
           {
             PrivitixLogger.Error("Updater View", "The module updater view failed to be started. STOP");
           }
           else
           {
+            moduleUpdaterView.PropertyChanged += new PropertyChangedEventHandler(this.OnModuleUpdaterViewPropertyChanged);
             moduleUpdaterView.Prepare();
           }
         }
@@ -1198,8 +1204,8 @@ namespace TorreNix.UpdaterViews
 
       if (systemConnectView != null)
       {
-        systemConnectView.LEALConnection.Disconnect(false);
-        systemConnectView.LEALConnection.Connect();
+        systemConnectView.LEALConnection?.Disconnect(false);
+        systemConnectView.LEALConnection?.Connect();
       }
 
       DisplayTabs();
