@@ -160,7 +160,7 @@ namespace TorreNix.UpdaterViews
             {
                 case "SystemConfig":
                     if (moduleUpdaterView == null && systemConnectView != null && systemConnectView.Connected)
-                        StartModuleUpdater(systemConnectView, systemConfigView);
+                        moduleUpdaterView = StartModuleUpdater(systemConnectView, systemConfigView);
 
                     NotifyPropertyChanged("SystemConfigurationInfo");
                     DisplayTabs();
@@ -200,7 +200,7 @@ namespace TorreNix.UpdaterViews
                         && moduleUpdaterView == null
                         && systemConfigView != null)
                         if (systemConfigView.ConfigFileReadyAndValidated)
-                            StartModuleUpdater(systemConnectView, systemConfigView);
+                            moduleUpdaterView = StartModuleUpdater(systemConnectView, systemConfigView);
 
                     NotifyPropertyChanged("SystemConnectionInfo");
 
@@ -456,28 +456,28 @@ namespace TorreNix.UpdaterViews
                                             // Product and version come from fixed byte ranges of
                                             // the parameter file: 64 bytes from offset 134 and 64
                                             // bytes from offset 70, decoded as UTF-8 and cut at
-                                            // the first NUL. The file must be long enough and each
-                                            // range must hold a NUL, or the exception leaves this
-                                            // method.
+                                            // the first NUL. The file must be long enough, or the
+                                            // exception leaves this method.
                                             byte[] fileBytes = File.ReadAllBytes(paramFile);
 
                                             // extract product and version
                                             string product = Encoding.UTF8.GetString(fileBytes, 134, 64);
-                                            product = product.Substring(0, product.IndexOf('\0'));
+                                            product = product.Split('\0')[0];
 
                                             string version = Encoding.UTF8.GetString(fileBytes, 70, 64);
-                                            version = version.Substring(0, version.IndexOf('\0'));
+                                            version = version.Split('\0')[0];
 
                                             string FileName = Path.GetFileNameWithoutExtension(configFile);
 
                                             // A document matches when its name contains the first
                                             // six characters of the version, so the version needs
-                                            // at least six characters. For example, a version
+                                            // at least six characters, and a shorter one matches
+                                            // no document. For example, a version
                                             // "AB1234x" gives "AB1234", which matches
                                             // "Notes_AB1234". FileNameWOExt keeps the last name
                                             // added, so the same document is not added twice in a
                                             // row.
-                                            if (FileName.Contains(version.Substring(0, 6)) && !FileName.Equals(FileNameWOExt))
+                                            if (version.Length >= 6 && FileName.Contains(version.Substring(0, 6)) && !FileName.Equals(FileNameWOExt))
                                             {
                                                 releaseNoteFiles.Add(new PrivitixWeldReleaseNote()
                                                 {
@@ -605,6 +605,9 @@ namespace TorreNix.UpdaterViews
                 systemConfigView.CloseView();
                 systemConfigView = null;
             }
+            backupWeldSetView = null;
+            restoreWeldSetView = null;
+            showConfigDetailView = null;
             // All panels are emptied so the tab control no longer holds any child views after
             // Stop.
             TabPnlModuleUpdater.Children.Clear();
@@ -1314,8 +1317,8 @@ namespace TorreNix.UpdaterViews
 
             if (systemConnectView != null)
             {
-                systemConnectView.LEALConnection.Disconnect(false);
-                systemConnectView.LEALConnection.Connect();
+                systemConnectView.LEALConnection?.Disconnect(false);
+                systemConnectView.LEALConnection?.Connect();
             }
 
             DisplayTabs();
