@@ -215,7 +215,7 @@ namespace SystemUpdaterCmdStd
 			if (this.appsAccess >= TorreNixAccess.Full)
 			{
 				Console.WriteLine("Please enter password -> ");
-				if (!SystemConfigKey.IsBypassUserPassword(Console.ReadLine().Trim()))
+				if (!SystemConfigKey.IsBypassUserPassword((Console.ReadLine() ?? string.Empty).Trim()))
 				{
 					PrivitixLogger.Error("Updater", "Validation failed for FULL access, STOP");
 					return;
