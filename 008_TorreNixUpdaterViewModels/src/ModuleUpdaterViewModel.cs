@@ -1214,10 +1214,12 @@ namespace TorreNix.UpdaterViewModels
                     "Start Update",
                     "Cannot communicate with the machine. Verify that it is properly connected to the computer and is powered on.",
                     popupReminderType);
-                // After the popup it resets the connection and waits for the bus, then continues
-                // with the update without checking the connection again.
+                // After the popup it resets the connection and waits for the bus, and stops if the
+                // connection is still down.
                 await this.SystemConnect.ResetConnectionAsync();
                 await this.SystemConnect.WaitForBusAvailableAsync();
+                if (this.SystemConnect == null || !this.SystemConnect.LEALConnection.Connected)
+                    return;
             }
 
             // Progress is zeroed before PreparingUpdate is raised, so GetStatusString shows the
@@ -1385,7 +1387,7 @@ namespace TorreNix.UpdaterViewModels
                         this.autoUpdateStarted = true;
                         // Started without awaiting, so the getter returns while the update
                         // continues.
-                        this.StartSoftwareUpdateAsync();
+                        this.StartSoftwareUpdateAsync().ContinueWith(t => PrivitixLogger.Error("Updater ViewModel", t.Exception.ToString()), TaskContinuationOptions.OnlyOnFaulted);
                         // Re-evaluated after the start, so the returned value reflects the model
                         // state once the update has begun.
                         retVal = this.ModuleUpdater != null && this.StartUpdateCanExecute() && !this.SystemConnect.ResetInProgress ? true : false;
@@ -1461,9 +1463,8 @@ namespace TorreNix.UpdaterViewModels
         private bool autoUpdateStarted;
 
         /// <summary>
-        /// async void wrapper for the command. The empty catch swallows any exception from the
-        /// update task, so none reaches the dispatcher and failures show only through the model's
-        /// status.
+        /// async void wrapper for the command. An exception from the update task is logged and
+        /// shown, so none reaches the dispatcher.
         /// </summary>
         private async void StartUpdate(object param)
         {
@@ -1471,8 +1472,10 @@ namespace TorreNix.UpdaterViewModels
             {
                 await this.UpdateCommand_Executed();
             }
-            catch
+            catch (Exception ex)
             {
+                PrivitixLogger.Error("Updater ViewModel", ex.ToString());
+                TorreNixControls.PopupMessage("Update Failed", ex.Message, 0);
             }
         }
 
