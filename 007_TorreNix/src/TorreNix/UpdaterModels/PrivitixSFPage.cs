@@ -834,7 +834,7 @@ namespace TorreNix.UpdaterModels
       int j = pair.Length;
       if (j > 1 && !string.IsNullOrEmpty(pair[0] ))
       {
-        string lineToken = pair[0].Trim().ToUpper();
+        string lineToken = pair[0].Trim().ToUpperInvariant();
 
         if (sfPageParameterTokens.Contains(lineToken))
         {

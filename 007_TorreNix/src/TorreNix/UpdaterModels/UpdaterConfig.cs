@@ -844,13 +844,13 @@ namespace TorreNix.UpdaterModels
                 return null;
             }
 
-            if (string.IsNullOrEmpty(filePair.Value) || filePair.Value.Trim().ToUpper() == "SKIP")
+            if (string.IsNullOrEmpty(filePair.Value) || filePair.Value.Trim().ToUpperInvariant() == "SKIP")
             {
                 act = UpdaterActionEnum.Action_SKIP;
                 return null;
             }
 
-            if (filePair.Value.Trim().ToUpper() == "BLOCK")
+            if (filePair.Value.Trim().ToUpperInvariant() == "BLOCK")
             {
                 act = UpdaterActionEnum.Action_BLOCK;
                 return null;
@@ -951,7 +951,7 @@ namespace TorreNix.UpdaterModels
             IniConfigList = new List<PrivitixIniConfig>();
             foreach (KeyValuePair<string, string> pair in IniFileList.ConfigSet)
             {
-                if ((pair.Value.Trim().ToUpper() == "SKIP") || (pair.Value.Trim().ToUpper() == "BLOCK"))
+                if ((pair.Value.Trim().ToUpperInvariant() == "SKIP") || (pair.Value.Trim().ToUpperInvariant() == "BLOCK"))
                 {
                     continue;
                 }
