@@ -5,7 +5,7 @@ using DraveTec;
 namespace SystemUpdate
 {
     /// <summary>
-    /// Does App.OnStartup's -H and -CMD part (002_TorreNix/src/App.xaml.cs) for SystemUpdaterCmd, since the WPF App
+    /// Does App.OnStartup's -H and -CMD part (TorreNix/src/App.xaml.cs) for SystemUpdaterCmd, since the WPF App
     /// cannot run on Mono: the help list, -NOLOG/-DEBUG, the command-line update or, with -VALIDATEONLY, validation.
     /// </summary>
     internal static class Program
