@@ -653,32 +653,32 @@ namespace TorreNix.UpdaterModels
             {
                 PrivitixLogger.Info("Updater Module: Firmware file", Path.GetFileName(FirmwareList[j].FileName));
 
-                PrivitixFirmware filw = FirmwareList[j];
+                PrivitixFirmware firmware = FirmwareList[j];
 
                 // When the updater was told to skip it, a custom weld set is unflagged and not
                 // indexed, so it takes no part in the weld-set check below.
-                if(filw.FirmwareFileType == FirmwareFileType.LCS_FIRMWARE_FILE_CUSTOM_WELDSET_COMBINED && moduleUpdater.SkipCustomWeldSet)
+                if(firmware.FirmwareFileType == FirmwareFileType.LCS_FIRMWARE_FILE_CUSTOM_WELDSET_COMBINED && moduleUpdater.SkipCustomWeldSet)
                 {
                     PrivitixLogger.Info("Updater Module", "custom weld set is skipped in this update due to user selection");
-                    filw.CheckFlag = false;
+                    firmware.CheckFlag = false;
                     continue;
                 }
 
                 // If several weld-set or boot files exist, only the index of the last one is kept.
-                if (filw.FirmwareFileType == FirmwareFileType.LCS_FIRMWARE_FILE_WELDSET_APP || 
-                    filw.FirmwareFileType == FirmwareFileType.LCS_FIRMWARE_FILE_WELDSET_COMBINED || 
-                    filw.FirmwareFileType == FirmwareFileType.LCS_FIRMWARE_FILE_CUSTOM_WELDSET_COMBINED)
+                if (firmware.FirmwareFileType == FirmwareFileType.LCS_FIRMWARE_FILE_WELDSET_APP || 
+                    firmware.FirmwareFileType == FirmwareFileType.LCS_FIRMWARE_FILE_WELDSET_COMBINED || 
+                    firmware.FirmwareFileType == FirmwareFileType.LCS_FIRMWARE_FILE_CUSTOM_WELDSET_COMBINED)
                 {
                     weldSetIndex = j;
                 }
-                else if(filw.FirmwareFileType == FirmwareFileType.LCS_FIRMWARE_FILE_BOOT_REC)
+                else if(firmware.FirmwareFileType == FirmwareFileType.LCS_FIRMWARE_FILE_BOOT_REC)
                 {
                     bootCodeIndex = j;
                 }
 
                 // Every other file is flagged exactly when the configuration marks it for
                 // installation.
-                filw.CheckFlag = filw.InstallFile;
+                firmware.CheckFlag = firmware.InstallFile;
             }
 
             // A bootCodeIndex above zero means boot code exists but is not first. A changed boot
