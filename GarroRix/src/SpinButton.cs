@@ -37,13 +37,9 @@ namespace GarroRix
             InitializeComponent();
             // Double buffering keeps the full repaint after each state change from flickering.
             this.DoubleBuffered = true;
-            // Renderers are built here only when both checks pass. Otherwise the fields keep their
-            // null default.
-            if (Application.RenderWithVisualStyles && VisualStyleRenderer.IsElementDefined(VisualStyleElement.Spin.Up.Normal))
-            {
-                rendererUp = new VisualStyleRenderer(VisualStyleElement.Spin.Up.Normal);
-                rendererDown = new VisualStyleRenderer(VisualStyleElement.Spin.Down.Normal);
-            }
+            // Renderers are built here only when SetRenderers' checks pass. Otherwise the fields
+            // keep their null default.
+            SetRenderers(VisualStyleElement.Spin.Up.Normal, VisualStyleElement.Spin.Down.Normal);
         }
         /// <summary>
         /// Performs the OnPaint action of the figure.
