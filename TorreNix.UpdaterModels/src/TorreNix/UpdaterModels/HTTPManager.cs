@@ -188,15 +188,15 @@ namespace TorreNix.UpdaterModels
                 Thread.Sleep(monitorAttempts);
                 // Get Completion Percentage
                 completion = GetUpdateCompletion();
-                // Detect first progress report
+                // Detect first progress report; a first 100 is skipped once, as left over from the previous file
                 if (initProgressCheck && completion > 0)
                 {
                     PrivitixLogger.Info("Updating Module", $"Initial Progress = {completion}.");
+                    initProgressCheck = false;
                     if(completion >= 100)
                     {
                         continue;
                     }
-                    initProgressCheck = false;
                 }
                 // Detect progress ==99%, could be updated at end of httppost, but shares state task.
                 if (!progressRecorded && completion == 99)
