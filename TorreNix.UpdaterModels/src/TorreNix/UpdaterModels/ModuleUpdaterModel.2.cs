@@ -1861,7 +1861,7 @@ namespace TorreNix.UpdaterModels
                 if (!isExpectedModuleCount)
                 {
                     PrivitixLogger.Report("Note: The number of modules after updating the system is different from the initial number.");
-                    if (UpdateStatus != SystemUpdateStatus.UserCancel)
+                    if (UpdateStatus != SystemUpdateStatus.UserCancel && UpdateStatus != SystemUpdateStatus.Failed)
                     {
                         UpdateStatus = (systemModuleList.Count < _initialModuleCount) ?
                             SystemUpdateStatus.Failed : SystemUpdateStatus.Success;

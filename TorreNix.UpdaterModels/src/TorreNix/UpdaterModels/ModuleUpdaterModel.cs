@@ -2391,12 +2391,12 @@ namespace TorreNix.UpdaterModels
                 UpdateStatus = SystemUpdateStatus.Failed;
                 return true;
             }
-            // When the count differs after a run that was not canceled, fewer modules end
-            // StillFailed and more modules end Completed.
+            // When the count differs after a run that neither was canceled nor failed, fewer modules
+            // end StillFailed and more modules end Completed.
             if (!sameNumModules)
             {
                 PrivitixLogger.Report("Note: The number of modules after updating the system is different from the initial number.");
-                if (UpdateStatus != SystemUpdateStatus.Cancelled)
+                if (UpdateStatus != SystemUpdateStatus.Cancelled && UpdateStatus != SystemUpdateStatus.Failed)
                 {
                     UpdateStatus = systemModuleList.Count < _initialModuleCount ? SystemUpdateStatus.Failed : SystemUpdateStatus.Succeeded;
                 }
