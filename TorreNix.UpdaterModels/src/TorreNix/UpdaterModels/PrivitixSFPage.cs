@@ -14,7 +14,7 @@ namespace TorreNix.UpdaterModels
   {
     private string[] sfPageParameterTokens = new string[] { "CAPTION", "HW_REV", "HW_MATCH", "HW_REV2", "HW_MATCH2",
                                                           "HW_REV3", "HW_MATCH3", "SOFT_REV", "PARAM", "PRINT_LABEL",
-                                                          "RESTART_IN_BOOT", "MODULE", "DIPS_BANK1", "ALLOW_NO_SAV_LOAD" };
+                                                          "RESTART_IN_BOOT", "MODULE", "MODULE_ID", "DIPS_BANK1", "ALLOW_NO_SAV_LOAD" };
     private string[] firmwareParamTokens = new string[] { "FILENAME", "FILETYPE", "FILEADDRESS", "FILELOADSTATE",
                                                           "FILERESTART", "FILETIMEOUT", "FILETARGET" };
     private string[] firmwarTypeTokens = new string[] { "BOOT", "MAIN", "EN_MAIN", "WELD", "WELD2", "WELDUSER",

@@ -124,6 +124,17 @@ namespace TorreNix.UpdaterModels
             _restartDelay = 0;
           }
           break;
+
+        case "MULTIPLE_HW":
+          if (Int32.TryParse(split[1].Trim(), out var multipleHw))
+          {
+            _multipleHw = (1 == multipleHw);
+          }
+          else
+          {
+            _multipleHw = false;
+          }
+          break;
       }
       return true;
     }
