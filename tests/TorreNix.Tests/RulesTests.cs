@@ -224,7 +224,7 @@ namespace TorreNix.Tests
         [Fact]
         public void MultipleHardwareAndModuleIdKeysAreRead()
         {
-            var ini = new Ini(Write("keys.ini", "[SETUP]|REV=LEALGO VERSION 6.0|SFPAGES=1|MULTIPLE_HW=1|[SFPAGE1]|MODULE_ID=3|HW_REV=G1234|SOFT_REV=S1-1"));
+            var ini = new Ini(Write("keys.ini", Setup + "MULTIPLE_HW=1|[SFPAGE1]|MODULE_ID=3|HW_REV=G1234|SOFT_REV=S1-1"));
 
             Assert.True(ini.ConfigSetup.MultipleHw);
             Assert.Equal(3, ini.ConfigRecordList.Single().SfPage.ModuleId);
